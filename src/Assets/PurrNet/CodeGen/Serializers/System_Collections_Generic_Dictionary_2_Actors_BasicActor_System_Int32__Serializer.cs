@@ -1,0 +1,21 @@
+using PurrNet.Packing;
+using PurrNet.Packing.ExtendedEquality;
+using global::System;
+using global::System.Runtime.CompilerServices;
+using global::System.Runtime.InteropServices;
+using global::UnityEngine.Scripting;
+using global::System.Collections.Generic;
+
+namespace System.Collections.Generic.PurrNet.CodeGen.Serializers
+{
+    [UnityEngine.Scripting.Preserve]
+    [global::PurrNet.Packing.GeneratedByIL]
+    public static class System_Collections_Generic_Dictionary_2_Actors_BasicActor_System_Int32__Serializer
+    {
+        [RegisterPackers(-1)]
+        internal static void Register()
+        {
+            PackCollections.RegisterDictionary<global::Actors.BasicActor, int>();
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+namespace Physical
+{
+    [CreateAssetMenu(menuName = "Project S/Items/Tag")]
+    public sealed class ItemTag : ScriptableObject
+    {
+    }
+}

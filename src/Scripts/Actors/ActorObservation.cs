@@ -1,0 +1,11 @@
+using PurrNet.Packing;
+using UnityEngine;
+
+namespace Perception
+{
+    public enum PerceptionSense : byte
+    {
+        Sight,
+        Hearing
+    }
+}

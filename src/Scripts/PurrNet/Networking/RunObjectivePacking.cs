@@ -1,0 +1,12 @@
+using PurrNet.Packing;
+
+namespace Gameplay
+{
+    public enum RunState : byte
+    {
+        Idle,
+        Running,
+        Succeeded,
+        Failed
+    }
+}

@@ -1,0 +1,19 @@
+using PurrNet.Packing;
+
+namespace Gameplay
+{
+    public enum RunTransitionOutcome : byte
+    {
+        Phase,
+        Success,
+        Failure
+    }
+
+    public enum RunTransitionTrigger : byte
+    {
+        Manual,
+        TimerExpired,
+        ObjectivesMet,
+        ObjectivesFailed
+    }
+}

@@ -1,0 +1,10 @@
+using PurrNet.Packing;
+
+namespace Gameplay
+{
+    public enum QuotaRolloverMode : byte
+    {
+        ResetToZero,
+        CarryExcess
+    }
+}

@@ -1,0 +1,8 @@
+namespace Voice
+{
+    public enum VoiceTransmissionMode
+    {
+        PushToTalk,
+        OpenMic
+    }
+}
