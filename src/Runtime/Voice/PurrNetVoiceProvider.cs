@@ -104,7 +104,7 @@ namespace Voice
                 return;
 
             var spectatorHearsFlat = Player.NetworkSpectator.Local &&
-                                     Player.NetworkSpectator.Local.VoiceMode != Player.Spectator.SpectatorVoiceMode.Spatial;
+                                     Player.NetworkSpectator.Local.VoiceMode != Player.SpectatorVoiceMode.Spatial;
             var spatialBlend = spectatorHearsFlat ? 0f : 1f;
             foreach (var source in playbackSources)
             {

@@ -71,7 +71,7 @@ namespace Gameplay
             {
                 if (!lastRun || lastRun.CurrentPhase is null || seconds <= 0f) return 0f;
                 var elapsed = Mathf.Max(0f, lastRun.CurrentPhase.duration - lastRun.RemainingSeconds);
-                return mode == TimerRequirementMode.MinimumElapsed
+                return mode == TimerRequirementMode.ElapsedAtLeast
                     ? Mathf.Clamp01(elapsed / seconds)
                     : lastRun.RemainingSeconds <= seconds ? 1f : 0f;
             }
@@ -82,7 +82,7 @@ namespace Gameplay
             lastRun = run;
             if (!run || run.CurrentPhase is null) return RequirementResult.Pending;
             var elapsed = Mathf.Max(0f, run.CurrentPhase.duration - run.RemainingSeconds);
-            var met = mode == TimerRequirementMode.MinimumElapsed
+            var met = mode == TimerRequirementMode.ElapsedAtLeast
                 ? elapsed >= seconds
                 : run.RemainingSeconds <= seconds;
             return met ? RequirementResult.Met : RequirementResult.Pending;

@@ -28,7 +28,7 @@ namespace Gameplay
             if (!isServer || occupant.value.HasValue || !player.OwnerId.HasValue) return;
             occupant.value = player.OwnerId;
             player.ServerSetStation(this);
-            player.ServerPlaceAt(SeatAnchor, useSafePlacement: true);
+            player.ServerPlaceAt(SeatAnchor, preserveView: true);
             enteredOnServer?.Invoke();
         }
 

@@ -13,7 +13,7 @@ namespace Interaction
  protected virtual void Awake(){item=GetComponent<Physical.PhysicalItem>();noise=GetComponent<Perception.ActionStimulusEmitter>();condition=GetComponent<Physical.ItemCondition>();}
 protected float ConditionEffectiveness=>condition?condition.CurrentEffectiveness:1f;protected bool ConditionAllowsUse(out string reason){if(!condition||condition.IsUsable){reason=string.Empty;return true;}reason=condition.BrokenReason;return false;}
  protected void RestoreConditionOnReload(float amount){if(isServer&&condition&&amount>0f)condition.ServerRepair(amount);}
- protected void ConsumeCondition(InteractionController holder,float uses=1f){if(!isServer||!condition)return;if(!condition.ServerConsume(uses))return;if(condition.AtZero!=Physical.BreakOutcome.Despawn)return;if(item&&holder)item.ServerDrop(holder);if(item)item.Despawn();}
+ protected void ConsumeCondition(InteractionController holder,float uses=1f){if(!isServer||!condition)return;if(!condition.ServerConsume(uses))return;if(condition.AtZero!=Physical.ConditionFailure.Break)return;if(item&&holder)item.ServerDrop(holder);if(item)item.Despawn();}
  public virtual bool RequiresFocusedTarget => false;
  public virtual bool IsValidFocusedTarget(InteractionController player, InteractionOption option) => true;
  internal virtual bool ServerCaptureFocusedTarget(InteractionController player, NetworkInteraction focused, ushort subTargetId, Vector3 worldPoint, Rigidbody hitBody) => true;

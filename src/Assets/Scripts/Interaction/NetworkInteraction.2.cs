@@ -152,7 +152,7 @@ namespace Interaction
 
             elapsed[player] = 0f;
             OnInteractionStarted(player, hitPoint, hitBody);
-            if (Mode != InteractionMode.Press)
+            if (Mode != InteractionMode.Instant)
             {
                 return true;
             }

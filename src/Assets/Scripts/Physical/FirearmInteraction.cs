@@ -138,7 +138,7 @@ namespace Physical
 
             rounds.value--;
             readyAt = Time.time + cooldown;
-            EmitActionNoise(loudness: 1f);
+            EmitActionNoise(scale: 1f);
             Fire(player);
             // Each shot wears the weapon; a worn one may jam rather than fire on the next pull.
             ConsumeCondition(player);
@@ -250,7 +250,7 @@ namespace Physical
             RestoreConditionOnReload(jamClearRestores);
             reloadStartTick.value = 0;
             reloadEndTick.value = 0;
-            EmitActionNoise(loudness: 0.35f);
+            EmitActionNoise(scale: 0.35f);
         }
     }
 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Interaction;
-using Map;
 using Mosaic.Feather.Runtime.DependencyInjection.Attributes.Injection;
 using Mosaic.Feather.Runtime.DependencyInjection.Extensions;
 using Physical;

@@ -1,5 +1,5 @@
 using System;
-using Physical.Actors;
+using Actors;
 using PurrNet;
 using UnityEngine;
 

@@ -1,4 +1,4 @@
-using Physical.Interaction;
+using Interaction;
 using PurrNet;
 using UnityEngine;
 

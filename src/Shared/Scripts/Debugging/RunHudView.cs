@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using Creator;
 using Gameplay;
-using Mosaic.Feather.Runtime.DependencyInjection.Attributes;
+using Mosaic.Feather.Runtime.DependencyInjection.Attributes.Injection;
 using Mosaic.Feather.Runtime.DependencyInjection.Extensions;
 using Player;
 using PurrNet;

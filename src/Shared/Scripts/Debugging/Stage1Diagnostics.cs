@@ -1,4 +1,4 @@
-using Mosaic.Feather.Runtime.DependencyInjection.Attributes;
+using Mosaic.Feather.Runtime.DependencyInjection.Attributes.Injection;
 using Mosaic.Feather.Runtime.DependencyInjection.Extensions;
 using Session;
 using TMPro;

@@ -5,7 +5,7 @@ namespace Gameplay
 {
     /// <summary>Replicable multipliers selected once at run start; a mid-run player change waits for the next run.</summary>
     [Serializable]
-    public struct PlayerCountScalingValues : PurrNet.Packing.IPurrEquatable<PlayerCountScalingValues>
+    public struct PlayerCountScalingValues : global::PurrNet.Packing.IPurrEquatable<PlayerCountScalingValues>
     {
         [Min(0)] public float objectiveCountMultiplier;
         [Min(0)] public float npcCountMultiplier;

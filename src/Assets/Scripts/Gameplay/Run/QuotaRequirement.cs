@@ -8,7 +8,7 @@ namespace Gameplay
 {
     /// <summary>Values for one pay cycle in an authored quota schedule.</summary>
     [Serializable]
-    public struct QuotaPeriod : PurrNet.Packing.IPurrEquatable<QuotaPeriod>
+    public struct QuotaPeriod : global::PurrNet.Packing.IPurrEquatable<QuotaPeriod>
     {
         [Min(0)] public float targetAmount;
         [Min(1)] public int deadlineDays;

@@ -4,7 +4,7 @@ using UnityEngine;
 namespace Gameplay
 {
     [Serializable]
-    public struct RunTransition : PurrNet.Packing.IPurrEquatable<RunTransition>
+    public struct RunTransition : global::PurrNet.Packing.IPurrEquatable<RunTransition>
     {
         public RunTransitionTrigger trigger;
         public RunTransitionOutcome outcome;

@@ -232,9 +232,9 @@ namespace Debugging
         {
             if (!diagnostics) return;
             Camera camera = NetworkPlayer.LocalViewCamera;
-            PurrNet.NetworkIdentity focused = null;
+            global::PurrNet.NetworkIdentity focused = null;
             if (camera && Physics.Raycast(camera.transform.position, camera.transform.forward, out RaycastHit hit, 10))
-                focused = hit.collider.GetComponentInParent<PurrNet.NetworkIdentity>();
+                focused = hit.collider.GetComponentInParent<global::PurrNet.NetworkIdentity>();
             PhysicalItem item = focused ? focused.GetComponent<PhysicalItem>() : null;
             ItemSocket socket = focused ? focused.GetComponent<ItemSocket>() : null;
             Workstation workstation = focused ? focused.GetComponent<Workstation>() : null;

@@ -34,7 +34,7 @@ namespace Actors
         {
             if (task != ActorTaskType.GoTo) return;
 
-            if (result != ActorTaskResult.Completed)
+            if (result != ActorTaskResult.Succeeded)
             {
                 // Could not get there (blocked, actor removed). Forget it rather than stand outside
                 // a closed door for the rest of the round.
@@ -50,7 +50,7 @@ namespace Actors
                 Transform point = new GameObject("look").transform;
                 point.position = position;
                 brain.Actor?.ServerLookAt(point, lookSeconds);
-                PurrNet.UnityProxy.Destroy(point.gameObject, lookSeconds + 1f);
+                global::PurrNet.UnityProxy.Destroy(point.gameObject, lookSeconds + 1f);
             }
 
             brain.Blackboard?.ClearInterest();

@@ -39,7 +39,7 @@ namespace Actors
             // Cancelled means someone else's command already took over; do not fight it.
             if (!enabled || !isServer || result == ActorTaskResult.Cancelled) return;
 
-            if (result != ActorTaskResult.Completed)
+            if (result != ActorTaskResult.Succeeded)
             {
                 // Could not reach it: try somewhere else rather than standing in a closed corridor
                 // forever.

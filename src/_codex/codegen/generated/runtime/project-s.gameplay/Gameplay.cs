@@ -56,13 +56,13 @@ namespace Gameplay
         public void __Workable_CodeGen_Initialize()
         {
             RegisterModuleInternal(nameof(workProgress), "SyncVar`1", workProgress, true);
-            if (workProgress is PurrNet.SyncVar<float> __SyncVar_1_t__0)
+            if (workProgress is global::PurrNet.SyncVar<float> __SyncVar_1_t__0)
             {
                 __SyncVar_1_t__0.__SyncVar_1_CodeGen_Initialize(nameof(workProgress));
             }
             
             RegisterModuleInternal(nameof(completed), "SyncVar`1", completed, true);
-            if (completed is PurrNet.SyncVar<bool> __SyncVar_1_t__1)
+            if (completed is global::PurrNet.SyncVar<bool> __SyncVar_1_t__1)
             {
                 __SyncVar_1_t__1.__SyncVar_1_CodeGen_Initialize(nameof(completed));
             }

@@ -1,0 +1,97 @@
+// Stand-in for PurrNet.Modules (PurrNet networking library): the tick clock, network scene loading and the player
+// registry that a running NetworkManager owns.
+using System;
+using System.Collections.Generic;
+using PurrNet.Transports;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace PurrNet.Modules
+{
+    public sealed class TickManager
+    {
+        double accumulated;
+
+        internal TickManager(int tickRate) { this.tickRate = Math.Max(1, tickRate); }
+
+        public int tickRate { get; }
+        public float tickDelta => 1f / tickRate;
+        public double tickDeltaDouble => 1d / tickRate;
+        public uint localTick { get; private set; }
+        public double syncedPreciseTick => localTick + accumulated / tickDeltaDouble;
+        public double rtt { get; internal set; }
+
+        internal void Advance(double seconds)
+        {
+            for (accumulated += seconds; accumulated >= tickDeltaDouble; accumulated -= tickDeltaDouble) localTick++;
+        }
+    }
+
+    public readonly struct SceneID : IEquatable<SceneID>
+    {
+        public readonly ushort id;
+        public SceneID(ushort id) { this.id = id; }
+        public bool Equals(SceneID other) => id == other.id;
+        public override bool Equals(object obj) => obj is SceneID s && Equals(s);
+        public override int GetHashCode() => id;
+        public override string ToString() => "Scene " + id;
+    }
+
+    public struct SceneState
+    {
+        public Scene scene;
+        public LoadSceneMode mode;
+    }
+
+    public sealed class ScenesModule
+    {
+        readonly NetworkManager manager;
+        readonly Dictionary<SceneID, SceneState> scenes = new Dictionary<SceneID, SceneState>();
+        ushort nextId = 1;
+
+        internal ScenesModule(NetworkManager manager) { this.manager = manager; }
+
+        public event Action<SceneID, bool> onPreSceneLoaded;
+
+        public AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode = LoadSceneMode.Single)
+        {
+            if (!manager.isServer) { Debug.LogError($"Only the server can load the network scene '{sceneName}'."); return null; }
+            AsyncOperation operation = SceneManager.LoadSceneAsync(sceneName, mode);
+            if (operation == null) return null;
+            var id = new SceneID(nextId++);
+            if (mode == LoadSceneMode.Single) scenes.Clear();
+            operation.completed += _ => scenes[id] = new SceneState { scene = SceneManager.GetSceneAt(SceneManager.sceneCount - 1), mode = mode };
+            onPreSceneLoaded?.Invoke(id, true);
+            if (manager.isClient) onPreSceneLoaded?.Invoke(id, false);
+            return operation;
+        }
+
+        public bool TryGetSceneState(SceneID sceneId, out SceneState state) => scenes.TryGetValue(sceneId, out state);
+    }
+
+    public sealed class PlayersManager
+    {
+        readonly NetworkManager manager;
+        readonly List<PlayerID> joined = new List<PlayerID>();
+        readonly Dictionary<PlayerID, Connection> connections = new Dictionary<PlayerID, Connection>();
+
+        internal PlayersManager(NetworkManager manager) { this.manager = manager; }
+
+        public IReadOnlyList<PlayerID> players => joined;
+        public bool TryGetConnection(PlayerID player, out Connection connection) => connections.TryGetValue(player, out connection);
+
+        public void KickPlayer(PlayerID player)
+        {
+            if (!manager.isServer) { Debug.LogError($"Only the server can kick player {player}."); return; }
+            if (connections.TryGetValue(player, out Connection connection)) manager.Kick(player, connection);
+        }
+
+        internal void Add(PlayerID player, Connection connection)
+        {
+            joined.Add(player);
+            connections[player] = connection;
+        }
+
+        internal bool Remove(PlayerID player) => connections.Remove(player) & joined.Remove(player);
+    }
+}

@@ -1,0 +1,252 @@
+// Stand-in for PurrNet.NetworkManager (PurrNet networking library): server and client state machines with their
+// events, the modules of a running session, spawning, and the local connection through which a client in the same
+// process as the server (host mode) joins as a player. Remote connections come with the UDP transport.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using PurrNet.Authentication;
+using PurrNet.Modules;
+using PurrNet.Transports;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace PurrNet
+{
+    public sealed class NetworkManager : MonoBehaviour
+    {
+        [SerializeField] GenericTransport _transport;
+        [SerializeField] AuthenticationLayer _authenticator;
+        [SerializeField] int _tickRate = 20;
+
+        readonly Dictionary<ulong, NetworkIdentity> spawned = new Dictionary<ulong, NetworkIdentity>();
+        ulong nextPlayerId = 1, nextObjectId = 1;
+        int nextConnectionId = 1;
+        Connection? localConnection;
+        Task<bool> pendingAuthentication;
+
+        public static NetworkManager main { get; private set; }
+
+        public GenericTransport transport
+        {
+            get => _transport;
+            set
+            {
+                if (!isOffline) { Debug.LogError("The transport cannot change while the network is running."); return; }
+                _transport = value;
+            }
+        }
+
+        public GenericTransport currentTransport => _transport;
+        public AuthenticationLayer authenticator { get => _authenticator; set => _authenticator = value; }
+        public Scene originalScene { get; private set; }
+
+        public ConnectionState serverState { get; private set; } = ConnectionState.Disconnected;
+        public ConnectionState clientState { get; private set; } = ConnectionState.Disconnected;
+        public bool isServer => serverState == ConnectionState.Connected;
+        public bool isClient => clientState == ConnectionState.Connected;
+        public bool isHost => isServer && isClient;
+        public bool isServerOnly => isServer && !isClient;
+        public bool isOffline => serverState == ConnectionState.Disconnected && clientState == ConnectionState.Disconnected;
+
+        public PlayerID localPlayer { get; private set; }
+        public TickManager tickModule { get; private set; }
+        public ScenesModule sceneModule { get; private set; }
+        public PlayersManager playerModule { get; private set; }
+        public IReadOnlyList<PlayerID> players => playerModule != null ? playerModule.players : Array.Empty<PlayerID>();
+        public int playerCount => players.Count;
+
+        public int tickRate
+        {
+            get => _tickRate;
+            set
+            {
+                if (tickModule != null) { Debug.LogError("The tick rate cannot change while the network is running."); return; }
+                _tickRate = Math.Max(1, value);
+            }
+        }
+
+        public event Action<ConnectionState> onServerConnectionState;
+        public event Action<ConnectionState> onClientConnectionState;
+        public event Action<PlayerID, bool, bool> onPlayerJoined;
+        public event Action<PlayerID, bool> onPlayerLeft;
+
+        void Awake()
+        {
+            if (!main) main = this;
+        }
+
+        void Update()
+        {
+            tickModule?.Advance(Time.unscaledDeltaTime);
+            if (pendingAuthentication != null && pendingAuthentication.IsCompleted) FinishLocalConnection();
+        }
+
+        void OnDestroy()
+        {
+            StopClient();
+            StopServer();
+            if (main == this) main = null;
+        }
+
+        public void ResetOriginalScene(Scene scene) => originalScene = scene;
+
+        public int GetMTU(PlayerID target, Channel channel, bool asServer)
+        {
+            if (!_transport) throw new InvalidOperationException("The NetworkManager has no transport.");
+            return _transport.mtu;
+        }
+
+        public void StartServer()
+        {
+            if (serverState != ConnectionState.Disconnected || !CanStart()) return;
+            if (isOffline) { nextPlayerId = 1; nextObjectId = 1; nextConnectionId = 1; }
+            StartModules();
+            SetServerState(ConnectionState.Connecting);
+            SetServerState(ConnectionState.Connected);
+        }
+
+        public void StartClient()
+        {
+            if (clientState != ConnectionState.Disconnected || !CanStart()) return;
+            StartModules();
+            SetClientState(ConnectionState.Connecting);
+            if (isServer) BeginLocalConnection();
+        }
+
+        public void StopServer()
+        {
+            if (serverState == ConnectionState.Disconnected) return;
+            if (localConnection.HasValue || pendingAuthentication != null) DropLocalClient(DisconnectReason.ServerRequest);
+            SetServerState(ConnectionState.Disconnected);
+            StopModulesWhenOffline();
+        }
+
+        public void StopClient()
+        {
+            if (clientState == ConnectionState.Disconnected) return;
+            DropLocalClient(DisconnectReason.ClientRequest);
+        }
+
+        public void Spawn(GameObject gameObject)
+        {
+            if (!gameObject) return;
+            if (!isServer) { Debug.LogError($"Only the server can spawn '{gameObject.name}'."); return; }
+            foreach (NetworkIdentity identity in gameObject.GetComponentsInChildren<NetworkIdentity>(true))
+            {
+                if (identity.isSpawned) continue;
+                ulong objectId = nextObjectId++;
+                spawned[objectId] = identity;
+                identity.SpawnInternal(this, objectId, null, true);
+            }
+        }
+
+        internal void Despawn(GameObject gameObject)
+        {
+            foreach (NetworkIdentity identity in gameObject.GetComponentsInChildren<NetworkIdentity>(true))
+                if (identity.isSpawned && identity.networkManager == this) { Forget(identity); identity.DespawnInternal(); }
+            Destroy(gameObject);
+        }
+
+        internal void Forget(NetworkIdentity identity) => spawned.Remove(identity.objectId);
+
+        internal void Kick(PlayerID player, Connection connection)
+        {
+            if (localConnection == connection) DropLocalClient(DisconnectReason.ServerRequest);
+            else PlayerLeft(player, connection, DisconnectReason.ServerRequest, false);
+        }
+
+        bool CanStart()
+        {
+            if (_transport) return true;
+            Debug.LogError("The NetworkManager has no transport to start.");
+            return false;
+        }
+
+        void StartModules()
+        {
+            tickModule ??= new TickManager(_tickRate);
+            sceneModule ??= new ScenesModule(this);
+            playerModule ??= new PlayersManager(this);
+        }
+
+        void StopModulesWhenOffline()
+        {
+            if (!isOffline) return;
+            foreach (NetworkIdentity identity in spawned.Values.ToArray())
+            {
+                if (!identity) continue;
+                identity.DespawnInternal();
+                if (identity.spawnedAtRuntime) Destroy(identity.gameObject);
+            }
+            spawned.Clear();
+            tickModule = null;
+            sceneModule = null;
+            playerModule = null;
+        }
+
+        void BeginLocalConnection()
+        {
+            localConnection = new Connection(nextConnectionId++);
+            pendingAuthentication = _authenticator ? _authenticator.Authenticate(localConnection.Value) : Task.FromResult(true);
+            if (pendingAuthentication.IsCompleted) FinishLocalConnection();
+        }
+
+        void FinishLocalConnection()
+        {
+            Task<bool> authentication = pendingAuthentication;
+            pendingAuthentication = null;
+            if (!localConnection.HasValue || clientState != ConnectionState.Connecting) return;
+            if (authentication.IsFaulted) Debug.LogException(authentication.Exception.GetBaseException());
+            if (authentication.Status != TaskStatus.RanToCompletion || !authentication.Result)
+            {
+                DropLocalClient(DisconnectReason.ServerRequest);
+                return;
+            }
+            var player = new PlayerID(nextPlayerId++, false);
+            playerModule.Add(player, localConnection.Value);
+            localPlayer = player;
+            SetClientState(ConnectionState.Connected);
+            onPlayerJoined?.Invoke(player, false, true);
+            onPlayerJoined?.Invoke(player, false, false);
+        }
+
+        void DropLocalClient(DisconnectReason reason)
+        {
+            Connection? connection = localConnection;
+            localConnection = null;
+            pendingAuthentication = null;
+            if (connection.HasValue) PlayerLeft(localPlayer, connection.Value, reason, true);
+            localPlayer = default;
+            SetClientState(ConnectionState.Disconnected);
+            StopModulesWhenOffline();
+        }
+
+        void PlayerLeft(PlayerID player, Connection connection, DisconnectReason reason, bool local)
+        {
+            if (playerModule != null && playerModule.Remove(player))
+            {
+                if (isServer) onPlayerLeft?.Invoke(player, true);
+                if (local) onPlayerLeft?.Invoke(player, false);
+            }
+            if (_authenticator) _authenticator.Forget(connection);
+            if (!_transport) return;
+            if (isServer) _transport.RaiseDisconnected(connection, reason, true);
+            if (local) _transport.RaiseDisconnected(connection, reason, false);
+        }
+
+        void SetServerState(ConnectionState state)
+        {
+            if (serverState == state) return;
+            serverState = state;
+            onServerConnectionState?.Invoke(state);
+        }
+
+        void SetClientState(ConnectionState state)
+        {
+            if (clientState == state) return;
+            clientState = state;
+            onClientConnectionState?.Invoke(state);
+        }
+    }
+}
