@@ -31,7 +31,6 @@ namespace TMPro
             {
                 string v = value ?? string.Empty;
                 if (lineType == LineType.SingleLine) v = v.Replace("\r", string.Empty).Replace("\n", string.Empty);
-                if (characterLimit > 0 && v.Length > characterLimit) v = v.Substring(0, characterLimit);
                 if (v == m_Text) return;
                 m_Text = v;
                 if (textComponent) textComponent.text = v;

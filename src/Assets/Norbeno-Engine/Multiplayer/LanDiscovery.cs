@@ -15,6 +15,9 @@ namespace Session
         private const float BroadcastInterval = 1f;
         private const float SessionLifetime = 3f;
 
+        /// <summary>Where discovery requests are sent: the broadcast address unless a setting points it elsewhere.</summary>
+        public static IPAddress DiscoveryTarget { get; set; } = IPAddress.Broadcast;
+
         public event System.Action SessionsChanged;
         private readonly ConcurrentQueue<LanSessionInfo> received = new();
         private readonly Dictionary<string, Entry> sessions = new();
@@ -130,7 +133,7 @@ namespace Session
             try
             {
                 var packet = LanDiscoveryProtocol.CreateRequest();
-                socket?.Send(packet, packet.Length, new IPEndPoint(IPAddress.Broadcast, DiscoveryPort));
+                socket?.Send(packet, packet.Length, new IPEndPoint(DiscoveryTarget, DiscoveryPort));
             }
             catch (SocketException) { }
         }

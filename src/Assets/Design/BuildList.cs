@@ -1,0 +1,59 @@
+// The build settings Unity would hold (the scenes, Menu first, and the Resources assets), registered at start-up,
+// and the small builders the scene and prefab files below share.
+using System;
+using System.IO;
+using TMPro;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+
+namespace Design
+{
+    internal static class BuildList
+    {
+        [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
+        private static void Register()
+        {
+            BuildSettings.AddScene("Menu", MenuScene.Build);
+        }
+
+        private static InputActionAsset actions;
+
+        /// <summary>The game's input actions asset (src/Assets/Settings/ProjectS.inputactions).</summary>
+        internal static InputActionAsset Actions()
+        {
+            if (actions) return actions;
+            using var reader = new StreamReader(typeof(BuildList).Assembly.GetManifestResourceStream("ProjectS.inputactions"));
+            return actions = InputActionAsset.FromJson(reader.ReadToEnd());
+        }
+
+        internal static GameObject Node(string name, Transform parent, params Type[] components)
+        {
+            var node = new GameObject(name, components.Length == 0 ? new[] { typeof(RectTransform) } : components);
+            if (parent) node.transform.SetParent(parent, false);
+            return node;
+        }
+
+        internal static TMP_Text Text(string name, Transform parent, string text = "")
+        {
+            var label = Node(name, parent, typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TMP_Text>();
+            label.text = text;
+            return label;
+        }
+
+        internal static Button Button(string name, Transform parent, string label = null)
+        {
+            var button = Node(name, parent, typeof(RectTransform), typeof(Image), typeof(Button)).GetComponent<Button>();
+            button.targetGraphic = button.GetComponent<Image>();
+            Text("Label", button.transform, label ?? name);
+            return button;
+        }
+
+        internal static TMP_InputField Input(string name, Transform parent)
+        {
+            var field = Node(name, parent, typeof(RectTransform), typeof(Image), typeof(TMP_InputField)).GetComponent<TMP_InputField>();
+            field.textComponent = Text("Text", field.transform);
+            return field;
+        }
+    }
+}
