@@ -60,13 +60,23 @@ namespace PurrNet.Modules
             if (operation == null) return null;
             var id = new SceneID(nextId++);
             if (mode == LoadSceneMode.Single) scenes.Clear();
-            operation.completed += _ => scenes[id] = new SceneState { scene = SceneManager.GetSceneAt(SceneManager.sceneCount - 1), mode = mode };
+            scenes[id] = new SceneState { scene = Find(sceneName), mode = mode };
+            operation.completed += _ => { if (scenes.ContainsKey(id)) scenes[id] = new SceneState { scene = Find(sceneName), mode = mode }; };
             onPreSceneLoaded?.Invoke(id, true);
             if (manager.isClient) onPreSceneLoaded?.Invoke(id, false);
             return operation;
         }
 
         public bool TryGetSceneState(SceneID sceneId, out SceneState state) => scenes.TryGetValue(sceneId, out state);
+
+        // The latest scene of that name in the scene list (Unity lists a scene there from the start of its load).
+        static Scene Find(string sceneName)
+        {
+            string name = System.IO.Path.GetFileNameWithoutExtension(sceneName);
+            for (int i = SceneManager.sceneCount - 1; i >= 0; i--)
+                if (SceneManager.GetSceneAt(i).name == name) return SceneManager.GetSceneAt(i);
+            return default;
+        }
     }
 
     public sealed class PlayersManager

@@ -1,14 +1,20 @@
 // Stand-in for PurrNet.NetworkIdentity / NetworkBehaviour / NetworkModule (PurrNet networking library): spawn and
-// ownership state set by the NetworkManager, with the OnSpawned / OnDespawned / OnOwnerChanged hooks it calls.
+// ownership state set by the NetworkManager, with the OnSpawned / OnDespawned / OnOwnerChanged hooks it calls. Before
+// its first spawn an identity runs its generated `__X_CodeGen_Initialize` methods, which register its SyncVars.
+using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
 using UnityEngine;
 
 namespace PurrNet
 {
     public class NetworkIdentity : MonoBehaviour
     {
+        static readonly Dictionary<Type, MethodInfo[]> codeGenInitializers = new Dictionary<Type, MethodInfo[]>();
         readonly List<NetworkModule> modules = new List<NetworkModule>();
         internal bool spawnedAtRuntime;
+        bool codeGenInitialized;
 
         public ulong? id { get; private set; }
         public ulong objectId => id ?? 0;
@@ -53,6 +59,11 @@ namespace PurrNet
 
         internal void SpawnInternal(NetworkManager manager, ulong objectId, PlayerID? newOwner, bool runtime)
         {
+            if (!codeGenInitialized)
+            {
+                codeGenInitialized = true;
+                foreach (MethodInfo initialize in CodeGenInitializers(GetType())) initialize.Invoke(this, null);
+            }
             networkManager = manager;
             id = objectId;
             owner = newOwner;
@@ -69,12 +80,22 @@ namespace PurrNet
             id = null;
         }
 
-        internal void SetOwnerInternal(PlayerID? newOwner, bool asServer)
+        internal void SetOwnerInternal(PlayerID? newOwner)
         {
             if (owner == newOwner) return;
             PlayerID? old = owner;
             owner = newOwner;
-            OnOwnerChanged(old, newOwner, asServer);
+            if (isServer) OnOwnerChanged(old, newOwner, true);
+            if (isClient) OnOwnerChanged(old, newOwner, false);
+        }
+
+        static MethodInfo[] CodeGenInitializers(Type type)
+        {
+            if (!codeGenInitializers.TryGetValue(type, out MethodInfo[] methods))
+                codeGenInitializers[type] = methods = type.GetMethods(BindingFlags.Instance | BindingFlags.Public)
+                    .Where(m => m.Name.EndsWith("_CodeGen_Initialize", StringComparison.Ordinal) && m.GetParameters().Length == 0
+                        && typeof(NetworkIdentity).IsAssignableFrom(m.DeclaringType)).ToArray();
+            return methods;
         }
     }
 

@@ -1,12 +1,14 @@
 // Stand-in for PurrNet.NetworkManager (PurrNet networking library): server and client state machines with their
-// events, the modules of a running session, spawning, and the local connection through which a client in the same
-// process as the server (host mode) joins as a player. Remote connections come with the UDP transport.
+// events, the modules of a running session, spawning (scene objects when their scene loads on the server, players
+// through the enabled PlayerSpawners), and the local connection through which a client in the same process as the
+// server (host mode) joins as a player. Remote connections come with the UDP transport.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using PurrNet.Authentication;
 using PurrNet.Modules;
+using PurrNet.Packing;
 using PurrNet.Transports;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -104,6 +106,10 @@ namespace PurrNet
             StartModules();
             SetServerState(ConnectionState.Connecting);
             SetServerState(ConnectionState.Connected);
+            SceneManager.sceneLoaded += OnSceneLoaded;
+            foreach (NetworkIdentity identity in FindObjectsByType<NetworkIdentity>(FindObjectsInactive.Include, FindObjectsSortMode.None))
+                SpawnIdentity(identity, null, false);
+            foreach (PlayerSpawner spawner in PlayerSpawner.enabledSpawners.ToArray()) spawner.SpawnAll(this);
         }
 
         public void StartClient()
@@ -118,6 +124,7 @@ namespace PurrNet
         {
             if (serverState == ConnectionState.Disconnected) return;
             if (localConnection.HasValue || pendingAuthentication != null) DropLocalClient(DisconnectReason.ServerRequest);
+            SceneManager.sceneLoaded -= OnSceneLoaded;
             SetServerState(ConnectionState.Disconnected);
             StopModulesWhenOffline();
         }
@@ -128,17 +135,31 @@ namespace PurrNet
             DropLocalClient(DisconnectReason.ClientRequest);
         }
 
-        public void Spawn(GameObject gameObject)
+        public void Spawn(GameObject gameObject) => Spawn(gameObject, null);
+
+        internal void Spawn(GameObject gameObject, PlayerID? owner)
         {
             if (!gameObject) return;
             if (!isServer) { Debug.LogError($"Only the server can spawn '{gameObject.name}'."); return; }
-            foreach (NetworkIdentity identity in gameObject.GetComponentsInChildren<NetworkIdentity>(true))
-            {
-                if (identity.isSpawned) continue;
-                ulong objectId = nextObjectId++;
-                spawned[objectId] = identity;
-                identity.SpawnInternal(this, objectId, null, true);
-            }
+            if (!gameObject.scene.IsValid()) { Debug.LogError($"'{gameObject.name}' is a prefab asset: instantiate it before spawning."); return; }
+            foreach (NetworkIdentity identity in gameObject.GetComponentsInChildren<NetworkIdentity>(true)) SpawnIdentity(identity, owner, true);
+        }
+
+        void SpawnIdentity(NetworkIdentity identity, PlayerID? owner, bool runtime)
+        {
+            if (identity.isSpawned || !identity.gameObject.scene.IsValid()) return;
+            ulong objectId = nextObjectId++;
+            spawned[objectId] = identity;
+            identity.SpawnInternal(this, objectId, owner, runtime);
+        }
+
+        void OnSceneLoaded(Scene scene, LoadSceneMode mode)
+        {
+            if (!isServer) return;
+            foreach (GameObject root in scene.GetRootGameObjects())
+                foreach (NetworkIdentity identity in root.GetComponentsInChildren<NetworkIdentity>(true)) SpawnIdentity(identity, null, false);
+            foreach (PlayerSpawner spawner in PlayerSpawner.enabledSpawners.ToArray())
+                if (spawner && spawner.gameObject.scene == scene) spawner.SpawnAll(this);
         }
 
         internal void Despawn(GameObject gameObject)
@@ -165,6 +186,7 @@ namespace PurrNet
 
         void StartModules()
         {
+            PackerRegistry.Ensure();
             tickModule ??= new TickManager(_tickRate);
             sceneModule ??= new ScenesModule(this);
             playerModule ??= new PlayersManager(this);
@@ -209,6 +231,8 @@ namespace PurrNet
             SetClientState(ConnectionState.Connected);
             onPlayerJoined?.Invoke(player, false, true);
             onPlayerJoined?.Invoke(player, false, false);
+            if (!isServer || !players.Contains(player)) return;
+            foreach (PlayerSpawner spawner in PlayerSpawner.enabledSpawners.ToArray()) spawner.Spawn(this, player);
         }
 
         void DropLocalClient(DisconnectReason reason)
@@ -226,7 +250,13 @@ namespace PurrNet
         {
             if (playerModule != null && playerModule.Remove(player))
             {
-                if (isServer) onPlayerLeft?.Invoke(player, true);
+                if (isServer)
+                {
+                    onPlayerLeft?.Invoke(player, true);
+                    foreach (PlayerSpawner spawner in PlayerSpawner.enabledSpawners.ToArray()) spawner.Despawn(this, player);
+                    foreach (NetworkIdentity identity in spawned.Values.ToArray())
+                        if (identity && identity.owner == player) identity.SetOwnerInternal(null);
+                }
                 if (local) onPlayerLeft?.Invoke(player, false);
             }
             if (_authenticator) _authenticator.Forget(connection);

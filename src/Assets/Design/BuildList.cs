@@ -15,6 +15,9 @@ namespace Design
         private static void Register()
         {
             BuildSettings.AddScene("Menu", MenuScene.Build);
+            BuildSettings.AddScene("SharedPrototypeShowcase", SharedPrototypeShowcaseScene.Build);
+            BuildSettings.AddResource("RunHud", RunHudAsset.Build);
+            BuildSettings.AddResource("PauseMenu", PauseMenuAsset.Build);
         }
 
         private static InputActionAsset actions;

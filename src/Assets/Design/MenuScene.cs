@@ -34,6 +34,8 @@ namespace Design
                 .Set("udpTransport", sessionObject.AddComponent<UDPTransport>());
             network.Set("_authenticator", sessionObject.AddComponent<SessionAuthenticator>());
 
+            new GameObject("PlayerSpawner").AddComponent<PlayerSpawner>().Set("_playerPrefab", PlayerPrefab.Get());
+
             var voice = new GameObject("VoiceService").AddComponent<VoiceService>().Set("actions", BuildList.Actions());
 
             var flow = new GameObject("SceneFlow");
