@@ -46,14 +46,14 @@ namespace UnityEngine.SceneManagement
 
         internal static readonly List<(string name, Action build)> buildList = new List<(string, Action)>();
         internal static readonly List<Loaded> all = new List<Loaded>();
-        static readonly Queue<(string name, LoadSceneMode mode, AsyncOperation operation)> loads = new Queue<(string, LoadSceneMode, AsyncOperation)>();
+        static readonly Queue<(Loaded scene, LoadSceneMode mode, AsyncOperation operation)> loads = new Queue<(Loaded, LoadSceneMode, AsyncOperation)>();
         static int nextHandle = 1;
         internal static int activeHandle, dontDestroyHandle;
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
         public static event Action<Scene> sceneUnloaded;
 
-        static IEnumerable<Loaded> Open => all.Where(s => s.isLoaded && s.handle != dontDestroyHandle);
+        static IEnumerable<Loaded> Open => all.Where(s => s.handle != dontDestroyHandle);
         public static int sceneCount => Open.Count();
         public static Scene GetSceneAt(int index) => new Scene(Open.ElementAt(index).handle);
         public static Scene GetActiveScene() => new Scene(activeHandle);
@@ -75,7 +75,7 @@ namespace UnityEngine.SceneManagement
                 return null;
             }
             var operation = new AsyncOperation();
-            loads.Enqueue((sceneName, mode, operation));
+            loads.Enqueue((Entry(sceneName), mode, operation));
             return operation;
         }
 
@@ -90,25 +90,35 @@ namespace UnityEngine.SceneManagement
         internal static void ProcessLoads()
         {
             if (loads.Count == 0) return;
-            var (name, mode, operation) = loads.Dequeue();
-            LoadNow(name, mode);
+            var (scene, mode, operation) = loads.Dequeue();
+            Load(scene, mode);
             operation.Complete();
         }
 
-        internal static void LoadNow(string name, LoadSceneMode mode)
+        /// <summary>A scene's entry exists from the start of its load, unloaded until the load completes, as in Unity.</summary>
+        static Loaded Entry(string name)
         {
             int index = IndexOf(name);
+            var scene = new Loaded { handle = nextHandle++, buildIndex = index, name = buildList[index].name, path = "Assets/Design/Scenes/" + buildList[index].name + ".unity" };
+            all.Add(scene);
+            return scene;
+        }
+
+        internal static void LoadNow(string name, LoadSceneMode mode) => Load(Entry(name), mode);
+
+        static void Load(Loaded scene, LoadSceneMode mode)
+        {
+            int index = scene.buildIndex;
             if (dontDestroyHandle == 0) all.Add(new Loaded { handle = dontDestroyHandle = nextHandle++, name = "DontDestroyOnLoad", buildIndex = -1, isLoaded = true });
             if (mode == LoadSceneMode.Single)
-                foreach (Loaded old in Open.ToArray())
+                foreach (Loaded old in Open.Where(s => s.isLoaded).ToArray())
                 {
                     foreach (GameObject root in new Scene(old.handle).GetRootGameObjects()) Engine.DestroyNow(root);
                     old.isLoaded = false;
                     all.Remove(old);
                     sceneUnloaded?.Invoke(new Scene(old.handle));
                 }
-            var scene = new Loaded { handle = nextHandle++, buildIndex = index, name = buildList[index].name, path = "Assets/Design/Scenes/" + buildList[index].name + ".unity", isLoaded = true };
-            all.Add(scene);
+            scene.isLoaded = true;
             if (mode == LoadSceneMode.Single || activeHandle == 0) activeHandle = scene.handle;
             Engine.buildingScene = scene.handle;
             using (Engine.Batch())

@@ -547,6 +547,7 @@ namespace Session
             if (asServer || Mode != SessionMode.LanClient || leaving || scenes == null) return;
             if (!scenes.TryGetSceneState(scene, out SceneState sceneState) || !IsGameplayScene(sceneState.scene.name)) return;
             pendingNetworkGameplay = true;
+            sceneFlow.BeginNetworkLoad(sceneState.scene.name);
             if (State != SessionState.Lobby || followingNetworkGameplay) return;
             FollowNetworkGameplayAsync(operationGeneration, operationCancellation?.Token ?? destroyCancellationToken).Forget();
         }
