@@ -1,5 +1,5 @@
 // Stand-in for PurrNet's UnityProxy and its transform / rigidbody / bones sync components (PurrNet networking
-// library): the components keep what is set on them and move their own body; sending poses comes with the UDP step.
+// library): the components keep what is set on them and move their own body; poses are not sent between processes.
 using UnityEngine;
 
 namespace PurrNet

@@ -1,5 +1,5 @@
-// Stand-in for PurrNet.Modules (PurrNet networking library): the tick clock, network scene loading and the player
-// registry that a running NetworkManager owns.
+// Stand-in for PurrNet.Modules (PurrNet networking library): the tick clock, network scene loading (the server's loads
+// are sent to its remote clients, which load the same scene) and the player registry that a running NetworkManager owns.
 using System;
 using System.Collections.Generic;
 using PurrNet.Transports;
@@ -59,12 +59,37 @@ namespace PurrNet.Modules
             AsyncOperation operation = SceneManager.LoadSceneAsync(sceneName, mode);
             if (operation == null) return null;
             var id = new SceneID(nextId++);
-            if (mode == LoadSceneMode.Single) scenes.Clear();
-            scenes[id] = new SceneState { scene = Find(sceneName), mode = mode };
-            operation.completed += _ => { if (scenes.ContainsKey(id)) scenes[id] = new SceneState { scene = Find(sceneName), mode = mode }; };
+            Track(id, sceneName, mode, operation);
+            manager.SceneLoadStarted(id, System.IO.Path.GetFileNameWithoutExtension(sceneName), mode);
             onPreSceneLoaded?.Invoke(id, true);
             if (manager.isClient) onPreSceneLoaded?.Invoke(id, false);
             return operation;
+        }
+
+        // A remote client loads the scene the server loads.
+        internal void LoadFromServer(SceneID id, string sceneName, LoadSceneMode mode)
+        {
+            AsyncOperation operation = SceneManager.LoadSceneAsync(sceneName, mode);
+            if (operation == null) return;
+            Track(id, sceneName, mode, operation);
+            onPreSceneLoaded?.Invoke(id, false);
+        }
+
+        // The scenes loaded through this module that still exist, for a client that joins later.
+        internal IEnumerable<(SceneID id, string name, LoadSceneMode mode)> current
+        {
+            get
+            {
+                foreach (var pair in scenes)
+                    if (pair.Value.scene.IsValid()) yield return (pair.Key, pair.Value.scene.name, pair.Value.mode);
+            }
+        }
+
+        void Track(SceneID id, string sceneName, LoadSceneMode mode, AsyncOperation operation)
+        {
+            if (mode == LoadSceneMode.Single) scenes.Clear();
+            scenes[id] = new SceneState { scene = Find(sceneName), mode = mode };
+            operation.completed += _ => { if (scenes.ContainsKey(id)) scenes[id] = new SceneState { scene = Find(sceneName), mode = mode }; };
         }
 
         public bool TryGetSceneState(SceneID sceneId, out SceneState state) => scenes.TryGetValue(sceneId, out state);

@@ -1,6 +1,7 @@
 // Stand-in for PurrNet.NetworkIdentity / NetworkBehaviour / NetworkModule (PurrNet networking library): spawn and
 // ownership state set by the NetworkManager, with the OnSpawned / OnDespawned / OnOwnerChanged hooks it calls. Before
-// its first spawn an identity runs its generated `__X_CodeGen_Initialize` methods, which register its SyncVars.
+// its first spawn an identity runs its generated `__X_CodeGen_Initialize` methods, which register its SyncVars. Its
+// modules are its NetworkModule fields in declaration order (base classes first), which is how the network names them.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,8 +13,12 @@ namespace PurrNet
     public class NetworkIdentity : MonoBehaviour
     {
         static readonly Dictionary<Type, MethodInfo[]> codeGenInitializers = new Dictionary<Type, MethodInfo[]>();
-        readonly List<NetworkModule> modules = new List<NetworkModule>();
+        static readonly Dictionary<Type, FieldInfo[]> moduleFields = new Dictionary<Type, FieldInfo[]>();
+        List<NetworkModule> modules;
         internal bool spawnedAtRuntime;
+        internal GameObject spawnRoot;
+        internal string prefabName;
+        internal ulong groupId;
         bool codeGenInitialized;
 
         public ulong? id { get; private set; }
@@ -40,7 +45,22 @@ namespace PurrNet
         {
             if (module == null) { Debug.LogError($"{GetType().Name}.{moduleName} ({type}) is null and cannot be registered."); return; }
             module.Attach(this, moduleName);
-            if (!modules.Contains(module)) modules.Add(module);
+        }
+
+        internal IReadOnlyList<NetworkModule> Modules
+        {
+            get
+            {
+                if (modules != null) return modules;
+                modules = new List<NetworkModule>();
+                foreach (FieldInfo moduleField in ModuleFields(GetType()))
+                {
+                    var module = moduleField.GetValue(this) as NetworkModule;
+                    module?.Attach(this, moduleField.Name);
+                    modules.Add(module);
+                }
+                return modules;
+            }
         }
 
         public void Despawn()
@@ -64,6 +84,7 @@ namespace PurrNet
                 codeGenInitialized = true;
                 foreach (MethodInfo initialize in CodeGenInitializers(GetType())) initialize.Invoke(this, null);
             }
+            _ = Modules;
             networkManager = manager;
             id = objectId;
             owner = newOwner;
@@ -97,11 +118,20 @@ namespace PurrNet
                         && typeof(NetworkIdentity).IsAssignableFrom(m.DeclaringType)).ToArray();
             return methods;
         }
+
+        static FieldInfo[] ModuleFields(Type type)
+        {
+            if (moduleFields.TryGetValue(type, out FieldInfo[] fields)) return fields;
+            var chain = new List<Type>();
+            for (Type t = type; t != null && t != typeof(NetworkIdentity); t = t.BaseType) chain.Insert(0, t);
+            return moduleFields[type] = chain.SelectMany(t => t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                .Where(f => typeof(NetworkModule).IsAssignableFrom(f.FieldType)).OrderBy(f => f.MetadataToken)).ToArray();
+        }
     }
 
     public class NetworkBehaviour : NetworkIdentity { }
 
-    public class NetworkModule
+    public abstract class NetworkModule
     {
         public NetworkIdentity parent { get; private set; }
         public string name { get; protected set; }
@@ -110,6 +140,22 @@ namespace PurrNet
         {
             parent = identity;
             name ??= moduleName;
+        }
+
+        internal abstract void WriteValue(Packing.BitPacker packer);
+        internal abstract void ReadValue(Packing.BitPacker packer);
+
+        // The server and an identity's owner may change its values; other clients may not.
+        internal bool CanWrite()
+        {
+            if (!parent || !parent.isSpawned || parent.isServer || parent.isOwner) return true;
+            Debug.LogWarning($"A client cannot change {parent.GetType().Name}.{name} on '{parent.name}', which it does not own: ignored.");
+            return false;
+        }
+
+        internal void Changed()
+        {
+            if (parent && parent.isSpawned && parent.networkManager) parent.networkManager.ModuleChanged(parent, this);
         }
     }
 }

@@ -1,7 +1,7 @@
 // Stand-in for PurrNet.NetworkManager (PurrNet networking library): server and client state machines with their
 // events, the modules of a running session, spawning (scene objects when their scene loads on the server, players
 // through the enabled PlayerSpawners), and the local connection through which a client in the same process as the
-// server (host mode) joins as a player. Remote connections come with the UDP transport.
+// server (host mode) joins as a player. Remote clients over the UDPTransport: NetworkManager.Remote.cs.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,7 +15,7 @@ using UnityEngine.SceneManagement;
 
 namespace PurrNet
 {
-    public sealed class NetworkManager : MonoBehaviour
+    public sealed partial class NetworkManager : MonoBehaviour
     {
         [SerializeField] GenericTransport _transport;
         [SerializeField] AuthenticationLayer _authenticator;
@@ -82,6 +82,8 @@ namespace PurrNet
         {
             tickModule?.Advance(Time.unscaledDeltaTime);
             if (pendingAuthentication != null && pendingAuthentication.IsCompleted) FinishLocalConnection();
+            if (denial != null) DeliverDenial();
+            if (udp != null) UpdateRemote();
         }
 
         void OnDestroy()
@@ -103,6 +105,12 @@ namespace PurrNet
         {
             if (serverState != ConnectionState.Disconnected || !CanStart()) return;
             if (isOffline) { nextPlayerId = 1; nextObjectId = 1; nextConnectionId = 1; }
+            if (_transport is UDPTransport listener)
+            {
+                if (!listener.Listen()) return;
+                udp = listener;
+                udpServing = true;
+            }
             StartModules();
             SetServerState(ConnectionState.Connecting);
             SetServerState(ConnectionState.Connected);
@@ -118,12 +126,14 @@ namespace PurrNet
             StartModules();
             SetClientState(ConnectionState.Connecting);
             if (isServer) BeginLocalConnection();
+            else if (_transport is UDPTransport connector) BeginRemoteConnection(connector);
         }
 
         public void StopServer()
         {
             if (serverState == ConnectionState.Disconnected) return;
             if (localConnection.HasValue || pendingAuthentication != null) DropLocalClient(DisconnectReason.ServerRequest);
+            if (udpServing) StopRemoteClients();
             SceneManager.sceneLoaded -= OnSceneLoaded;
             SetServerState(ConnectionState.Disconnected);
             StopModulesWhenOffline();
@@ -132,25 +142,39 @@ namespace PurrNet
         public void StopClient()
         {
             if (clientState == ConnectionState.Disconnected) return;
-            DropLocalClient(DisconnectReason.ClientRequest);
+            if (serverConnection.HasValue) { udp.Disconnect(serverConnection.Value); DropRemoteClient(DisconnectReason.ClientRequest); }
+            else DropLocalClient(DisconnectReason.ClientRequest);
         }
 
         public void Spawn(GameObject gameObject) => Spawn(gameObject, null);
 
-        internal void Spawn(GameObject gameObject, PlayerID? owner)
+        // A runtime spawn is a prefab's instance: remote clients make their copy from the prefab of that name.
+        internal void Spawn(GameObject gameObject, PlayerID? owner, string prefab = null)
         {
             if (!gameObject) return;
             if (!isServer) { Debug.LogError($"Only the server can spawn '{gameObject.name}'."); return; }
             if (!gameObject.scene.IsValid()) { Debug.LogError($"'{gameObject.name}' is a prefab asset: instantiate it before spawning."); return; }
-            foreach (NetworkIdentity identity in gameObject.GetComponentsInChildren<NetworkIdentity>(true)) SpawnIdentity(identity, owner, true);
+            prefab ??= gameObject.name.EndsWith("(Clone)", StringComparison.Ordinal) ? gameObject.name[..^"(Clone)".Length] : gameObject.name;
+            ulong group = 0;
+            foreach (NetworkIdentity identity in gameObject.GetComponentsInChildren<NetworkIdentity>(true))
+            {
+                identity.spawnRoot = gameObject;
+                identity.prefabName = prefab;
+                identity.groupId = group;
+                ulong objectId = SpawnIdentity(identity, owner, true);
+                if (group == 0) group = objectId;
+            }
         }
 
-        void SpawnIdentity(NetworkIdentity identity, PlayerID? owner, bool runtime)
+        ulong SpawnIdentity(NetworkIdentity identity, PlayerID? owner, bool runtime)
         {
-            if (identity.isSpawned || !identity.gameObject.scene.IsValid()) return;
+            if (identity.isSpawned || !identity.gameObject.scene.IsValid()) return 0;
             ulong objectId = nextObjectId++;
+            if (identity.groupId == 0) identity.groupId = objectId;
             spawned[objectId] = identity;
             identity.SpawnInternal(this, objectId, owner, runtime);
+            if (spawned.ContainsKey(objectId)) Broadcast(SpawnMessage(identity));
+            return objectId;
         }
 
         void OnSceneLoaded(Scene scene, LoadSceneMode mode)
@@ -169,12 +193,19 @@ namespace PurrNet
             Destroy(gameObject);
         }
 
-        internal void Forget(NetworkIdentity identity) => spawned.Remove(identity.objectId);
+        internal void Forget(NetworkIdentity identity)
+        {
+            if (spawned.Remove(identity.objectId) && isServer) Broadcast(Message(ToClient.Despawn, p => Packer<ulong>.Write(p, identity.objectId)));
+        }
 
         internal void Kick(PlayerID player, Connection connection)
         {
             if (localConnection == connection) DropLocalClient(DisconnectReason.ServerRequest);
-            else PlayerLeft(player, connection, DisconnectReason.ServerRequest, false);
+            else
+            {
+                if (remotePlayers.Remove(connection)) udp.Disconnect(connection, Farewell(null));
+                PlayerLeft(player, connection, DisconnectReason.ServerRequest, false);
+            }
         }
 
         bool CanStart()
@@ -195,6 +226,14 @@ namespace PurrNet
         void StopModulesWhenOffline()
         {
             if (!isOffline) return;
+            DespawnAll();
+            tickModule = null;
+            sceneModule = null;
+            playerModule = null;
+        }
+
+        void DespawnAll()
+        {
             foreach (NetworkIdentity identity in spawned.Values.ToArray())
             {
                 if (!identity) continue;
@@ -202,9 +241,6 @@ namespace PurrNet
                 if (identity.spawnedAtRuntime) Destroy(identity.gameObject);
             }
             spawned.Clear();
-            tickModule = null;
-            sceneModule = null;
-            playerModule = null;
         }
 
         void BeginLocalConnection()
@@ -229,6 +265,7 @@ namespace PurrNet
             playerModule.Add(player, localConnection.Value);
             localPlayer = player;
             SetClientState(ConnectionState.Connected);
+            Broadcast(Message(ToClient.Joined, p => Packer<PlayerID>.Write(p, player)));
             onPlayerJoined?.Invoke(player, false, true);
             onPlayerJoined?.Invoke(player, false, false);
             if (!isServer || !players.Contains(player)) return;
@@ -252,10 +289,15 @@ namespace PurrNet
             {
                 if (isServer)
                 {
+                    Broadcast(Message(ToClient.Left, p => Packer<PlayerID>.Write(p, player)));
                     onPlayerLeft?.Invoke(player, true);
                     foreach (PlayerSpawner spawner in PlayerSpawner.enabledSpawners.ToArray()) spawner.Despawn(this, player);
                     foreach (NetworkIdentity identity in spawned.Values.ToArray())
-                        if (identity && identity.owner == player) identity.SetOwnerInternal(null);
+                        if (identity && identity.owner == player)
+                        {
+                            identity.SetOwnerInternal(null);
+                            Broadcast(Message(ToClient.Owner, p => { Packer<ulong>.Write(p, identity.objectId); Packer<PlayerID?>.Write(p, null); }));
+                        }
                 }
                 if (local) onPlayerLeft?.Invoke(player, false);
             }

@@ -1,6 +1,7 @@
 // Stand-in for PurrNet.PlayerSpawner (PurrNet networking library): on the server, spawns the player prefab for each
 // player in the spawner's own scene, owned by that player, at the next spawn point in turn; a leaving player's are
-// despawned. The NetworkManager drives it after its own join events, so the game's join handlers run first.
+// despawned. The NetworkManager drives it after its own join events, so the game's join handlers run first. The prefabs
+// spawners reference are kept by name, so that a remote client makes the same prefab's instance for a spawn it is sent.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -11,6 +12,7 @@ namespace PurrNet
     public sealed class PlayerSpawner : MonoBehaviour
     {
         internal static readonly List<PlayerSpawner> enabledSpawners = new List<PlayerSpawner>();
+        internal static readonly Dictionary<string, GameObject> prefabs = new Dictionary<string, GameObject>();
 
         [SerializeField] GameObject _playerPrefab;
         [SerializeField] List<Transform> spawnPoints = new();
@@ -18,6 +20,11 @@ namespace PurrNet
         readonly Dictionary<PlayerID, List<GameObject>> spawned = new Dictionary<PlayerID, List<GameObject>>();
         int nextSpawnPoint;
         bool pending;
+
+        void Awake()
+        {
+            if (_playerPrefab) prefabs[_playerPrefab.name] = _playerPrefab;
+        }
 
         void OnEnable()
         {
@@ -51,7 +58,7 @@ namespace PurrNet
             GameObject instance = Instantiate(_playerPrefab, point.position, point.rotation);
             if (instance.scene != gameObject.scene) SceneManager.MoveGameObjectToScene(instance, gameObject.scene);
             objects.Add(instance);
-            manager.Spawn(instance, player);
+            manager.Spawn(instance, player, _playerPrefab.name);
         }
 
         internal void Despawn(NetworkManager manager, PlayerID player)

@@ -1,5 +1,6 @@
 // Stand-in for PurrNet's SyncVar<T> and SyncArray<T> (PurrNet networking library): values that raise their change
-// events when they change. Carrying them to other processes comes with the UDP transport.
+// events when they change. The server's changes go to its remote clients; on a client, a write to an identity it
+// owns is kept and sent to the server, and a write to one it does not own is ignored with a warning.
 using System;
 using System.Collections.Generic;
 using PurrNet.Packing;
@@ -30,19 +31,26 @@ namespace PurrNet
             get => _value;
             set
             {
-                if (parent && parent.isSpawned && !parent.isServer && !(_ownerAuth && parent.isOwner))
-                {
-                    Debug.LogError($"Only the {(_ownerAuth ? "owner" : "server")} can change {parent.GetType().Name}.{name}.");
-                    return;
-                }
-                if (PurrEquality<T>.Equals(_value, value)) return;
+                if (PurrEquality<T>.Equals(_value, value) || !CanWrite()) return;
                 _value = value;
                 onChanged?.Invoke(value);
+                Changed();
             }
         }
 
         public void __SyncVar_1_CodeGen_Initialize(string fieldName) => name = fieldName;
         public override string ToString() => _value?.ToString() ?? "null";
+
+        internal override void WriteValue(BitPacker packer) => Packer<T>.Write(packer, _value);
+
+        internal override void ReadValue(BitPacker packer)
+        {
+            T received = default;
+            Packer<T>.Read(packer, ref received);
+            if (PurrEquality<T>.Equals(_value, received)) return;
+            _value = received;
+            onChanged?.Invoke(received);
+        }
     }
 
     public enum SyncArrayOperation { Set, Resized }
@@ -74,9 +82,9 @@ namespace PurrNet
             get => _array.Length;
             set
             {
-                if (value == _array.Length) return;
-                Array.Resize(ref _array, value);
-                onChanged?.Invoke(new SyncArrayChange<T>(SyncArrayOperation.Resized, default, value));
+                if (value == _array.Length || !CanWrite()) return;
+                Resize(value);
+                Changed();
             }
         }
 
@@ -85,9 +93,38 @@ namespace PurrNet
             get => _array[index];
             set
             {
-                if (EqualityComparer<T>.Default.Equals(_array[index], value)) return;
-                _array[index] = value;
-                onChanged?.Invoke(new SyncArrayChange<T>(SyncArrayOperation.Set, value, index));
+                if (EqualityComparer<T>.Default.Equals(_array[index], value) || !CanWrite()) return;
+                Set(index, value);
+                Changed();
+            }
+        }
+
+        void Resize(int length)
+        {
+            Array.Resize(ref _array, length);
+            onChanged?.Invoke(new SyncArrayChange<T>(SyncArrayOperation.Resized, default, length));
+        }
+
+        void Set(int index, T value)
+        {
+            _array[index] = value;
+            onChanged?.Invoke(new SyncArrayChange<T>(SyncArrayOperation.Set, value, index));
+        }
+
+        internal override void WriteValue(BitPacker packer)
+        {
+            Packer<int>.Write(packer, _array.Length);
+            foreach (T item in _array) Packer<T>.Write(packer, item);
+        }
+
+        internal override void ReadValue(BitPacker packer)
+        {
+            int length = PackCollections.Read<int>(packer);
+            if (length != _array.Length) Resize(length);
+            for (int i = 0; i < length; i++)
+            {
+                T item = PackCollections.Read<T>(packer);
+                if (!EqualityComparer<T>.Default.Equals(_array[i], item)) Set(i, item);
             }
         }
     }

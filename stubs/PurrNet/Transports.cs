@@ -1,5 +1,6 @@
 // Stand-in for PurrNet.Transports (PurrNet networking library): connection states, channels, connections and the
-// transport components. A client and a server in this process connect locally; UDP between processes comes later.
+// transport components. A client and a server in this process connect locally; UDPTransport (UdpTransport.cs)
+// connects processes.
 using System;
 using UnityEngine;
 
@@ -35,17 +36,5 @@ namespace PurrNet.Transports
     public sealed class LocalTransport : GenericTransport
     {
         internal override int mtu => 64 * 1024;
-    }
-
-    public sealed class UDPTransport : GenericTransport
-    {
-        [SerializeField] string _address = "127.0.0.1";
-        [SerializeField] ushort _serverPort = 5000;
-        [SerializeField] int _maxConnections = 100;
-
-        public string address { get => _address; set => _address = value; }
-        public ushort serverPort { get => _serverPort; set => _serverPort = value; }
-        public int maxConnections { get => _maxConnections; set => _maxConnections = value; }
-        internal override int mtu => 1200;
     }
 }

@@ -52,9 +52,12 @@ namespace UnityPlayer
 
         static IEnumerable<T> Active<T>() where T : Component => UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None);
 
+        /// <summary>An object's name as the screen shows it: a copy of a prefab goes by the prefab's name.</summary>
+        static string Name(Component c) => c.name.Replace("(Clone)", "");
+
         void Click(string name)
         {
-            Button button = Active<Button>().FirstOrDefault(b => b.name == name)
+            Button button = Active<Button>().FirstOrDefault(b => Name(b) == name)
                 ?? Active<Button>().FirstOrDefault(b => Label(b)?.StartsWith(name, StringComparison.OrdinalIgnoreCase) == true);
             if (!button) { output.WriteLine($"No button '{name}' on the screen."); return; }
             if (!button.IsInteractable()) { output.WriteLine($"Button '{name}' is disabled."); return; }
@@ -64,7 +67,7 @@ namespace UnityPlayer
         void Type(string argument)
         {
             string[] parts = argument.Split(' ', 2);
-            TMP_InputField field = Active<TMP_InputField>().FirstOrDefault(f => f.name == parts[0]);
+            TMP_InputField field = Active<TMP_InputField>().FirstOrDefault(f => Name(f) == parts[0]);
             if (!field) { output.WriteLine($"No input field '{parts[0]}' on the screen."); return; }
             if (!field.IsInteractable()) { output.WriteLine($"Input field '{parts[0]}' is disabled."); return; }
             field.text = parts.Length > 1 ? parts[1] : "";
@@ -97,9 +100,10 @@ namespace UnityPlayer
             output.WriteLine($"--- screen: {SceneManager.GetActiveScene().name} ---");
             foreach (Canvas canvas in Active<Canvas>().Where(c => c.transform.parent == null || !c.transform.parent.GetComponentInParent<Canvas>()))
             {
-                output.WriteLine($"[{canvas.name}]");
+                output.WriteLine($"[{Name(canvas)}]");
                 Print(canvas.transform);
             }
+            output.WriteLine("--- end of screen ---");
         }
 
         void Print(Transform node)
@@ -111,13 +115,13 @@ namespace UnityPlayer
                 if (child.TryGetComponent(out Button button))
                 {
                     string texts = string.Join(" ", button.GetComponentsInChildren<TMP_Text>().Select(t => t.text).Where(t => t.Length > 0));
-                    output.WriteLine($"  <{button.name}> {texts}{(button.IsInteractable() ? "" : " (disabled)")}");
+                    output.WriteLine($"  <{Name(button)}> {texts}{(button.IsInteractable() ? "" : " (disabled)")}");
                 }
                 else if (child.TryGetComponent(out TMP_InputField field))
-                    output.WriteLine($"  {field.name}: [{field.text}]{(field.IsInteractable() ? "" : " (disabled)")}");
+                    output.WriteLine($"  {Name(field)}: [{field.text}]{(field.IsInteractable() ? "" : " (disabled)")}");
                 else
                 {
-                    if (child.TryGetComponent(out TMP_Text text) && text.text.Length > 0) output.WriteLine($"  {text.name}: {text.text}");
+                    if (child.TryGetComponent(out TMP_Text text) && text.text.Length > 0) output.WriteLine($"  {Name(text)}: {text.text}");
                     Print(child);
                 }
             }

@@ -14,9 +14,12 @@ namespace ProjectS.Tests
         readonly StringWriter output = new StringWriter();
         readonly Devices devices;
         public readonly string DataPath;
+        readonly bool realTime;
 
-        public Game(string dataPath = null)
+        /// <summary>Boots the game; with <paramref name="realTime"/> its frames keep pace with the clock, for play with another process.</summary>
+        public Game(string dataPath = null, bool realTime = false)
         {
+            this.realTime = realTime;
             DataPath = dataPath ?? Path.Combine(Path.GetTempPath(), "projects-tests-" + Guid.NewGuid().ToString("N"));
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", DataPath);
             LanDiscovery.DiscoveryTarget = IPAddress.Loopback;
@@ -26,7 +29,12 @@ namespace ProjectS.Tests
 
         public void Run(double seconds)
         {
-            for (double t = 0; t < seconds; t += 1.0 / 60) { Engine.Frame(1f / 60f); devices.AfterFrame(); }
+            for (double t = 0; t < seconds; t += 1.0 / 60)
+            {
+                Engine.Frame(1f / 60f);
+                devices.AfterFrame();
+                if (realTime) System.Threading.Thread.Sleep(16);
+            }
         }
 
         /// <summary>Runs each command line as UnityPlayer would, a frame apart, and returns what they printed.</summary>
@@ -39,7 +47,7 @@ namespace ProjectS.Tests
 
         public string Screen() => Do("screen");
 
-        public Game Restart() { Dispose(); return new Game(DataPath); }
+        public Game Restart() { Dispose(); return new Game(DataPath, realTime); }
 
         public void Dispose() => Engine.Shutdown();
     }

@@ -244,7 +244,7 @@ public sealed class MenuView : MonoBehaviour
         finally
         {
             joining = false;
-            if (this) Refresh();
+            if (this) joinButton.interactable = true;
         }
     }
 
