@@ -42,7 +42,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Clone(original, parent, position, rotation);
 
         public static T FindFirstObjectByType<T>() where T : Object => Engine.Find(typeof(T), false).OfType<T>().FirstOrDefault();
-        public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Engine.Find(typeof(T), false).OfType<T>().ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
             => Engine.Find(typeof(T), findObjectsInactive == FindObjectsInactive.Include).OfType<T>().ToArray();
@@ -99,7 +98,7 @@ namespace UnityEngine
         {
             for (Type t = type; t != null && t != typeof(Transform) && t != typeof(Object) && t != typeof(object); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(FieldFlags))
-                    if (typeof(Transform).IsAssignableFrom(t) || !f.IsNotSerialized && !f.IsLiteral && (f.IsPublic || f.IsDefined(typeof(SerializeField), true) || f.IsDefined(typeof(SerializeReference), true))
+                    if (typeof(Transform).IsAssignableFrom(t) || !f.IsNotSerialized && !f.IsLiteral && (f.IsPublic || f.IsDefined(typeof(SerializeField), true))
                         && !typeof(Delegate).IsAssignableFrom(f.FieldType))
                         yield return f;
         }

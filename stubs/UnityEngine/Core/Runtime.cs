@@ -54,9 +54,6 @@ namespace UnityEngine
         public static void LogException(Exception exception) => Write(LogType.Exception, exception, null);
         public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception, context);
         public static void LogAssertion(object message) => Write(LogType.Assert, message, null);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
 
         /// <summary>Every message logged, as Unity's Application.logMessageReceived reports them.</summary>
         public static event Action<string, string, LogType> logMessageReceived;

@@ -57,8 +57,6 @@ namespace UnityEngine.SceneManagement
         public static int sceneCount => Open.Count();
         public static Scene GetSceneAt(int index) => new Scene(Open.ElementAt(index).handle);
         public static Scene GetActiveScene() => new Scene(activeHandle);
-        public static Scene GetSceneByName(string name) => new Scene(Open.FirstOrDefault(s => s.name == name)?.handle ?? 0);
-        public static bool SetActiveScene(Scene scene) { if (!scene.isLoaded) return false; activeHandle = scene.handle; return true; }
 
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
         {
@@ -78,8 +76,6 @@ namespace UnityEngine.SceneManagement
             loads.Enqueue((Entry(sceneName), mode, operation));
             return operation;
         }
-
-        public static void LoadScene(string sceneName, LoadSceneMode mode = LoadSceneMode.Single) => LoadSceneAsync(sceneName, mode);
 
         internal static int IndexOf(string nameOrPath)
         {
@@ -142,7 +138,6 @@ namespace UnityEngine.SceneManagement
     public static class SceneUtility
     {
         public static int GetBuildIndexByScenePath(string scenePath) => SceneManager.IndexOf(scenePath);
-        public static string GetScenePathByBuildIndex(int buildIndex) => buildIndex >= 0 && buildIndex < SceneManager.buildList.Count ? "Assets/Design/Scenes/" + SceneManager.buildList[buildIndex].name + ".unity" : "";
     }
 }
 
