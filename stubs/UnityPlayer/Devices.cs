@@ -37,8 +37,9 @@ namespace UnityPlayer
                 case "release": Hold(argument, false); break;
                 case "set": Set(argument); break;
                 case "screen": Screen(); break;
+                case "view": View(); break;
                 case "quit": return -1;
-                default: output.WriteLine($"Unknown command '{words[0]}'. Commands: run, click, type, press, hold, release, set, screen, quit."); break;
+                default: output.WriteLine($"Unknown command '{words[0]}'. Commands: run, click, type, press, hold, release, set, screen, view, quit."); break;
             }
             return 0;
         }
@@ -94,7 +95,8 @@ namespace UnityPlayer
 
         static string Label(Button button) => button.GetComponentsInChildren<TMP_Text>().FirstOrDefault()?.text;
 
-        /// <summary>Prints what the screen shows: per canvas, each text, input field and button that is active.</summary>
+        /// <summary>Prints what the screen shows: per canvas, each text, input field and button that is active, then the
+        /// world-space texts in front of the camera.</summary>
         void Screen()
         {
             output.WriteLine($"--- screen: {SceneManager.GetActiveScene().name} ---");
@@ -103,6 +105,10 @@ namespace UnityPlayer
                 output.WriteLine($"[{Name(canvas)}]");
                 Print(canvas.transform);
             }
+            Camera camera = Camera.main;
+            TextMeshPro[] world = camera ? Active<TextMeshPro>().Where(t => t.enabled && t.text.Length > 0 && !t.GetComponentInParent<Canvas>() && InView(camera, t.transform.position)).ToArray() : new TextMeshPro[0];
+            if (world.Length > 0) output.WriteLine("[World]");
+            foreach (TextMeshPro text in world) output.WriteLine($"  {Name(text)}: {text.text} ({Hex(text.color)}, {Distance(camera, text.transform.position):0.0} m)");
             output.WriteLine("--- end of screen ---");
         }
 
@@ -112,6 +118,7 @@ namespace UnityPlayer
             {
                 if (!child.gameObject.activeInHierarchy) continue;
                 if (child.GetComponent<Canvas>()) continue;
+                if (child.TryGetComponent(out CanvasGroup group) && group.alpha <= 0f) continue;
                 if (child.TryGetComponent(out Button button))
                 {
                     string texts = string.Join(" ", button.GetComponentsInChildren<TMP_Text>().Select(t => t.text).Where(t => t.Length > 0));
@@ -121,10 +128,62 @@ namespace UnityPlayer
                     output.WriteLine($"  {Name(field)}: [{field.text}]{(field.IsInteractable() ? "" : " (disabled)")}");
                 else
                 {
-                    if (child.TryGetComponent(out TMP_Text text) && text.text.Length > 0) output.WriteLine($"  {Name(text)}: {text.text}");
+                    if (child.TryGetComponent(out TMP_Text text) && text.enabled && text.text.Length > 0) output.WriteLine($"  {Name(text)}: {text.text}");
                     Print(child);
                 }
             }
         }
+    
+        const float VerticalFieldOfView = 60f, Aspect = 16f / 9f;
+
+        /// <summary>Stands in for the rendered picture: the active camera, then each active object with a renderer or collider
+        /// in its field of view, nearest first, with its position, facing and distance.</summary>
+        void View()
+        {
+            Camera camera = Camera.main;
+            if (!camera) { output.WriteLine("No active camera."); return; }
+            Transform eye = camera.transform;
+            output.WriteLine($"--- view: camera at {Format(eye.position)} facing {Format(eye.forward)} ---");
+            var seen = Active<Renderer>().Select(r => r.gameObject).Concat(Active<Collider>().Where(c => c.enabled).Select(c => c.gameObject)).Distinct()
+                .Where(go => !eye.IsChildOf(go.transform) && (InView(camera, Center(go)) || InSight(eye, go)))
+                .OrderBy(go => Distance(camera, Center(go)));
+            foreach (GameObject go in seen)
+                output.WriteLine($"  {go.name.Replace("(Clone)", "")} at {Format(go.transform.position)} facing {Format(go.transform.forward)}, {Distance(camera, Center(go)):0.0} m");
+            output.WriteLine("--- end of view ---");
+        }
+
+        static Vector3 Center(GameObject go) => go.TryGetComponent(out Collider c) && c.enabled ? c.bounds.center : go.transform.position;
+
+        static float Distance(Camera camera, Vector3 point) => Vector3.Distance(camera.transform.position, point);
+
+        static bool InView(Camera camera, Vector3 point)
+        {
+            Vector3 local = camera.transform.InverseTransformPoint(point);
+            float tan = MathF.Tan(VerticalFieldOfView * 0.5f * Mathf.Deg2Rad);
+            return local.z > 0.05f && Mathf.Abs(local.y) <= local.z * tan && Mathf.Abs(local.x) <= local.z * tan * Aspect;
+        }
+
+        // A large object (the ground, a wall) is in view where the line of sight meets it, wherever its centre is.
+        static bool InSight(Transform eye, GameObject go)
+        {
+            if (!go.TryGetComponent(out Collider c) || !c.enabled) return false;
+            Bounds b = c.bounds;
+            Vector3 o = eye.position, d = eye.forward, lo = b.min, hi = b.max;
+            float[] origins = { o.x, o.y, o.z }, directions = { d.x, d.y, d.z }, lows = { lo.x, lo.y, lo.z }, highs = { hi.x, hi.y, hi.z };
+            float near = 0f, far = 1000f;
+            for (int axis = 0; axis < 3; axis++)
+            {
+                float origin = origins[axis], direction = directions[axis], low = lows[axis], high = highs[axis];
+                if (Mathf.Abs(direction) < 1e-6f) { if (origin < low || origin > high) return false; continue; }
+                float t1 = (low - origin) / direction, t2 = (high - origin) / direction;
+                near = Mathf.Max(near, Mathf.Min(t1, t2));
+                far = Mathf.Min(far, Mathf.Max(t1, t2));
+            }
+            return near <= far;
+        }
+
+        static string Format(Vector3 v) => string.Format(CultureInfo.InvariantCulture, "({0:0.00}, {1:0.00}, {2:0.00})", v.x, v.y, v.z);
+
+        static string Hex(Color c) => $"#{(int)(Mathf.Clamp01(c.r) * 255):X2}{(int)(Mathf.Clamp01(c.g) * 255):X2}{(int)(Mathf.Clamp01(c.b) * 255):X2}";
     }
 }

@@ -2,6 +2,7 @@
 // and the small builders the scene and prefab files below share.
 using System;
 using System.IO;
+using System.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.InputSystem;
@@ -35,6 +36,22 @@ namespace Design
             var node = new GameObject(name, components.Length == 0 ? new[] { typeof(RectTransform) } : components);
             if (parent) node.transform.SetParent(parent, false);
             return node;
+        }
+
+        /// <summary>A blank placeholder shape: a box collider of <paramref name="size"/> with a renderer, and the given components.</summary>
+        internal static GameObject Prop(string name, Transform parent, Vector3 position, Vector3 size, params Type[] components)
+        {
+            var prop = Node(name, parent, new[] { typeof(Transform), typeof(BoxCollider), typeof(MeshRenderer) }.Concat(components).ToArray());
+            prop.transform.position = position;
+            prop.GetComponent<BoxCollider>().size = size;
+            return prop;
+        }
+
+        /// <summary>A bay's DebugTeleportPoint, named after the bay, at its entrance and facing its props.</summary>
+        internal static void Entrance(string bay, Vector3 position, Vector3 facing)
+        {
+            var point = Node(bay, null, typeof(Transform), typeof(Debugging.DebugTeleportPoint)).transform;
+            point.SetPositionAndRotation(position, Quaternion.LookRotation(facing));
         }
 
         internal static TMP_Text Text(string name, Transform parent, string text = "")

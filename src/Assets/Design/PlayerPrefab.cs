@@ -1,7 +1,13 @@
 // The player prefab (Assets/Design/Prefabs/Player.prefab) that PurrNet's PlayerSpawner spawns for each player:
-// the network player with its motor, character controller and first-person camera.
+// the network player with its motor, character controller, presentation, interactions, health and spectator view,
+// the first-person camera (pivot, motion node, camera) with the HUD canvas under it, and the name plate.
+using System.Linq;
+using Interaction;
+using Physical;
 using Player;
+using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace Design
 {
@@ -14,18 +20,59 @@ namespace Design
         private static GameObject Build()
         {
             var player = new GameObject("Player");
-            var pivot = new GameObject("CameraPivot").transform;
-            pivot.SetParent(player.transform, false);
+            var pivot = BuildList.Node("CameraPivot", player.transform, typeof(Transform)).transform;
             pivot.localPosition = new Vector3(0f, 1.6f, 0f);
-            var camera = new GameObject("Camera", typeof(Camera));
-            camera.transform.SetParent(pivot, false);
+            var cameraMotion = BuildList.Node("CameraMotion", pivot, typeof(Transform)).transform;
+            var camera = BuildList.Node("Camera", cameraMotion, typeof(Transform), typeof(Camera)).GetComponent<Camera>();
+            BuildList.Node("CarryAnchor", camera.transform, typeof(Transform)).transform.localPosition = new Vector3(0f, 0f, 1.15f);
+
             var motor = player.AddComponent<PlayerMotor>()
                 .Set("actions", BuildList.Actions())
                 .Set("cameraPivot", pivot);
+            var controller = player.GetComponent<CharacterController>();
+            controller.height = 1.8f;
+            controller.radius = 0.35f;
+            controller.center = new Vector3(0f, 0.9f, 0f);
+            var presentation = player.AddComponent<PlayerPresentation>()
+                .Set("cameraPivot", pivot)
+                .Set("cameraMotion", cameraMotion);
+            var interactions = player.AddComponent<InteractionController>()
+                .Set("aim", camera.transform)
+                .Set("carryAnchor", camera.transform.Find("CarryAnchor"));
+            var spectator = player.AddComponent<NetworkSpectator>()
+                .Set("actions", BuildList.Actions())
+                .Set("viewCamera", camera);
+            var health = player.AddComponent<NetworkHealth>();
+
+            var hud = BuildList.Node("Hud", camera.transform, typeof(RectTransform), typeof(Canvas));
+            EmoteWheel(hud.transform);
+
             player.AddComponent<NetworkPlayer>()
                 .Set("motor", motor)
-                .Set("playerCamera", camera.GetComponent<Camera>());
+                .Set("playerCamera", camera)
+                .Set("interactionHud", hud)
+                .Set("presentation", presentation)
+                .Set("interactions", interactions)
+                .Set("spectator", spectator)
+                .Set("characterController", controller)
+                .Set("health", health);
+
+            var nameplate = BuildList.Node("Nameplate", player.transform, typeof(Transform), typeof(PlayerNameplateView));
+            nameplate.transform.localPosition = new Vector3(0f, 2.15f, 0f);
+            BuildList.Node("Label", nameplate.transform, typeof(RectTransform), typeof(TextMeshPro));
             return player;
+        }
+
+        private static void EmoteWheel(Transform hud)
+        {
+            var wheel = BuildList.Node("EmoteWheel", hud, typeof(RectTransform), typeof(CanvasGroup), typeof(EmoteWheelView));
+            var emotes = new[] { PlayerEmote.Wave, PlayerEmote.Cheer, PlayerEmote.Point, PlayerEmote.Dance };
+            var sectors = emotes.Select(emote => BuildList.Node(emote + "Sector", wheel.transform, typeof(RectTransform), typeof(Image))).ToArray();
+            wheel.GetComponent<EmoteWheelView>()
+                .Set("group", wheel.GetComponent<CanvasGroup>())
+                .Set("selector", (RectTransform)BuildList.Node("Selector", wheel.transform).transform)
+                .Set("sectors", sectors.Select(sector => sector.GetComponent<Image>()).ToArray())
+                .Set("labels", sectors.Select(sector => BuildList.Text("Label", sector.transform, sector.name.Replace("Sector", ""))).ToArray());
         }
     }
 }

@@ -67,6 +67,7 @@ namespace UnityEngine
         public static ScriptableObject CreateInstance(Type type)
         {
             var instance = (ScriptableObject)Engine.New(type);
+            ApplySerializedDefaults(instance);
             Engine.SendMessage(instance, "Awake");
             Engine.SendMessage(instance, "OnEnable");
             return instance;

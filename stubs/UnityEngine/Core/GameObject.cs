@@ -71,6 +71,7 @@ namespace UnityEngine
             foreach (RequireComponent required in type.GetCustomAttributes(typeof(RequireComponent), true))
                 if (required.m_Type0 != null && GetComponent(required.m_Type0) == null) AddComponentInternal(required.m_Type0);
             var component = (Component)Engine.New(type);
+            ApplySerializedDefaults(component);
             component.gameObjectField = this;
             components.Add(component);
             Engine.ComponentAdded(component);

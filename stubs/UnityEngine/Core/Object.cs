@@ -103,6 +103,27 @@ namespace UnityEngine
                         yield return f;
         }
 
+        /// <summary>Unity's serializer never leaves a serialized field null: "" for a string, an empty array or list, and a new
+        /// instance of a [Serializable] class or UnityEvent (filled the same way); references to objects stay null.</summary>
+        internal static void ApplySerializedDefaults(object target, int depth = 0)
+        {
+            if (depth > 7) return;
+            foreach (FieldInfo f in SerializedFields(target.GetType()))
+            {
+                if (f.GetValue(target) != null) continue;
+                Type type = f.FieldType;
+                if (type == typeof(string)) f.SetValue(target, "");
+                else if (type.IsArray) f.SetValue(target, Array.CreateInstance(type.GetElementType(), 0));
+                else if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) f.SetValue(target, Activator.CreateInstance(type));
+                else if (type.IsClass && !type.IsAbstract && type.IsSerializable && !typeof(Object).IsAssignableFrom(type) && type.Namespace?.StartsWith("System") != true)
+                {
+                    object value = Engine.New(type);
+                    ApplySerializedDefaults(value, depth + 1);
+                    f.SetValue(target, value);
+                }
+            }
+        }
+
         static void CopySerializedFields(object from, object to, Dictionary<Object, Object> map)
         {
             foreach (FieldInfo f in SerializedFields(from.GetType())) f.SetValue(to, CopyValue(f.GetValue(from), map));
