@@ -182,7 +182,7 @@ namespace UnityPlayer
             return near <= far;
         }
 
-        static string Format(Vector3 v) => string.Format(CultureInfo.InvariantCulture, "({0:0.00}, {1:0.00}, {2:0.00})", v.x, v.y, v.z);
+        static string Format(Vector3 v) => string.Format(CultureInfo.InvariantCulture, "({0:0.00;-0.00;0.00}, {1:0.00;-0.00;0.00}, {2:0.00;-0.00;0.00})", v.x, v.y, v.z);
 
         static string Hex(Color c) => $"#{(int)(Mathf.Clamp01(c.r) * 255):X2}{(int)(Mathf.Clamp01(c.g) * 255):X2}{(int)(Mathf.Clamp01(c.b) * 255):X2}";
     }

@@ -27,6 +27,16 @@ namespace ProjectS.Tests
             Engine.Boot();
         }
 
+        /// <summary>Boots the game, runs <paramref name="before"/> on the menu, then plays solo and starts the gameplay scene.</summary>
+        public static Game InGame(params string[] before)
+        {
+            var game = new Game();
+            game.Run(0.5);
+            game.Do(before);
+            game.Do("click Solo", "run 1", "click Start", "run 2");
+            return game;
+        }
+
         public void Run(double seconds)
         {
             for (double t = 0; t < seconds; t += 1.0 / 60)

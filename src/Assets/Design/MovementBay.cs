@@ -10,9 +10,9 @@ namespace Design
         internal static void Build()
         {
             BuildList.Entrance("Movement", new Vector3(8f, 0.05f, 0f), Vector3.right);
-            var crate = BuildList.Prop("Crate", null, new Vector3(11f, 0.3f, -1.5f), new Vector3(0.6f, 0.6f, 0.6f), typeof(Rigidbody));
+            var crate = BuildList.Prop("Crate", null, new Vector3(11f, 0.4f, 0f), new Vector3(0.8f, 0.8f, 0.8f), typeof(Rigidbody));
             crate.GetComponent<Rigidbody>().mass = 4f;
-            var platform = BuildList.Prop("MovingPlatform", null, new Vector3(11f, 0.1f, 1.5f), new Vector3(2f, 0.2f, 2f), typeof(MovingPlatform));
+            var platform = BuildList.Prop("MovingPlatform", null, new Vector3(11f, 0.1f, 2.5f), new Vector3(2f, 0.2f, 2f), typeof(MovingPlatform));
             platform.GetComponent<MovingPlatform>().Set("localOffset", new Vector3(0f, 0f, 3f)).Set("period", 6f);
         }
     }
