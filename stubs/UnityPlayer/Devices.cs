@@ -144,7 +144,7 @@ namespace UnityPlayer
             if (!camera) { output.WriteLine("No active camera."); return; }
             Transform eye = camera.transform;
             output.WriteLine($"--- view: camera at {Format(eye.position)} facing {Format(eye.forward)} ---");
-            var seen = Active<Renderer>().Select(r => r.gameObject).Concat(Active<Collider>().Where(c => c.enabled).Select(c => c.gameObject)).Distinct()
+            var seen = Active<Renderer>().Where(r => r.enabled).Select(r => r.gameObject).Concat(Active<Collider>().Where(c => c.enabled).Select(c => c.gameObject)).Distinct()
                 .Where(go => !eye.IsChildOf(go.transform) && (InView(camera, Center(go)) || InSight(eye, go)))
                 .OrderBy(go => Distance(camera, Center(go)));
             foreach (GameObject go in seen)

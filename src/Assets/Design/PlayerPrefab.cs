@@ -1,6 +1,7 @@
 // The player prefab (Assets/Design/Prefabs/Player.prefab) that PurrNet's PlayerSpawner spawns for each player:
 // the network player with its motor, character controller, presentation, interactions, health and spectator view,
-// the first-person camera (pivot, motion node, camera) with the HUD canvas under it, and the name plate.
+// the first-person camera (pivot, motion node, camera) with the HUD canvas under it (emote wheel, interaction prompt,
+// slot bar), and the name plate.
 using System.Linq;
 using Interaction;
 using Physical;
@@ -46,6 +47,7 @@ namespace Design
 
             var hud = BuildList.Node("Hud", camera.transform, typeof(RectTransform), typeof(Canvas));
             EmoteWheel(hud.transform);
+            InteractionHud(hud.transform);
 
             player.AddComponent<NetworkPlayer>()
                 .Set("motor", motor)
@@ -61,6 +63,17 @@ namespace Design
             nameplate.transform.localPosition = new Vector3(0f, 2.15f, 0f);
             BuildList.Node("Label", nameplate.transform, typeof(RectTransform), typeof(TextMeshPro));
             return player;
+        }
+
+        private static void InteractionHud(Transform hud)
+        {
+            var prompt = BuildList.Node("InteractionPrompt", hud, typeof(RectTransform), typeof(InteractionPromptView));
+            var progress = BuildList.Node("Progress", prompt.transform);
+            prompt.GetComponent<InteractionPromptView>()
+                .Set("promptLabel", BuildList.Text("Prompt", prompt.transform))
+                .Set("contextLabel", BuildList.Text("Context", prompt.transform))
+                .Set("progressFill", BuildList.Node("Fill", progress.transform, typeof(RectTransform), typeof(Image)).GetComponent<Image>());
+            BuildList.Node("InventoryBar", hud, typeof(RectTransform), typeof(InventoryHudView));
         }
 
         private static void EmoteWheel(Transform hud)
