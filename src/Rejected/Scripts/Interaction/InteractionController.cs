@@ -454,7 +454,7 @@ namespace Interaction
             {
                 if (TryGetHeldUseOption(channel, out InteractionOption heldUse, out NetworkInteraction focus))
                     BeginLocal(heldUse, focus);
-                else if (channel == InteractionChannel.Main && CurrentStation)
+                else if (channel == InteractionChannel.Secondary && CurrentStation)
                     RequestExitStationServerRpc();
                 else
                 {

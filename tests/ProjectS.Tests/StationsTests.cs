@@ -1,0 +1,106 @@
+using System.Linq;
+using Debugging;
+using Gameplay;
+using Interaction;
+using Perception;
+using Player;
+using UnityEngine;
+using Xunit;
+
+namespace ProjectS.Tests
+{
+    public class StationsTests
+    {
+        static NetworkPlayer Local => NetworkPlayer.LivePlayers.Single(p => p.IsLocalPlayer);
+        static InteractionController Interactions => Local.GetComponent<InteractionController>();
+
+        static T Prop<T>(string name) where T : Component => Object.FindObjectsByType<T>(FindObjectsSortMode.None).Single(c => c.name == name);
+
+        /// <summary>Stands the player at the entrance side of the stations bay, facing the prop at <paramref name="z"/> (-x).</summary>
+        static void Face(Game game, float z)
+        {
+            Local.transform.SetPositionAndRotation(new Vector3(-9.6f, 0.05f, z), Quaternion.Euler(0f, -90f, 0f));
+            game.Run(0.2);
+        }
+
+        [Fact]
+        public void J37_FOpensAndClosesTheDoor_TheLockedDoorNeedsItsKey()
+        {
+            using var game = Game.InGame();
+            var door = Prop<Door>("Door");
+            Face(game, -6f);
+            game.Do("press Player/SecondaryInteract", "run 0.6");
+            Assert.True(door.IsOpen);
+            Assert.Contains("Leaf at (-11.00, 1.00, -6.00) facing (1.00, 0.00, -0.09)", game.Do("view"));
+            Assert.True(door.GetComponentInChildren<AcousticOccluder>().IsOpen);
+            game.Do("press Player/SecondaryInteract", "run 0.6");
+            Assert.False(door.IsOpen);
+
+            Face(game, -4f);
+            game.Do("press Player/SecondaryInteract", "run 0.6");
+            Assert.Equal("Locked — you need the key.", Interactions.BlockedReason);
+            Assert.True(Prop<Door>("LockedDoor").IsLocked);
+        }
+
+        [Fact]
+        public void J38_HoldingFWorksTheWorkable_ReleasingKeepsTheProgress_AndTheResetMakesItWorkableAgain()
+        {
+            using var game = Game.InGame();
+            var workable = Prop<Workable>("Workable");
+            Face(game, -2f);
+            game.Do("hold Player/SecondaryInteract", "run 1", "release Player/SecondaryInteract", "run 0.2");
+            Assert.InRange(workable.Progress, 0.25f, 0.4f);
+            game.Do("hold Player/SecondaryInteract", "run 2.2", "release Player/SecondaryInteract");
+            Assert.True(workable.IsComplete);
+            game.Run(3.2);
+            Assert.False(workable.IsComplete);
+            Assert.Equal(0f, workable.Progress);
+        }
+
+        [Fact]
+        public void J39_TheWorkstationSeatsThePlayerWithTheCameraAtItsAnchor_AndFLeaves()
+        {
+            using var game = Game.InGame();
+            var workstation = Prop<Workstation>("Workstation");
+            Face(game, 0f);
+            game.Do("press Player/SecondaryInteract", "run 1");
+            Assert.Same(workstation, Interactions.CurrentWorkstation);
+            Assert.Equal(workstation.SeatAnchor.position, Local.transform.position);
+            Assert.True(Vector3.Distance(workstation.CameraAnchor.position, Camera.main.transform.position) < 0.05f);
+            Assert.True(Local.GetComponent<PlayerMotor>().ExternalInputLocked);
+            Vector3 seated = Local.transform.position;
+            game.Do("set Player/Move 0 1", "run 0.3", "set Player/Move 0 0");
+            Assert.Equal(seated, Local.transform.position);
+
+            game.Do("press Player/SecondaryInteract", "run 0.3");
+            Assert.Null(Interactions.CurrentStation);
+            Assert.False(workstation.IsOccupied);
+            Assert.False(Local.GetComponent<PlayerMotor>().ExternalInputLocked);
+        }
+
+        [Fact]
+        public void J40_TheLockerHidesThePlayerFromPerception_AndLeavingRevealsIt()
+        {
+            using var game = Game.InGame();
+            Face(game, 4f);
+            game.Do("press Player/SecondaryInteract", "run 0.5");
+            Assert.True(PerceptionConcealment.IsConcealed(Local.gameObject));
+            Assert.Equal("hiding place", Interactions.CurrentStation.LeaveNoun);
+            game.Do("press Player/SecondaryInteract", "run 0.3");
+            Assert.False(PerceptionConcealment.IsConcealed(Local.gameObject));
+            Assert.Null(Interactions.CurrentStation);
+        }
+
+        [Fact]
+        public void TheSafetySwitchTogglesItsState()
+        {
+            using var game = Game.InGame();
+            var safety = Prop<PrototypeStateToggleInteraction>("SafetySwitch");
+            Face(game, 6f);
+            Assert.Equal("Enable safety", safety.Prompt);
+            game.Do("press Player/SecondaryInteract", "run 0.3");
+            Assert.True(safety.GetComponent<ObjectiveState>().Value);
+            Assert.Equal("Disable safety", safety.Prompt);
+        }
+    }
+}
