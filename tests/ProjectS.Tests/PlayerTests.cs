@@ -37,6 +37,8 @@ namespace ProjectS.Tests
             game.Do("press Player/Crouch", "run 1");
             Assert.Contains("camera at", game.Do("view"));
             Assert.InRange(Camera.main.transform.position.y, 0.5f, 1.2f);
+            game.Do("press Player/Crouch", "run 1");
+            Assert.InRange(Camera.main.transform.position.y, 1.5f, 1.7f);
         }
 
         [Fact]

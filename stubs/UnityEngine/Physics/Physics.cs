@@ -77,7 +77,8 @@ namespace UnityEngine
             foreach (Collider c in Colliders(layerMask, queryTriggerInteraction))
             {
                 if (count >= results.Length) break;
-                if (Shape.SegmentDistance(c.WorldShape(), point0, point1) <= radius) results[count++] = c;
+                // A shape that only touches the capsule (the ground under a controller's feet) does not overlap it.
+                if (Shape.SegmentDistance(c.WorldShape(), point0, point1) < radius - 1e-3f) results[count++] = c;
             }
             return count;
         }
