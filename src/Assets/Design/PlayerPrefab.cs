@@ -1,5 +1,6 @@
 // The player prefab (Assets/Design/Prefabs/Player.prefab) that PurrNet's PlayerSpawner spawns for each player:
 // the network player with its motor, character controller, presentation, interactions, health and spectator view,
+// its ragdoll (bones under a physics root, dismemberment parts, a drag handle) that stands up again after a few seconds,
 // the first-person camera (pivot, motion node, camera) with the HUD canvas under it, and the name plate.
 using System.Linq;
 using Interaction;
@@ -43,6 +44,16 @@ namespace Design
                 .Set("actions", BuildList.Actions())
                 .Set("viewCamera", camera);
             var health = player.AddComponent<NetworkHealth>();
+            var ragdoll = BuildList.Node("Ragdoll", player.transform, typeof(Transform));
+            var bones = CombatBay.Body(player, ragdoll.transform);
+            player.AddComponent<NetworkRagdoll>()
+                .Set("physicsRoot", ragdoll)
+                .Set("pelvis", bones[0].transform)
+                .Set("bodies", bones)
+                .Set("autoRecoverSeconds", 3f);
+            presentation.Set("ragdollPelvis", bones[0].transform);
+            player.AddComponent<RagdollHandle>();
+            player.AddComponent<NetworkDismemberment>();
 
             var hud = BuildList.Node("Hud", camera.transform, typeof(RectTransform), typeof(Canvas));
             EmoteWheel(hud.transform);

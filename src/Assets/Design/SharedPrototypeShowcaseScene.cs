@@ -30,6 +30,7 @@ namespace Design
             BuildList.Entrance("Yard", new Vector3(0f, 0.05f, -1.5f), Vector3.forward);
             MovementBay.Build();
             StationsBay.Build();
+            CombatBay.Build();
         }
     }
 }

@@ -1,0 +1,22 @@
+// The detached body part prefab (Assets/Design/Prefabs/DetachedBodyPart.prefab) that NetworkDismemberment spawns for a
+// severed limb: a networked body, its Rigidbody with a blank placeholder box, seeded from the limb it replaces.
+using Physical;
+using UnityEngine;
+
+namespace Design
+{
+    internal static class DetachedBodyPartPrefab
+    {
+        private static DetachedBodyPart prefab;
+
+        internal static DetachedBodyPart Get() => prefab ??= Engine.Asset(Build);
+
+        private static DetachedBodyPart Build()
+        {
+            var part = BuildList.Prop("DetachedBodyPart", null, Vector3.zero, new Vector3(0.15f, 0.6f, 0.15f), typeof(Rigidbody), typeof(DetachedBodyPart));
+            return part.GetComponent<DetachedBodyPart>()
+                .Set("bodies", new[] { part.GetComponent<Rigidbody>() })
+                .Set("colliders", new Collider[] { part.GetComponent<BoxCollider>() });
+        }
+    }
+}
