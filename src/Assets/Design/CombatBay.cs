@@ -1,8 +1,11 @@
-// The combat bay of the gameplay scene (../shared/SCENE.md): a dummy body in front of the entrance, whose dead stay
-// down until they despawn, and the ragdoll trigger beside it; and the ragdoll body that the dummy and the player share.
+// The combat bay of the gameplay scene (../shared/SCENE.md): on the floor a few steps beyond the entrance, side by side
+// across x, a handgun whose shots are heard, a machete and a bonesaw (both blades, which the bodies' parts accept),
+// built as the items bay builds its items; a dummy body in front of the entrance, whose dead stay down until they
+// despawn; and the ragdoll trigger beside it. Also the ragdoll body that the dummy and the player share.
 using System.Collections.Generic;
 using System.Linq;
 using Actors;
+using Perception;
 using Physical;
 using UnityEngine;
 using UnityEngine.AI;
@@ -14,12 +17,21 @@ namespace Design
         internal static void Build()
         {
             BuildList.Entrance("Combat", new Vector3(0f, 0.05f, -8f), -Vector3.forward);
+            var gunshot = ScriptableObject.CreateInstance<PerceptionEventType>();
+            gunshot.name = "Gunshot";
+            var handgun = ItemsBay.Item("Handgun", new Vector3(-3f, 0.05f, -10f), new Vector3(0.08f, 0.1f, 0.3f), ItemsBay.Definition("Handgun", CarryMode.Light),
+                typeof(FirearmInteraction), typeof(ActionStimulusEmitter));
+            handgun.GetComponent<FirearmInteraction>().Set("limbSeverDamage", 45f);
+            handgun.GetComponent<PerceptionStimulus>().Set("type", gunshot);
+            ItemsBay.Item("Machete", new Vector3(-2f, 0.02f, -10f), new Vector3(0.06f, 0.04f, 0.6f), ItemsBay.Definition("Machete", CarryMode.Light, Blade),
+                typeof(MeleeInteraction));
+            ItemsBay.Item("Bonesaw", new Vector3(-1f, 0.06f, -10f), new Vector3(0.1f, 0.12f, 0.45f), ItemsBay.Definition("Bonesaw", CarryMode.Light, Blade),
+                typeof(SeveringToolInteraction));
 
             var dummy = BuildList.Node("Dummy", null, typeof(Transform), typeof(NetworkHealth), typeof(ActorDeath), typeof(ActorInventory),
                 typeof(NetworkRagdoll), typeof(RagdollHandle), typeof(NetworkDismemberment), typeof(NavMeshAgent));
-            dummy.transform.SetPositionAndRotation(new Vector3(0f, 0f, -11.5f), Quaternion.LookRotation(Vector3.forward));
+            dummy.transform.position = new Vector3(0f, 0f, -11.5f);
             dummy.GetComponent<NetworkRagdoll>().Set("bodies", Body(dummy, dummy.transform));
-            dummy.GetComponent<ActorDeath>().Set("despawnSeconds", 60f);
             dummy.GetComponent<ActorInventory>().Set("contents", new List<ActorInventory.Entry> { new() { prefab = LootItemPrefab.Get(), count = 1 } });
 
             BuildList.Prop("RagdollTrigger", null, new Vector3(2.5f, 1.5f, -10f), new Vector3(0.4f, 0.4f, 0.4f), typeof(RagdollTrigger));

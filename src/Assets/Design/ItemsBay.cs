@@ -49,7 +49,7 @@ namespace Design
                 .Set("bodyLabel", Label("Body", paper.transform, -0.05f));
         }
 
-        private static PhysicalItemDefinition Definition(string name, CarryMode mode, ItemTag tag = null, bool stow = true)
+        internal static PhysicalItemDefinition Definition(string name, CarryMode mode, ItemTag tag = null, bool stow = true)
         {
             var definition = ScriptableObject.CreateInstance<PhysicalItemDefinition>().Set("carryMode", mode).Set("canStow", stow);
             if (tag) definition.Set("tags", new List<ItemTag> { tag });
@@ -57,7 +57,7 @@ namespace Design
             return definition;
         }
 
-        private static GameObject Item(string name, Vector3 position, Vector3 size, PhysicalItemDefinition definition, params Type[] components)
+        internal static GameObject Item(string name, Vector3 position, Vector3 size, PhysicalItemDefinition definition, params Type[] components)
         {
             var item = BuildList.Prop(name, null, position, size, new[] { typeof(PhysicalItem) }.Concat(components).ToArray());
             item.GetComponent<PhysicalItem>().Set("definition", definition);

@@ -1,5 +1,5 @@
 // The loot item prefab (Assets/Design/Prefabs/Wallet.prefab) that the combat bay's dummy carries in its ActorInventory
-// and drops on death: a light physical item to pick up, a blank placeholder box.
+// and drops on death: a light item to pick up, built as the items bay builds its items.
 using Physical;
 using UnityEngine;
 
@@ -13,10 +13,8 @@ namespace Design
 
         private static PhysicalItem Build()
         {
-            var definition = ScriptableObject.CreateInstance<PhysicalItemDefinition>();
-            definition.name = "Wallet";
-            var wallet = BuildList.Prop("Wallet", null, Vector3.zero, new Vector3(0.12f, 0.03f, 0.1f), typeof(PhysicalItem));
-            return wallet.GetComponent<PhysicalItem>().Set("definition", definition);
+            return ItemsBay.Item("Wallet", Vector3.zero, new Vector3(0.12f, 0.03f, 0.1f), ItemsBay.Definition("Wallet", CarryMode.Light))
+                .GetComponent<PhysicalItem>();
         }
     }
 }
