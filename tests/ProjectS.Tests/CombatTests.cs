@@ -53,7 +53,7 @@ namespace ProjectS.Tests
                 Face(game, BeforeTheDummy, LeftArm);
                 Assert.Contains("Prompt: Complete — Fire  11/36", game.Do("press Player/MainInteract", "screen"));
                 Assert.Equal(66f, Dummy.Health);
-                Assert.Equal("Gunshot", heard.Single().Type.name);
+                Assert.Contains(heard, noise => noise.Source.name == "Handgun" && noise.Type.name == "Gunshot");
 
                 Face(game, BeforeTheDummy, Torso);
                 game.Do("run 0.1", "press Player/MainInteract", "run 0.4");
