@@ -31,6 +31,7 @@ namespace Design
             MovementBay.Build();
             ItemsBay.Build();
             StationsBay.Build();
+            CombatBay.Build();
         }
     }
 }
