@@ -111,7 +111,7 @@ namespace Actors
             float now = Time.time;
             if (blackboard)
             {
-                blackboard.Tick(now - lastDecisionAt, now);
+                blackboard.Tick(Time.deltaTime, now);
             }
             if (now < nextDecisionAt)
             {

@@ -1,8 +1,10 @@
 // The player prefab (Assets/Design/Prefabs/Player.prefab) that PurrNet's PlayerSpawner spawns for each player:
 // the network player with its motor, character controller, presentation, interactions, health and spectator view,
+// its footsteps, heard when it sprints,
 // the first-person camera (pivot, motion node, camera) with the HUD canvas under it, and the name plate.
 using System.Linq;
 using Interaction;
+using Perception;
 using Physical;
 using Player;
 using TMPro;
@@ -56,6 +58,10 @@ namespace Design
                 .Set("spectator", spectator)
                 .Set("characterController", controller)
                 .Set("health", health);
+            var footsteps = ScriptableObject.CreateInstance<PerceptionEventType>();
+            footsteps.name = "Footsteps";
+            player.AddComponent<PerceptionStimulus>().Set("type", footsteps).Set("repeatFalloff", 0f);
+            player.AddComponent<MovementStimulusEmitter>().Set("minimumSpeed", 5f);
 
             var nameplate = BuildList.Node("Nameplate", player.transform, typeof(Transform), typeof(PlayerNameplateView));
             nameplate.transform.localPosition = new Vector3(0f, 2.15f, 0f);

@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.AI (Unity navigation module): NavMeshAgent walks its transform straight toward the
-// destination at its speed each frame, turning to face where it goes; NavMesh.SamplePosition answers the point itself.
+// destination at its speed each frame, turning to face where it goes. As on a baked NavMesh, a point it is given
+// (a destination, a warp, NavMesh.SamplePosition) is put on the ground: the first static surface below it.
 namespace UnityEngine.AI
 {
     public enum NavMeshPathStatus { PathComplete = 0 }
@@ -15,9 +16,15 @@ namespace UnityEngine.AI
 
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
-            hit = new NavMeshHit { position = sourcePosition };
+            hit = new NavMeshHit { position = OnGround(sourcePosition) };
             return true;
         }
+
+        // Bodies, characters and agents move and are not baked into a NavMesh; colliders around the point are skipped.
+        internal static Vector3 OnGround(Vector3 point)
+            => Physics.Sweep(point, Vector3.down, 0f, Vector3.zero, float.PositiveInfinity,
+                c => !c.attachedRigidbody && c is not CharacterController && !c.GetComponent<NavMeshAgent>(), out RaycastHit ground)
+                ? ground.point : point;
     }
 
     public class NavMeshAgent : Behaviour
@@ -39,7 +46,7 @@ namespace UnityEngine.AI
         public bool SetDestination(Vector3 target)
         {
             if (!isOnNavMesh) return false;
-            destination = target;
+            destination = NavMesh.OnGround(target);
             hasPath = true;
             return true;
         }
@@ -52,7 +59,7 @@ namespace UnityEngine.AI
 
         public bool Warp(Vector3 newPosition)
         {
-            transform.position = newPosition;
+            transform.position = NavMesh.OnGround(newPosition);
             ResetPath();
             return true;
         }

@@ -113,7 +113,7 @@ namespace Actors
             {
                 case ActorTaskType.Wait:
                 case ActorTaskType.Sit:
-                    if (!seated) { CheckNavigation(true); break; }
+                    if (!seated && currentTask.value == ActorTaskType.Sit) { CheckNavigation(true); break; }
                     if (taskEndsAt > 0f && Time.time >= taskEndsAt) Finish(ActorTaskResult.Succeeded);
                     break;
 
