@@ -137,7 +137,7 @@ namespace ProjectS.Tests
             var cabinet = Prop<PhysicalItem>("Cabinet");
             Assert.Contains("Prompt: Hands are full.", game.Do("hold Player/MainInteract", "run 0.2", "screen"));
             Assert.Equal(PhysicalItemState.Free, cabinet.State);
-            game.Do("release Player/MainInteract", "press Player/Holster");
+            game.Do("release Player/MainInteract", "press Player/Holster", "run 0.3");
             Assert.Contains("Prompt: Dragging — release [LMB] to stop", game.Do("hold Player/MainInteract", "run 0.2", "screen"));
             game.Do("set Player/Move 0 -1", "run 0.5", "set Player/Move 0 0", "run 0.5");
             Assert.Equal(PhysicalItemState.Dragged, cabinet.State);
@@ -158,7 +158,7 @@ namespace ProjectS.Tests
             var socket = Prop<ItemSocket>("FuseBox");
             Assert.Contains("Prompt: That item does not fit.", game.Do("press Player/Slot1", "run 0.1", "screen"));
             Assert.Equal(Prop<PhysicalItem>("Wrench"), player.HeldItem);
-            game.Do("press Player/Slot2", "hold Player/SecondaryInteract", "run 1.1", "release Player/SecondaryInteract");
+            game.Do("press Player/Slot2", "run 0.3", "hold Player/SecondaryInteract", "run 1.1", "release Player/SecondaryInteract");
             var fuse = Prop<PhysicalItem>("Fuse");
             Assert.Equal((fuse, PhysicalItemState.Socketed), (socket.Occupant, fuse.State));
             Assert.Equal(socket.SnapPoint.position, fuse.transform.position);

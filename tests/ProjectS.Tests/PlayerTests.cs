@@ -45,7 +45,7 @@ namespace ProjectS.Tests
         public void J14_WalkingIntoTheCratePushesIt_AKinematicBodyIsNotPushed()
         {
             using var game = Game.InGame();
-            var crate = Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None).Single(body => body.name == "Crate");
+            var crate = Object.FindObjectsByType<Rigidbody>(FindObjectsSortMode.None).Single(body => body.name == "Crate" && body.position.x > 8f);
             Place(new Vector3(8f, 0.05f, 0f), 90f);
             Assert.Contains("Crate at (11.00, 0.40, 0.00)", game.Do("set Player/Look 0 -10", "run 0.2", "set Player/Look 0 0", "view"));
             game.Do("set Player/Move 0 1", "run 1", "set Player/Move 0 0", "run 0.5");

@@ -1,10 +1,11 @@
 // The player prefab (Assets/Design/Prefabs/Player.prefab) that PurrNet's PlayerSpawner spawns for each player:
 // the network player with its motor, character controller, presentation, interactions, health and spectator view,
-// its ragdoll (bones under a physics root, dismemberment parts, a drag handle) that stands up again after a few seconds,
-// the first-person camera (pivot, motion node, camera) with the HUD canvas under it (emote wheel, interaction prompt,
-// slot bar), and the name plate.
+// its footsteps, heard when it sprints, its ragdoll (bones under a physics root, dismemberment parts, a drag handle)
+// that stands up again after a few seconds, the first-person camera (pivot, motion node, camera) with the HUD canvas
+// under it (emote wheel, interaction prompt, slot bar), and the name plate.
 using System.Linq;
 using Interaction;
+using Perception;
 using Physical;
 using Player;
 using TMPro;
@@ -69,6 +70,10 @@ namespace Design
                 .Set("spectator", spectator)
                 .Set("characterController", controller)
                 .Set("health", health);
+            var footsteps = ScriptableObject.CreateInstance<PerceptionEventType>();
+            footsteps.name = "Footsteps";
+            player.AddComponent<PerceptionStimulus>().Set("type", footsteps).Set("repeatFalloff", 0f);
+            player.AddComponent<MovementStimulusEmitter>().Set("minimumSpeed", 5f);
 
             var nameplate = BuildList.Node("Nameplate", player.transform, typeof(Transform), typeof(PlayerNameplateView));
             nameplate.transform.localPosition = new Vector3(0f, 2.15f, 0f);

@@ -32,6 +32,7 @@ namespace Design
             ItemsBay.Build();
             StationsBay.Build();
             CombatBay.Build();
+            NpcsBay.Build();
         }
     }
 }
