@@ -123,10 +123,10 @@ namespace Gameplay {
 
             NetworkIncident incident = UnityProxy.Instantiate(definition.Prefab, transform.position, transform.rotation);
             networkManager.Spawn(incident.gameObject);
+            incident.ServerStart(this, definition);
             active.Add(incident);
             activeCount.value = active.Count;
             cooldownUntil[definition] = Time.unscaledTime + definition.Cooldown;
-            incident.ServerStart(this, definition);
             return true;
         }
 

@@ -29,6 +29,7 @@ namespace Design
                 .Set("spawnPoints", spawnPoints);
             BuildList.Entrance("Yard", new Vector3(0f, 0.05f, -1.5f), Vector3.forward);
             MovementBay.Build();
+            RunSetup.Build();
         }
     }
 }
