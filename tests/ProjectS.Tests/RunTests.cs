@@ -38,12 +38,16 @@ namespace ProjectS.Tests
         public void J42_ObjectivesShowProgress_AndTheQuotaIsDecidedInTheEvaluation_CarryingTheExcess()
         {
             using var game = Game.InGame();
-            string screen = game.Do("click AddQuota", "click AddQuota", "click AddQuota", "run 2", "screen");
-            Assert.Contains("□ Hold the shift  40%", screen);
-            Assert.Contains("✓ Contribute 25  100%", screen);
+            var player = NetworkPlayer.LivePlayers.Single(p => p.IsLocalPlayer).transform;
+            player.SetPositionAndRotation(new Vector3(-9.6f, 0.05f, -2f), Quaternion.Euler(0f, -90f, 0f));
+            for (int i = 0; i < 3; i++) game.Do("hold Player/SecondaryInteract", "run 3.2", "release Player/SecondaryInteract", "run 1.2");
+            string screen = game.Screen();
+            Assert.Contains("□ Enable the safety  0%", screen);
             Assert.Contains("QUOTA  75 / 50", screen);
             Assert.Contains("□ Quota", screen);
-            screen = game.Do("run 7", "screen");
+            Assert.Contains("RESULT RUNNING", screen);
+            player.SetPositionAndRotation(new Vector3(-9.6f, 0.05f, 6f), Quaternion.Euler(0f, -90f, 0f));
+            screen = game.Do("run 0.2", "press Player/SecondaryInteract", "run 1", "screen");
             Assert.Contains("RESULT SUCCEEDED", screen);
             Assert.Contains("QUOTA 25/100", screen);
         }

@@ -1,27 +1,26 @@
 // The run of the gameplay scene (J41-J43): its RunDefinition asset (a timed shift with incidents, then a timed
 // evaluation of the quota), the ObjectiveController with the shift's objectives and the quota, the IncidentDirector
 // with the pulse incident, and the RunController created after them (scene objects spawn in creation order); the run
-// control buttons in the stations bay, facing its entrance; the run status and requirement boards on a canvas, with a
-// button that adds to the quota counter.
+// control buttons in the stations bay, facing its entrance; the run status and requirement boards on a canvas. The
+// shift asks for the stations bay's safety switch to be enabled; each completed Workable adds to the quota counter.
 using System.Collections.Generic;
 using Debugging;
 using Gameplay;
 using UnityEngine;
+using UnityEngine.Events;
 
 namespace Design
 {
     internal static class RunSetup
     {
-        internal static void Build()
+        internal static void Build(UnityEvent workCompleted, ObjectiveState safetyState)
         {
             var counter = new GameObject("QuotaCounter").AddComponent<ObjectiveCounter>().Set("displayName", "Quota");
-            var contribution = counter.gameObject.AddComponent<ObjectiveCounterContribution>().Set("counter", counter);
+            workCompleted.AddListener(counter.gameObject.AddComponent<ObjectiveCounterContribution>().Set("counter", counter).Add);
             var hold = new GameObject("HoldShift").AddComponent<TimerRequirement>()
                 .Set("mode", TimerRequirementMode.ElapsedAtLeast)
                 .Set("seconds", 10f);
-            var contribute = new GameObject("Contribute").AddComponent<CounterRequirement>()
-                .Set("counter", counter)
-                .Set("target", 25f);
+            var safety = new GameObject("Safety").AddComponent<ObjectStateRequirement>().Set("state", safetyState);
             var quota = new GameObject("Quota").AddComponent<QuotaRequirement>()
                 .Set("counter", counter)
                 .Set("periods", new List<QuotaPeriod>
@@ -34,7 +33,7 @@ namespace Design
             var objectives = new GameObject("Objectives").AddComponent<ObjectiveController>().Set("objectives", new List<Objective>
             {
                 Objective(hold, "hold-shift", "Hold the shift", "shift"),
-                Objective(contribute, "contribute", "Contribute 25", "shift"),
+                Objective(safety, "safety", "Enable the safety", "shift"),
                 Objective(quota, "quota", "Meet the quota", "evaluation")
             });
 
@@ -66,10 +65,9 @@ namespace Design
             requirements.gameObject.AddComponent<PrototypeRequirementBoard>().Set("run", run).Set("label", requirements).Set("rows", new List<PrototypeRequirementRow>
             {
                 new PrototypeRequirementRow { label = "Hold the shift 10 s", requirement = hold },
-                new PrototypeRequirementRow { label = "Contribute 25", requirement = contribute },
+                new PrototypeRequirementRow { label = "Safety enabled", requirement = safety },
                 new PrototypeRequirementRow { label = "Quota", requirement = quota }
             });
-            BuildList.Button("AddQuota", boards, "Quota +25").onClick.AddListener(contribution.Add);
         }
 
         private static Objective Objective(ObjectiveRequirement requirement, string id, string displayName, string group) =>
