@@ -66,7 +66,7 @@ namespace ProjectS.Tests
             game.Do("hold Player/SecondaryInteract", "run 2.2", "release Player/SecondaryInteract");
             Assert.True(workable.IsComplete);
             Assert.Contains("Complete", game.Screen());
-            game.Run(3.2);
+            game.Run(1.2);
             Assert.False(workable.IsComplete);
             Assert.Equal(0f, workable.Progress);
         }

@@ -13,7 +13,8 @@ namespace Design
 {
     internal static class StationsBay
     {
-        internal static void Build()
+        /// <summary>Builds the bay; returns the Workable's completion event and the safety switch's state, which the run reads.</summary>
+        internal static (UnityEvent workCompleted, ObjectiveState safety) Build()
         {
             BuildList.Entrance("Stations", new Vector3(-8f, 0.05f, 0f), -Vector3.right);
             Door("Door", -6f);
@@ -23,7 +24,7 @@ namespace Design
             ItemsBay.Item("Key", new Vector3(-10f, 0.04f, -4.8f), new Vector3(0.06f, 0.08f, 0.2f), ItemsBay.Definition("Key", CarryMode.Light, keyTag));
 
             var workable = BuildList.Prop("Workable", null, new Vector3(-11f, 1.4f, -2f), new Vector3(0.6f, 0.6f, 0.6f), typeof(Workable), typeof(WorkableDemoReset));
-            var reset = workable.GetComponent<WorkableDemoReset>().Set("workable", workable.GetComponent<Workable>()).Set("delay", 3f);
+            var reset = workable.GetComponent<WorkableDemoReset>().Set("workable", workable.GetComponent<Workable>());
             var completed = new UnityEvent();
             completed.AddListener(reset.ScheduleReset);
             workable.GetComponent<Workable>().Set("completedOnServer", completed);
@@ -41,6 +42,7 @@ namespace Design
 
             var safety = BuildList.Prop("SafetySwitch", null, new Vector3(-11f, 1.5f, 6f), new Vector3(0.2f, 0.3f, 0.3f), typeof(ObjectiveState), typeof(PrototypeStateToggleInteraction));
             safety.GetComponent<PrototypeStateToggleInteraction>().Set("state", safety.GetComponent<ObjectiveState>());
+            return (completed, safety.GetComponent<ObjectiveState>());
         }
 
         private static Door Door(string name, float z)
