@@ -14,7 +14,6 @@ namespace MetaVoiceChat
     public class MetaVc : MonoBehaviour
     {
         private const int SampleRate = 48000, FrameSamples = SampleRate / 50, MaxOpusPacket = 1275;
-        private const double FrameSeconds = 0.02;
 
         public MetaSerializableReactiveProperty<bool> isDeafened = new();
         public MetaSerializableReactiveProperty<bool> isInputMuted = new();
@@ -26,7 +25,6 @@ namespace MetaVoiceChat
         private IOpusDecoder decoder;
         private byte[] packet;
         private int nextIndex;
-        private double nextFrameTime;
         private int lastPlayedIndex = -1;
         private readonly float[] lastPlayedFrame = new float[FrameSamples];
         private float lastPlayedLevel;
@@ -42,7 +40,6 @@ namespace MetaVoiceChat
                 encoder = OpusCodecFactory.CreateEncoder(SampleRate, 1, OpusApplication.OPUS_APPLICATION_VOIP);
                 packet = new byte[Math.Clamp(maxDataBytesPerPacket, 1, MaxOpusPacket)];
                 nextIndex = 0;
-                nextFrameTime = Time.unscaledTimeAsDouble + FrameSeconds;
             }
             else
             {
@@ -60,17 +57,13 @@ namespace MetaVoiceChat
             provider = null;
         }
 
+        // Sends each frame the microphone has recorded since the last look.
         private void Update()
         {
             if (provider == null || !isLocalPlayer || !TryGetComponent(out VcMicAudioInput mic))
                 return;
-            for (int burst = 0; burst < 5 && Time.unscaledTimeAsDouble >= nextFrameTime; burst++)
-            {
-                SendFrame(nextIndex++, nextFrameTime, mic.ReadFrame(FrameSamples));
-                nextFrameTime += FrameSeconds;
-            }
-            if (Time.unscaledTimeAsDouble >= nextFrameTime)
-                nextFrameTime = Time.unscaledTimeAsDouble + FrameSeconds;
+            while (mic.ReadFrame(FrameSamples) is float[] samples)
+                SendFrame(nextIndex++, Time.unscaledTimeAsDouble, samples);
         }
 
         private void SendFrame(int index, double timestamp, float[] samples)

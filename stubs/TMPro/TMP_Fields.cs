@@ -41,12 +41,21 @@ namespace TMPro
 
     public class TMP_Dropdown : Selectable
     {
-        [SerializeField] List<string> m_Options = new();
+        [Serializable]
+        public class OptionData
+        {
+            [SerializeField] string m_Text;
+            public OptionData(string text) { m_Text = text; }
+            public string text { get => m_Text; set => m_Text = value; }
+        }
+
+        [SerializeField] List<OptionData> m_Options = new();
         [SerializeField] int m_Value;
 
+        public List<OptionData> options { get => m_Options; set => m_Options = value; }
         public int value { get => m_Value; set => m_Value = Mathf.Clamp(value, 0, Math.Max(0, m_Options.Count - 1)); }
 
         public void ClearOptions() => m_Options.Clear();
-        public void AddOptions(List<string> options) => m_Options.AddRange(options);
+        public void AddOptions(List<string> options) => m_Options.AddRange(options.ConvertAll(text => new OptionData(text)));
     }
 }

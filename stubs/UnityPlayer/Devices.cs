@@ -36,10 +36,13 @@ namespace UnityPlayer
                 case "hold": Hold(argument, true); break;
                 case "release": Hold(argument, false); break;
                 case "set": Set(argument); break;
+                case "slide": Slide(argument); break;
+                case "choose": Choose(argument); break;
+                case "mic": Mic(argument); break;
                 case "screen": Screen(); break;
                 case "view": View(); break;
                 case "quit": return -1;
-                default: output.WriteLine($"Unknown command '{words[0]}'. Commands: run, click, type, press, hold, release, set, screen, view, quit."); break;
+                default: output.WriteLine($"Unknown command '{words[0]}'. Commands: run, click, type, press, hold, release, set, slide, choose, mic, screen, view, quit."); break;
             }
             return 0;
         }
@@ -58,11 +61,48 @@ namespace UnityPlayer
 
         void Click(string name)
         {
-            Button button = Active<Button>().FirstOrDefault(b => Name(b) == name)
-                ?? Active<Button>().FirstOrDefault(b => Label(b)?.StartsWith(name, StringComparison.OrdinalIgnoreCase) == true);
+            Selectable[] clickable = Active<Selectable>().Where(s => s is Button || s is Toggle).ToArray();
+            Selectable button = clickable.FirstOrDefault(b => Name(b) == name)
+                ?? clickable.FirstOrDefault(b => Label(b)?.StartsWith(name, StringComparison.OrdinalIgnoreCase) == true);
             if (!button) { output.WriteLine($"No button '{name}' on the screen."); return; }
             if (!button.IsInteractable()) { output.WriteLine($"Button '{name}' is disabled."); return; }
-            button.OnPointerClick(new PointerEventData(EventSystem.current));
+            ((IPointerClickHandler)button).OnPointerClick(new PointerEventData(EventSystem.current));
+        }
+
+        /// <summary>A control that is on the screen and can be used, by name (or the message why not).</summary>
+        T Control<T>(string name, string kind) where T : Selectable
+        {
+            T control = Active<T>().FirstOrDefault(c => Name(c) == name);
+            if (!control) output.WriteLine($"No {kind} '{name}' on the screen.");
+            else if (!control.IsInteractable()) output.WriteLine($"{char.ToUpper(kind[0]) + kind[1..]} '{name}' is disabled.");
+            else return control;
+            return null;
+        }
+
+        void Slide(string argument)
+        {
+            string[] parts = argument.Split(' ', 2);
+            if (parts.Length < 2 || !float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float value)) { output.WriteLine("slide NAME VALUE"); return; }
+            if (Control<Slider>(parts[0], "slider") is Slider slider) slider.value = value;
+        }
+
+        void Choose(string argument)
+        {
+            string[] parts = argument.Split(' ', 2);
+            if (Control<TMP_Dropdown>(parts[0], "dropdown") is not TMP_Dropdown dropdown) return;
+            string option = parts.Length > 1 ? parts[1] : "";
+            int index = dropdown.options.FindIndex(o => o.text == option);
+            if (index < 0) index = dropdown.options.FindIndex(o => o.text.StartsWith(option, StringComparison.OrdinalIgnoreCase));
+            if (index < 0) output.WriteLine($"No option '{option}' in '{parts[0]}'.");
+            else dropdown.value = index;
+        }
+
+        /// <summary>A tone of HZ at AMPLITUDE (1 is full scale) reaching the microphone for SECONDS, as a voice would.</summary>
+        void Mic(string argument)
+        {
+            float[] v = argument.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(w => float.Parse(w, CultureInfo.InvariantCulture)).ToArray();
+            if (v.Length < 3) { output.WriteLine("mic HZ AMPLITUDE SECONDS"); return; }
+            Microphone.Feed(t => v[1] * (float)Math.Sin(2 * Math.PI * v[0] * t), v[2]);
         }
 
         void Type(string argument)
@@ -93,9 +133,9 @@ namespace UnityPlayer
             if (InputDeviceState.Set(parts[0], new Vector2(x, y)) == 0) output.WriteLine($"No input action '{parts[0]}'.");
         }
 
-        static string Label(Button button) => button.GetComponentsInChildren<TMP_Text>().FirstOrDefault()?.text;
+        static string Label(Selectable button) => button.GetComponentsInChildren<TMP_Text>().FirstOrDefault()?.text;
 
-        /// <summary>Prints what the screen shows: per canvas, each text, input field and button that is active, then the
+        /// <summary>Prints what the screen shows: per canvas, each text, input field, button, toggle, slider and dropdown that is active, then the
         /// world-space texts in front of the camera.</summary>
         void Screen()
         {
@@ -126,6 +166,12 @@ namespace UnityPlayer
                 }
                 else if (child.TryGetComponent(out TMP_InputField field))
                     output.WriteLine($"  {Name(field)}: [{field.text}]{(field.IsInteractable() ? "" : " (disabled)")}");
+                else if (child.TryGetComponent(out Toggle toggle))
+                    output.WriteLine($"  <{Name(toggle)}> {string.Concat(toggle.GetComponentsInChildren<TMP_Text>().Select(t => t.text + " "))}{(toggle.isOn ? "on" : "off")}{Disabled(toggle)}");
+                else if (child.TryGetComponent(out Slider slider))
+                    output.WriteLine(FormattableString.Invariant($"  {Name(slider)}: {slider.value:0.##} ({slider.minValue:0.##} to {slider.maxValue:0.##}){Disabled(slider)}"));
+                else if (child.TryGetComponent(out TMP_Dropdown dropdown))
+                    output.WriteLine($"  {Name(dropdown)}: {(dropdown.value < dropdown.options.Count ? dropdown.options[dropdown.value].text : "")} [{string.Join(" | ", dropdown.options.Select(o => o.text))}]{Disabled(dropdown)}");
                 else
                 {
                     if (child.TryGetComponent(out TMP_Text text) && text.enabled && text.text.Length > 0) output.WriteLine($"  {Name(text)}: {text.text}");
@@ -133,6 +179,8 @@ namespace UnityPlayer
                 }
             }
         }
+
+        static string Disabled(Selectable control) => control.IsInteractable() ? "" : " (disabled)";
     
         const float VerticalFieldOfView = 60f, Aspect = 16f / 9f;
 

@@ -15,6 +15,7 @@ namespace Design
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         private static void Register()
         {
+            actions = null; // each boot reads the input actions afresh, as a new player process would
             BuildSettings.AddScene("Menu", MenuScene.Build);
             BuildSettings.AddScene("SharedPrototypeShowcase", SharedPrototypeShowcaseScene.Build);
             BuildSettings.AddResource("RunHud", RunHudAsset.Build);

@@ -1,8 +1,9 @@
 // The pause menu (Assets/Design/Resources/PauseMenu.prefab) that PauseMenuView loads into each gameplay scene:
-// a popup with the voice settings, Resume and Return.
+// a popup with the voice settings (sliders in the voice settings' ranges), Resume and Return.
 using Debugging;
 using UnityEngine;
 using UnityEngine.UI;
+using Voice;
 
 namespace Design
 {
@@ -13,6 +14,13 @@ namespace Design
             var canvas = BuildList.Node("PauseMenu", null, typeof(RectTransform), typeof(Canvas)).transform;
             var popup = BuildList.Node("Popup", canvas).transform;
             T Control<T>(string name) where T : Component => BuildList.Node(name, popup, typeof(RectTransform), typeof(T)).GetComponent<T>();
+            Slider Range(string name, float min, float max)
+            {
+                var slider = Control<Slider>(name);
+                slider.minValue = min;
+                slider.maxValue = max;
+                return slider;
+            }
             return canvas.gameObject.AddComponent<PauseMenuView>()
                 .Set("popupRoot", popup.gameObject)
                 .Set("muteToggle", Control<Toggle>("Mute"))
@@ -21,9 +29,9 @@ namespace Design
                 .Set("transmissionValue", BuildList.Text("TransmissionValue", popup))
                 .Set("inputDeviceButton", BuildList.Button("InputDevice", popup))
                 .Set("inputDeviceValue", BuildList.Text("InputDeviceValue", popup))
-                .Set("microphoneVolumeSlider", Control<Slider>("MicrophoneVolume"))
+                .Set("microphoneVolumeSlider", Range("MicrophoneVolume", 0f, 2f))
                 .Set("microphoneVolumeValue", BuildList.Text("MicrophoneVolumeValue", popup))
-                .Set("sensitivitySlider", Control<Slider>("Sensitivity"))
+                .Set("sensitivitySlider", Range("Sensitivity", VoiceActivityInputFilter.MinimumLevelDb, VoiceActivityInputFilter.MaximumLevelDb))
                 .Set("sensitivityValue", BuildList.Text("SensitivityValue", popup))
                 .Set("sensitivityMeterFill", Control<Image>("SensitivityMeter"))
                 .Set("resumeButton", BuildList.Button("Resume", popup))

@@ -1,13 +1,17 @@
 // The player prefab (Assets/Design/Prefabs/Player.prefab) that PurrNet's PlayerSpawner spawns for each player:
 // the network player with its motor, character controller, presentation, interactions, health and spectator view,
-// the first-person camera (pivot, motion node, camera) with the HUD canvas under it, and the name plate.
+// the first-person camera (pivot, motion node, camera) with the HUD canvas under it, the name plate, and voice chat
+// (MetaVc with the microphone input, the activity filter and PurrNet's voice provider) on the root.
 using System.Linq;
 using Interaction;
+using MetaVoiceChat;
+using MetaVoiceChat.Input.Mic;
 using Physical;
 using Player;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using Voice;
 
 namespace Design
 {
@@ -60,6 +64,10 @@ namespace Design
             var nameplate = BuildList.Node("Nameplate", player.transform, typeof(Transform), typeof(PlayerNameplateView));
             nameplate.transform.localPosition = new Vector3(0f, 2.15f, 0f);
             BuildList.Node("Label", nameplate.transform, typeof(RectTransform), typeof(TextMeshPro));
+
+            player.AddComponent<VcMicAudioInput>();
+            player.AddComponent<VoiceActivityInputFilter>().Set("metaVc", player.AddComponent<MetaVc>());
+            player.AddComponent<PurrNetVoiceProvider>();
             return player;
         }
 

@@ -1,5 +1,6 @@
 // The gameplay scene (Assets/Design/Scenes/SharedPrototypeShowcase.unity): ground, the yard where the players spawn
-// (four spawn points facing +z) with PurrNet's player spawner, and the bays of ../shared/SCENE.md, one file a bay.
+// (four spawn points facing +z) with PurrNet's player spawner, the bays of ../shared/SCENE.md, one file a bay, and the
+// debug panels.
 using System.Collections.Generic;
 using System.Linq;
 using Creator;
@@ -29,6 +30,7 @@ namespace Design
                 .Set("spawnPoints", spawnPoints);
             BuildList.Entrance("Yard", new Vector3(0f, 0.05f, -1.5f), Vector3.forward);
             MovementBay.Build();
+            DebugPanels.Build();
         }
     }
 }

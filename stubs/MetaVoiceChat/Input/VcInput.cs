@@ -23,7 +23,7 @@ namespace MetaVoiceChat.Input.Mic
 
         public void SetSelectedDevice(string device) => selectedDevice = device ?? string.Empty;
 
-        // The next frame of samples recorded from the selected device (silence when it cannot record).
+        // The next frame of samples recorded from the selected device, once the microphone has recorded all of it (else null).
         internal float[] ReadFrame(int samples)
         {
             if (recordingDevice != selectedDevice)
@@ -33,8 +33,8 @@ namespace MetaVoiceChat.Input.Mic
                 clip = Microphone.Start(recordingDevice, true, 1, Frequency);
                 readPosition = Microphone.GetPosition(recordingDevice);
             }
+            if (!clip || (Microphone.GetPosition(recordingDevice) - readPosition + clip.samples) % clip.samples < samples) return null;
             var frame = new float[samples];
-            if (!clip) return frame;
             clip.GetData(frame, readPosition);
             readPosition = (readPosition + samples) % clip.samples;
             return frame;

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine.AudioSource, AudioClip and Microphone (Unity audio module): clips hold their samples,
 // sources keep what is set and their play state; the microphone stand-in records into a looping clip as the clock runs,
-// silence unless samples are fed to it.
+// silence unless a sound is fed to it.
 using System;
 using System.Collections.Generic;
 
@@ -56,7 +56,10 @@ namespace UnityEngine
         sealed class Recording { public AudioClip clip; public bool loop; public double startedAt; public long written; }
 
         static readonly Dictionary<string, Recording> recordings = new();
-        static readonly Queue<float> fed = new();
+        static Func<double, float> sound;
+        static double soundFrom, soundUntil;
+
+        static Microphone() => Engine.shutdown += () => sound = null;
 
         public static string[] devices => new[] { Device };
 
@@ -79,10 +82,13 @@ namespace UnityEngine
             return (int)(r.written % r.clip.samples);
         }
 
-        // Samples for the capture, taken in order as real time passes (the player's devices feed them).
-        internal static void Feed(IEnumerable<float> samples)
+        /// <summary>Stand-in only (not Unity API): a sound reaching the microphone from now for that many seconds, its sample
+        /// at each time (seconds on the clock); the player's devices feed it.</summary>
+        public static void Feed(Func<double, float> signal, double seconds)
         {
-            foreach (float s in samples) fed.Enqueue(s);
+            sound = signal;
+            soundFrom = Now;
+            soundUntil = Now + seconds;
         }
 
         // Writes the samples captured since the last look into the recording's clip.
@@ -95,13 +101,14 @@ namespace UnityEngine
                 if (!r.loop) due = Math.Min(due, clip.samples);
                 var chunk = new float[Math.Min(due - r.written, clip.samples)];
                 if (chunk.Length <= 0) return;
-                for (int i = 0; i < chunk.Length; i++) chunk[i] = fed.Count > 0 ? fed.Dequeue() : 0f;
+                for (int i = 0; i < chunk.Length; i++) chunk[i] = Heard(r.startedAt + (double)(due - chunk.Length + i) / clip.frequency);
                 clip.SetData(chunk, (int)((due - chunk.Length) % clip.samples));
                 r.written = due;
                 return;
             }
         }
 
+        static float Heard(double time) => sound != null && time >= soundFrom && time < soundUntil ? sound(time) : 0f;
         static string Key(string deviceName) => string.IsNullOrEmpty(deviceName) || deviceName == Device ? Device : null;
         static double Now => Time.realtimeSinceStartupAsDouble;
     }

@@ -1,0 +1,103 @@
+using System;
+using System.Linq;
+using MetaVoiceChat;
+using MetaVoiceChat.NetProviders;
+using Player;
+using Voice;
+using Xunit;
+
+namespace ProjectS.Tests
+{
+    public class VoiceHudTests
+    {
+        static NetworkPlayer Local => NetworkPlayer.LivePlayers.Single(p => p.IsLocalPlayer);
+
+        /// <summary>Counts the encoded frames MetaVc hands on, then hands them to the player's own provider.</summary>
+        sealed class CountingProvider : INetProvider
+        {
+            public INetProvider inner;
+            public int frames;
+            public bool IsLocalPlayerDeafened => inner.IsLocalPlayerDeafened;
+            public void RelayFrame(int index, double timestamp, ReadOnlySpan<byte> data)
+            {
+                if (data.Length > 0) frames++;
+                inner.RelayFrame(index, timestamp, data);
+            }
+        }
+
+        [Fact]
+        public void J47_PushToTalkSendsTheVoiceAndMarksTheSpeaker_OpenMicOpensByVoiceActivityOnly()
+        {
+            using var game = Game.InGame("type Username Alice");
+            var relay = new CountingProvider { inner = Local.GetComponent<PurrNetVoiceProvider>() };
+            Local.GetComponent<MetaVc>().StartClient(relay, true, 1000);
+
+            string held = game.Do("hold Player/PushToTalk", "mic 220 0.5 1", "run 0.5", "screen");
+            Assert.Contains("RosterText: ● Alice", held);
+            Assert.Contains("Alice | LOCAL | SPEAKING", held);
+            Assert.InRange(relay.frames, 24, 30);
+            string released = game.Do("release Player/PushToTalk", "run 0.5", "screen");
+            Assert.Contains("RosterText: ○ Alice", released);
+            Assert.Contains("Alice | LOCAL | quiet", released);
+            int sent = relay.frames;
+            Assert.Contains("Alice | LOCAL | quiet", game.Do("mic 220 0.5 1", "run 0.5", "screen"));
+            Assert.Equal(sent, relay.frames);
+
+            game.Do("press Escape", "click Transmission", "click Resume", "run 0.2");
+            Assert.Contains("Alice | LOCAL | SPEAKING", game.Do("mic 220 0.5 1", "run 0.5", "screen"));
+            Assert.Contains("Alice | LOCAL | quiet", game.Do("run 1", "mic 220 0.005 1", "run 0.5", "screen"));
+        }
+
+        [Fact]
+        public void J48_ThePauseMenuChangesTheVoiceSettings_KeptAfterARestart_AndReturnLeavesToTheMenu()
+        {
+            using var game = Game.InGame();
+            Assert.DoesNotContain("<Resume>", game.Screen());
+            string open = game.Do("press Escape", "screen");
+            Assert.Contains("TransmissionValue: Push to talk", open);
+            Assert.Contains("Sensitivity: -45 (-60 to 0)", open);
+            game.Do("click Transmission", "click InputDevice", "slide MicrophoneVolume 1.5", "slide Sensitivity -30");
+            Assert.DoesNotContain("<Resume>", game.Do("click Resume", "screen"));
+
+            using var restarted = game.Restart();
+            restarted.Do("run 0.5", "click Solo", "run 1", "click Start", "run 2");
+            string kept = restarted.Do("press Escape", "screen");
+            Assert.Contains("TransmissionValue: Open microphone", kept);
+            Assert.Contains("InputDeviceValue: Stand-in Microphone", kept);
+            Assert.Contains("MicrophoneVolume: 1.5 (0 to 2)", kept);
+            Assert.Contains("SensitivityValue: -30 dB", kept);
+            Assert.Contains("--- screen: Menu ---", restarted.Do("click Return", "run 2", "screen"));
+        }
+
+        [Fact]
+        public void J49_TheRunHudRosterListsThePlayers_NotASpectator()
+        {
+            using (var game = Game.InGame("type Username Alice"))
+                Assert.Contains("RosterText: ○ Alice", game.Screen());
+            using (var game = Game.InGame("type Username Alice", "click Spectator"))
+                Assert.DoesNotContain("RosterText", game.Screen());
+        }
+
+        [Fact]
+        public void J51_TheMetricsOverlayShowsTheNetwork_AndF3HidesAndShowsIt()
+        {
+            using var game = Game.InGame();
+            string shown = game.Screen();
+            Assert.Contains("Metrics: FPS 6", shown);
+            Assert.Contains("RTT 0ms   tick 30Hz   host", shown);
+            Assert.Contains("players 1/4   spectators 0   InGame", shown);
+            Assert.DoesNotContain("Metrics:", game.Do("press F3", "run 0.3", "screen"));
+            Assert.Contains("Metrics: FPS", game.Do("press F3", "run 0.3", "screen"));
+        }
+
+        [Fact]
+        public void J52_TheDiagnosticsAndTheGuideAreOnTheScreen()
+        {
+            using var game = Game.InGame("type Username Alice");
+            string screen = game.Screen();
+            Assert.Contains("Session: Solo | InGame | 1 player(s)\nAlice | LOCAL | quiet", screen);
+            Assert.Contains("Voice  [V / Left Shoulder] — hold to speak in Push-to-Talk mode", screen);
+            Assert.Contains("Jump  [Space / Gamepad button]", screen);
+        }
+    }
+}
