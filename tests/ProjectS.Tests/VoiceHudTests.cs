@@ -70,12 +70,42 @@ namespace ProjectS.Tests
         }
 
         [Fact]
-        public void J49_TheRunHudRosterListsThePlayers_NotASpectator()
+        public void J49_TheRunHudShowsPhaseTimerObjectivesQuotaWarningsAndTheRoster_NotASpectator()
         {
             using (var game = Game.InGame("type Username Alice"))
-                Assert.Contains("RosterText: ○ Alice", game.Screen());
+            {
+                string screen = game.Do("run 2.5", "screen");
+                Assert.Contains("Phase: DAY 1  •  SHIFT", screen);
+                Assert.Contains("Timer: 00:2", screen);
+                Assert.Contains("ObjectivesText: □ Hold the shift  4", screen);
+                Assert.Contains("QuotaText: QUOTA  0 / 50", screen);
+                Assert.Contains("WarningText: ! PULSE !", screen);
+                Assert.Contains("RosterText: ○ Alice", screen);
+            }
             using (var game = Game.InGame("type Username Alice", "click Spectator"))
                 Assert.DoesNotContain("RosterText", game.Screen());
+        }
+
+        [Fact]
+        public void J50_F1OpensTheHostPanel_WhoseActionsChangeTheRunSpawnAndTeleport()
+        {
+            using var game = Game.InGame();
+            Assert.DoesNotContain("<StartRun>", game.Screen());
+            Assert.Contains("ActionStatus: Applied: Host debug authority ready.", game.Do("press F1", "run 0.3", "screen"));
+            var run = UnityEngine.Object.FindFirstObjectByType<Gameplay.RunController>();
+            Assert.Contains("Applied: Phase advanced", game.Do("click AdvancePhase", "run 0.5", "screen"));
+            Assert.Equal(Gameplay.RunState.Failed, run.State);
+            Assert.Contains("Unavailable: Start the run first.", game.Do("click ResetRun", "click AdvancePhase", "screen"));
+            game.Do("click StartRun", "type QuotaValue 60", "click SetQuota", "run 0.3");
+            Assert.Contains("QuotaText: QUOTA  60 / 50", game.Screen());
+            Assert.Contains("Unavailable: Enter a valid quota value.", game.Do("type QuotaValue abc", "click SetQuota", "screen"));
+            Assert.Contains("Applied: Triggered Pulse", game.Do("click TriggerSelectedIncident", "screen"));
+            Assert.Contains("Applied: Stopped all incidents", game.Do("click StopAllIncidents", "screen"));
+
+            game.Do("choose TeleportPoint Stations", "click TeleportSelectedPlayer", "run 0.3");
+            Assert.Contains("--- view: camera at (-8.00, 1.60, 0.00) facing (-1.00, 0.00, 0.00) ---", game.Do("view"));
+            Assert.Contains("Applied: Spawned Wrench", game.Do("click SpawnSelected", "screen"));
+            Assert.Equal(2, UnityEngine.Object.FindObjectsByType<Physical.PhysicalItem>(UnityEngine.FindObjectsSortMode.None).Count(item => item.name.StartsWith("Wrench")));
         }
 
         [Fact]

@@ -20,6 +20,7 @@ namespace Design
             BuildSettings.AddScene("SharedPrototypeShowcase", SharedPrototypeShowcaseScene.Build);
             BuildSettings.AddResource("RunHud", RunHudAsset.Build);
             BuildSettings.AddResource("PauseMenu", PauseMenuAsset.Build);
+            BuildSettings.AddResource("PrototypeDebugSpawnCatalog", DebugSpawnCatalogAsset.Build);
         }
 
         private static InputActionAsset actions;

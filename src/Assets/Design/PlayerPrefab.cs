@@ -1,7 +1,8 @@
 // The player prefab (Assets/Design/Prefabs/Player.prefab) that PurrNet's PlayerSpawner spawns for each player:
 // the network player with its motor, character controller, presentation, interactions, health and spectator view,
-// the first-person camera (pivot, motion node, camera) with the HUD canvas under it, the name plate, and voice chat
-// (MetaVc with the microphone input, the activity filter and PurrNet's voice provider) on the root.
+// the first-person camera (pivot, motion node, camera) with the HUD canvas under it (emote wheel, interaction prompt,
+// slot bar), the name plate, and voice chat (MetaVc with the microphone input, the activity filter and PurrNet's voice
+// provider) on the root.
 using System.Linq;
 using Interaction;
 using MetaVoiceChat;
@@ -50,6 +51,7 @@ namespace Design
 
             var hud = BuildList.Node("Hud", camera.transform, typeof(RectTransform), typeof(Canvas));
             EmoteWheel(hud.transform);
+            InteractionHud(hud.transform);
 
             player.AddComponent<NetworkPlayer>()
                 .Set("motor", motor)
@@ -69,6 +71,17 @@ namespace Design
             player.AddComponent<VoiceActivityInputFilter>().Set("metaVc", player.AddComponent<MetaVc>());
             player.AddComponent<PurrNetVoiceProvider>();
             return player;
+        }
+
+        private static void InteractionHud(Transform hud)
+        {
+            var prompt = BuildList.Node("InteractionPrompt", hud, typeof(RectTransform), typeof(InteractionPromptView));
+            var progress = BuildList.Node("Progress", prompt.transform);
+            prompt.GetComponent<InteractionPromptView>()
+                .Set("promptLabel", BuildList.Text("Prompt", prompt.transform))
+                .Set("contextLabel", BuildList.Text("Context", prompt.transform))
+                .Set("progressFill", BuildList.Node("Fill", progress.transform, typeof(RectTransform), typeof(Image)).GetComponent<Image>());
+            BuildList.Node("InventoryBar", hud, typeof(RectTransform), typeof(InventoryHudView));
         }
 
         private static void EmoteWheel(Transform hud)
