@@ -15,10 +15,12 @@ namespace Design
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.SubsystemRegistration)]
         private static void Register()
         {
+            actions = null; // each boot reads the input actions afresh, as a new player process would
             BuildSettings.AddScene("Menu", MenuScene.Build);
             BuildSettings.AddScene("SharedPrototypeShowcase", SharedPrototypeShowcaseScene.Build);
             BuildSettings.AddResource("RunHud", RunHudAsset.Build);
             BuildSettings.AddResource("PauseMenu", PauseMenuAsset.Build);
+            BuildSettings.AddResource("PrototypeDebugSpawnCatalog", DebugSpawnCatalogAsset.Build);
         }
 
         private static InputActionAsset actions;

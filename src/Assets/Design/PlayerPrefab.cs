@@ -2,15 +2,19 @@
 // the network player with its motor, character controller, presentation, interactions, health and spectator view,
 // its footsteps, heard when it sprints, its ragdoll (bones under a physics root, dismemberment parts, a drag handle)
 // that stands up again after a few seconds, the first-person camera (pivot, motion node, camera) with the HUD canvas
-// under it (emote wheel, interaction prompt, slot bar), and the name plate.
+// under it (emote wheel, interaction prompt, slot bar), the name plate, and voice chat (MetaVc with the microphone
+// input, the activity filter and PurrNet's voice provider) on the root.
 using System.Linq;
 using Interaction;
+using MetaVoiceChat;
+using MetaVoiceChat.Input.Mic;
 using Perception;
 using Physical;
 using Player;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
+using Voice;
 
 namespace Design
 {
@@ -78,6 +82,10 @@ namespace Design
             var nameplate = BuildList.Node("Nameplate", player.transform, typeof(Transform), typeof(PlayerNameplateView));
             nameplate.transform.localPosition = new Vector3(0f, 2.15f, 0f);
             BuildList.Node("Label", nameplate.transform, typeof(RectTransform), typeof(TextMeshPro));
+
+            player.AddComponent<VcMicAudioInput>();
+            player.AddComponent<VoiceActivityInputFilter>().Set("metaVc", player.AddComponent<MetaVc>());
+            player.AddComponent<PurrNetVoiceProvider>();
             return player;
         }
 
