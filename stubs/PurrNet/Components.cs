@@ -1,5 +1,7 @@
 // Stand-in for PurrNet's UnityProxy and its transform / rigidbody / bones sync components (PurrNet networking
-// library): the components keep what is set on them and move their own body; poses are not sent between processes.
+// library): the components keep what is set on them and move their own body. The side with authority over a
+// NetworkTransform (its owner, or the server when it has none) sends its pose, with a rigidbody's velocity, to the
+// others once a tick when it has moved or is forced to (NetworkManager.Remote.cs); the others take it as it comes.
 using UnityEngine;
 
 namespace PurrNet
@@ -19,8 +21,27 @@ namespace PurrNet
     {
         internal float forceSyncUntil = -1f;
         internal bool syncRequested;
+        Vector3 sentPosition;
+        Quaternion sentRotation;
+        bool sent;
 
         public void ForceSync() => syncRequested = true;
+
+        internal bool TakePoseToSend(out Vector3 position, out Quaternion rotation, out Vector3 velocity)
+        {
+            transform.GetPositionAndRotation(out position, out rotation);
+            velocity = TryGetComponent(out Rigidbody rb) && this is NetworkRigidbody ? rb.linearVelocity : Vector3.zero;
+            if (sent && !syncRequested && Time.time >= forceSyncUntil && position == sentPosition && rotation.Equals(sentRotation)) return false;
+            (sent, syncRequested, sentPosition, sentRotation) = (true, false, position, rotation);
+            return true;
+        }
+
+        internal void ApplyPose(Vector3 position, Quaternion rotation, Vector3 velocity)
+        {
+            (sent, sentPosition, sentRotation) = (true, position, rotation);
+            transform.SetPositionAndRotation(position, rotation);
+            if (this is NetworkRigidbody && TryGetComponent(out Rigidbody rb) && !rb.isKinematic) rb.linearVelocity = velocity;
+        }
     }
 
     public sealed class NetworkRigidbody : NetworkTransform

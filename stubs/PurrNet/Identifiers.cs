@@ -1,5 +1,5 @@
-// Stand-in for PurrNet's player ids, RPC info and RPC attributes (PurrNet networking library). RPC methods are not
-// woven here: calling one runs its body where it is called, so a default RPCInfo's sender is the local player.
+// Stand-in for PurrNet's player ids, RPC info and RPC attributes (PurrNet networking library). The weaver's stand-in
+// (stubs/Weaver) hands the call of each RPC method to NetworkManager.Rpcs.cs, which fills in its RPCInfo's sender.
 using System;
 using PurrNet.Transports;
 using UnityEngine.Scripting;
@@ -23,12 +23,7 @@ namespace PurrNet
 
     public struct RPCInfo
     {
-        PlayerID? _sender;
-        public PlayerID sender
-        {
-            get => _sender ?? (NetworkManager.main ? NetworkManager.main.localPlayer : default);
-            set => _sender = value;
-        }
+        public PlayerID sender;
     }
 
     public struct RPCPacket

@@ -1,5 +1,7 @@
-// Stand-in for PurrNet.Modules (PurrNet networking library): the tick clock, network scene loading (the server's loads
-// are sent to its remote clients, which load the same scene) and the player registry that a running NetworkManager owns.
+// Stand-in for PurrNet.Modules (PurrNet networking library): the tick clock (a remote client's synced tick follows the
+// server's, from the server's answers to its pings, which also measure its round trip), network scene loading (the
+// server's loads are sent to its remote clients, which load the same scene) and the player registry that a running
+// NetworkManager owns.
 using System;
 using System.Collections.Generic;
 using PurrNet.Transports;
@@ -10,7 +12,7 @@ namespace PurrNet.Modules
 {
     public sealed class TickManager
     {
-        double accumulated;
+        double accumulated, serverOffset;
 
         internal TickManager(int tickRate) { this.tickRate = Math.Max(1, tickRate); }
 
@@ -18,8 +20,15 @@ namespace PurrNet.Modules
         public float tickDelta => 1f / tickRate;
         public double tickDeltaDouble => 1d / tickRate;
         public uint localTick { get; private set; }
-        public double syncedPreciseTick => localTick + accumulated / tickDeltaDouble;
-        public double rtt { get; internal set; }
+        public double syncedPreciseTick => localTick + accumulated / tickDeltaDouble + serverOffset;
+        public double rtt { get; private set; }
+
+        // The server's precise tick when it answered a ping sent roundTrip seconds ago: half the trip later here.
+        internal void Follow(double serverPreciseTick, double roundTrip)
+        {
+            rtt = roundTrip;
+            serverOffset = serverPreciseTick + roundTrip / 2 / tickDeltaDouble - (localTick + accumulated / tickDeltaDouble);
+        }
 
         internal void Advance(double seconds)
         {

@@ -2,6 +2,7 @@
 // ownership state set by the NetworkManager, with the OnSpawned / OnDespawned / OnOwnerChanged hooks it calls. Before
 // its first spawn an identity runs its generated `__X_CodeGen_Initialize` methods, which register its SyncVars. Its
 // modules are its NetworkModule fields in declaration order (base classes first), which is how the network names them.
+// A woven RPC method hands its call to CallRpc (NetworkManager.Rpcs.cs).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -40,6 +41,14 @@ namespace PurrNet
 
         public virtual void OnReceivedRpc(int id, RPCPacket packet, RPCInfo info, bool asServer)
             => Debug.LogError($"{GetType().Name} on '{name}' has no handler for RPC {id}.");
+
+        // Called by the woven body of an RPC method (stubs/Weaver) with the method that keeps its body and the arguments.
+        public void CallRpc(RuntimeMethodHandle method, object[] args)
+        {
+            RpcMethod rpc = RpcMethod.Of(method);
+            if (isSpawned && networkManager) networkManager.CallRpc(this, rpc, args);
+            else Debug.LogWarning($"{rpc.name} was called on '{name}', which is not spawned: ignored.");
+        }
 
         public void RegisterModuleInternal(string moduleName, string type, NetworkModule module, bool isNetworkIdentity)
         {
@@ -144,11 +153,12 @@ namespace PurrNet
 
         internal abstract void WriteValue(Packing.BitPacker packer);
         internal abstract void ReadValue(Packing.BitPacker packer);
+        public virtual bool ownerAuth => false;
 
-        // The server and an identity's owner may change its values; other clients may not.
+        // The server may change its values, and so may an identity's owner where the module is owner-authorised.
         internal bool CanWrite()
         {
-            if (!parent || !parent.isSpawned || parent.isServer || parent.isOwner) return true;
+            if (!parent || !parent.isSpawned || parent.isServer || ownerAuth && parent.isOwner) return true;
             Debug.LogWarning($"A client cannot change {parent.GetType().Name}.{name} on '{parent.name}', which it does not own: ignored.");
             return false;
         }

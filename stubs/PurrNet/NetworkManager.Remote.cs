@@ -1,8 +1,10 @@
 // Stand-in for PurrNet.NetworkManager's remote side (PurrNet networking library): what a server and its clients in
-// other processes tell each other over the UDPTransport. A client sends its authentication payload, and writes to
-// SyncVars of identities it owns; the server answers with the player id (or a farewell carrying the denial), and
-// sends players joining and leaving, its scene loads, spawns, despawns, owners and SyncVar values. A client handles
-// them in order; a spawn for a scene it is still loading waits (and what follows it) until that scene has loaded.
+// other processes tell each other over the UDPTransport. A client sends its authentication payload, its RPC calls
+// (NetworkManager.Rpcs.cs), the poses it has authority over, writes to owner-authorised SyncVars of identities it owns,
+// and a ping twice a second; the server answers with the player id (or a farewell carrying the denial), and sends
+// players joining and leaving, its scene loads, spawns, despawns, owners, SyncVar values, RPC calls, poses, and a pong
+// with its tick, which the client's TickManager follows. A client handles them in order; a spawn for a scene it is
+// still loading waits (and what follows it) until that scene has loaded. A pong is handled when it arrives.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,8 +19,9 @@ namespace PurrNet
 {
     public sealed partial class NetworkManager
     {
-        enum ToServer : byte { Authenticate = 1, Write }
-        enum ToClient : byte { Accepted = 10, Joined, Left, Scene, Spawn, Despawn, Value, Owner }
+        enum ToServer : byte { Authenticate = 1, Write, Rpc, Pose, Ping }
+        enum ToClient : byte { Accepted = 10, Joined, Left, Scene, Spawn, Despawn, Value, Owner, Rpc, Pose, Pong }
+        const double PingEvery = 0.5;
 
         UDPTransport udp;
         bool udpServing;
@@ -30,6 +33,10 @@ namespace PurrNet
         bool remoteAccepted;
         readonly List<byte[]> fromServer = new List<byte[]>();
         readonly Dictionary<ulong, GameObject> instances = new Dictionary<ulong, GameObject>();
+        double nextPing;
+        uint posesSentAt;
+
+        static double Clock => System.Diagnostics.Stopwatch.GetTimestamp() / (double)System.Diagnostics.Stopwatch.Frequency;
 
         internal int NextConnectionId() => nextConnectionId++;
 
@@ -62,6 +69,16 @@ namespace PurrNet
                 byte[] message = fromServer[0];
                 if (!HandleFromServer(message)) break;
                 if (fromServer.Count > 0 && fromServer[0] == message) fromServer.RemoveAt(0);
+            }
+            if (serverConnection.HasValue && remoteAccepted && Clock >= nextPing)
+            {
+                nextPing = Clock + PingEvery;
+                udp.Send(serverConnection.Value, Message(ToServer.Ping, p => Packer<double>.Write(p, Clock)));
+            }
+            if (udp != null && tickModule != null && tickModule.localTick != posesSentAt)
+            {
+                posesSentAt = tickModule.localTick;
+                SendPoses();
             }
         }
 
@@ -145,6 +162,12 @@ namespace PurrNet
                 case ToClient.Owner:
                     if (spawned.TryGetValue(Read<ulong>(p), out NetworkIdentity owned) && owned) owned.SetOwnerInternal(Read<PlayerID?>(p));
                     break;
+                case ToClient.Rpc:
+                    RpcFromServer(p);
+                    break;
+                case ToClient.Pose:
+                    ReadPose(p, null);
+                    break;
             }
             return true;
         }
@@ -175,9 +198,10 @@ namespace PurrNet
             {
                 if (!instances.TryGetValue(group, out root) || !root)
                 {
-                    if (!PlayerSpawner.prefabs.TryGetValue(prefab, out GameObject asset) || !asset)
+                    GameObject asset = Engine.assets.LastOrDefault(a => !a.transform.parent && a.name == prefab && a.GetComponentInChildren<NetworkIdentity>(true));
+                    if (!asset)
                     {
-                        Debug.LogWarning($"Spawn {objectId} is an instance of the prefab '{prefab}', which no PlayerSpawner here references: skipped.");
+                        Debug.LogWarning($"Spawn {objectId} is an instance of the prefab '{prefab}', which is not among the network prefabs built here: skipped.");
                         return true;
                     }
                     root = depth == 0 ? Instantiate(asset, position, rotation) : Instantiate(asset);
@@ -272,8 +296,18 @@ namespace PurrNet
                     int index = Read<int>(p);
                     if (!remotePlayers.TryGetValue(connection, out PlayerID sender) || !spawned.TryGetValue(objectId, out NetworkIdentity identity) || !identity) return;
                     if (identity.owner != sender) { Debug.LogWarning($"Player {sender} changed '{identity.name}', which it does not own: ignored."); return; }
-                    NetworkModule module = ReadModule(identity, index, p);
+                    NetworkModule module = index >= 0 && index < identity.Modules.Count && identity.Modules[index] is { ownerAuth: true } ? ReadModule(identity, index, p) : null;
                     if (module != null) Broadcast(ValueMessage(identity, module), connection);
+                    break;
+                case ToServer.Rpc:
+                    RpcFromClient(connection, p);
+                    break;
+                case ToServer.Pose:
+                    ReadPose(p, connection);
+                    break;
+                case ToServer.Ping:
+                    double sentAt = Read<double>(p);
+                    udp.Send(connection, Message(ToClient.Pong, w => { Packer<double>.Write(w, sentAt); Packer<double>.Write(w, tickModule.syncedPreciseTick); }));
                     break;
             }
         }
@@ -285,7 +319,15 @@ namespace PurrNet
         internal void TransportData(Connection connection, byte[] data, bool asServer)
         {
             if (asServer) HandleFromClient(connection, new BitPacker(data));
-            else if (serverConnection == connection) fromServer.Add(data);
+            else if (serverConnection != connection) return;
+            else if (data.Length > 0 && data[0] == (byte)ToClient.Pong)
+            {
+                var p = new BitPacker(data);
+                p.ReadBits(8);
+                double roundTrip = Clock - Read<double>(p);
+                tickModule?.Follow(Read<double>(p), roundTrip);
+            }
+            else fromServer.Add(data);
         }
 
         internal void TransportClosed(Connection connection, DisconnectReason reason, byte[] farewell, bool asServer)
@@ -315,7 +357,7 @@ namespace PurrNet
         {
             if (udp == null || !spawned.TryGetValue(identity.objectId, out NetworkIdentity known) || known != identity) return;
             if (isServer) Broadcast(ValueMessage(identity, module));
-            else if (serverConnection.HasValue && remoteAccepted)
+            else if (serverConnection.HasValue && remoteAccepted && module.ownerAuth)
                 udp.Send(serverConnection.Value, Message(ToServer.Write, p =>
                 {
                     Packer<ulong>.Write(p, identity.objectId);
@@ -323,6 +365,46 @@ namespace PurrNet
                     WriteModule(p, module);
                 }));
         }
+
+        // --- poses ---------------------------------------------------------------------------------
+
+        // Once a tick, each enabled NetworkTransform this side has authority over (its owner's process, or the server
+        // for one without an owner) sends its pose when it has moved or is asked to: to the clients, or to the server,
+        // which takes it from the owner only and passes it on.
+        void SendPoses()
+        {
+            foreach (NetworkIdentity identity in spawned.Values.ToArray())
+            {
+                if (identity is not NetworkTransform pose || !pose || !pose.isActiveAndEnabled || !(pose.owner.HasValue ? pose.isOwner : isServer)
+                    || !pose.TakePoseToSend(out Vector3 position, out Quaternion rotation, out Vector3 velocity)) continue;
+                byte[] message = PoseMessage(isServer ? (byte)ToClient.Pose : (byte)ToServer.Pose, pose.objectId, position, rotation, velocity);
+                if (isServer) Broadcast(message);
+                else if (serverConnection.HasValue && remoteAccepted) udp.Send(serverConnection.Value, message);
+            }
+        }
+
+        void ReadPose(BitPacker p, Connection? from)
+        {
+            ulong objectId = Read<ulong>(p);
+            Vector3 position = Read<Vector3>(p), velocity;
+            Quaternion rotation = Read<Quaternion>(p);
+            velocity = Read<Vector3>(p);
+            if (!spawned.TryGetValue(objectId, out NetworkIdentity identity) || identity is not NetworkTransform pose || !pose) return;
+            if (from.HasValue)
+            {
+                if (!remotePlayers.TryGetValue(from.Value, out PlayerID mover) || pose.owner != mover) return;
+                Broadcast(PoseMessage((byte)ToClient.Pose, objectId, position, rotation, velocity), from);
+            }
+            pose.ApplyPose(position, rotation, velocity);
+        }
+
+        static byte[] PoseMessage(byte kind, ulong objectId, Vector3 position, Quaternion rotation, Vector3 velocity) => Message(kind, p =>
+        {
+            Packer<ulong>.Write(p, objectId);
+            Packer<Vector3>.Write(p, position);
+            Packer<Quaternion>.Write(p, rotation);
+            Packer<Vector3>.Write(p, velocity);
+        });
 
         // --- messages -----------------------------------------------------------------------------
 

@@ -148,7 +148,8 @@ namespace PurrNet
 
         public void Spawn(GameObject gameObject) => Spawn(gameObject, null);
 
-        // A runtime spawn is a prefab's instance: remote clients make their copy from the prefab of that name.
+        // A runtime spawn is a prefab's instance: remote clients make their copy from the prefab of that name among the
+        // assets their Design builders have built (both processes build the same scenes and what these reference).
         internal void Spawn(GameObject gameObject, PlayerID? owner, string prefab = null)
         {
             if (!gameObject) return;
@@ -192,6 +193,8 @@ namespace PurrNet
                 if (identity.isSpawned && identity.networkManager == this) { Forget(identity); identity.DespawnInternal(); }
             Destroy(gameObject);
         }
+
+        internal NetworkIdentity FindSpawned(ulong objectId) => spawned.TryGetValue(objectId, out NetworkIdentity identity) && identity ? identity : null;
 
         internal void Forget(NetworkIdentity identity)
         {

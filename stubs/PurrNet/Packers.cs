@@ -234,14 +234,24 @@ namespace PurrNet.Packing
                 p => new Quaternion(PackCollections.Read<float>(p), PackCollections.Read<float>(p), PackCollections.Read<float>(p), PackCollections.Read<float>(p)));
             PackCollections.Register<PlayerID>((p, v) => { p.WriteBits(v.id, 64); p.WriteBits(v.isBot ? 1UL : 0UL, 1); }, p => new PlayerID(p.ReadBits(64), p.ReadBits(1) != 0));
             PackCollections.RegisterNullable<PlayerID>();
+            PackCollections.Register<Color>((p, v) => { Packer<float>.Write(p, v.r); Packer<float>.Write(p, v.g); Packer<float>.Write(p, v.b); Packer<float>.Write(p, v.a); },
+                p => new Color(PackCollections.Read<float>(p), PackCollections.Read<float>(p), PackCollections.Read<float>(p), PackCollections.Read<float>(p)));
+            PackCollections.Register<byte[]>((p, v) =>
+            {
+                p.WriteBits(v != null ? 1UL : 0UL, 1);
+                if (v == null) return;
+                p.WriteBits((uint)v.Length, 32);
+                p.WriteBytes(v);
+            }, p => p.ReadBits(1) == 0 ? null : p.ReadBytes((int)(uint)p.ReadBits(32)));
         }
 
-        // Types without a registered packer: enums by value, engine objects by reference within this process,
-        // IPackedAuto structs field by field.
+        // Types without a registered packer: enums by value, network identities by their object id, other engine
+        // objects by reference within this process, IPackedAuto structs field by field.
         internal static void WriteFallback<T>(BitPacker packer, T value)
         {
             Type type = typeof(T);
             if (type.IsEnum) packer.WriteBits((ulong)Convert.ToInt64(value), 64);
+            else if (typeof(NetworkIdentity).IsAssignableFrom(type)) packer.WriteBits(value is NetworkIdentity identity && identity ? identity.objectId : 0, 64);
             else if (typeof(UnityEngine.Object).IsAssignableFrom(type))
             {
                 var obj = value as UnityEngine.Object;
@@ -258,6 +268,8 @@ namespace PurrNet.Packing
         {
             Type type = typeof(T);
             if (type.IsEnum) return (T)Enum.ToObject(type, (long)packer.ReadBits(64));
+            if (typeof(NetworkIdentity).IsAssignableFrom(type))
+                return NetworkManager.main && NetworkManager.main.FindSpawned(packer.ReadBits(64)) is T identity ? identity : default;
             if (typeof(UnityEngine.Object).IsAssignableFrom(type))
             {
                 int key = (int)(uint)packer.ReadBits(32);

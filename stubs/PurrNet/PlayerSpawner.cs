@@ -1,7 +1,6 @@
 // Stand-in for PurrNet.PlayerSpawner (PurrNet networking library): on the server, spawns the player prefab for each
 // player in the spawner's own scene, owned by that player, at the next spawn point in turn; a leaving player's are
-// despawned. The NetworkManager drives it after its own join events, so the game's join handlers run first. The prefabs
-// spawners reference are kept by name, so that a remote client makes the same prefab's instance for a spawn it is sent.
+// despawned. The NetworkManager drives it after its own join events, so the game's join handlers run first.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -12,7 +11,6 @@ namespace PurrNet
     public sealed class PlayerSpawner : MonoBehaviour
     {
         internal static readonly List<PlayerSpawner> enabledSpawners = new List<PlayerSpawner>();
-        internal static readonly Dictionary<string, GameObject> prefabs = new Dictionary<string, GameObject>();
 
         [SerializeField] GameObject _playerPrefab;
         [SerializeField] List<Transform> spawnPoints = new();
@@ -20,11 +18,6 @@ namespace PurrNet
         readonly Dictionary<PlayerID, List<GameObject>> spawned = new Dictionary<PlayerID, List<GameObject>>();
         int nextSpawnPoint;
         bool pending;
-
-        void Awake()
-        {
-            if (_playerPrefab) prefabs[_playerPrefab.name] = _playerPrefab;
-        }
 
         void OnEnable()
         {

@@ -1,6 +1,6 @@
 // Stand-in for PurrNet's SyncVar<T> and SyncArray<T> (PurrNet networking library): values that raise their change
-// events when they change. The server's changes go to its remote clients; on a client, a write to an identity it
-// owns is kept and sent to the server, and a write to one it does not own is ignored with a warning.
+// events when they change. The server's changes go to its remote clients; on a client, a write to an owner-authorised
+// one of an identity it owns is kept and sent to the server, and any other write is ignored with a warning.
 using System;
 using System.Collections.Generic;
 using PurrNet.Packing;
@@ -23,7 +23,7 @@ namespace PurrNet
         }
 
         public event Action<T> onChanged;
-        public bool ownerAuth => _ownerAuth;
+        public override bool ownerAuth => _ownerAuth;
         public float sendIntervalInSeconds => _sendIntervalInSeconds;
 
         public T value
@@ -76,6 +76,7 @@ namespace PurrNet
         }
 
         public event Action<SyncArrayChange<T>> onChanged;
+        public override bool ownerAuth => _ownerAuth;
 
         public int Length
         {

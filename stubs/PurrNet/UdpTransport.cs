@@ -3,11 +3,10 @@
 // thread into a queue and handled on the main thread when the NetworkManager polls. Messages are delivered reliably
 // and in order (sequence numbers, acks, resends); a keepalive every 0.5 s, a peer silent for 5 s times out, and a
 // closing side sends a farewell (which can carry the authenticator's denial).
-// What travels (NetworkManager.Remote.cs): the authenticator's payload and its answer, players joining and leaving,
-// the server's scene loads, spawns and despawns with their owner, and SyncVar/SyncArray values. No RPC is carried:
-// RPC methods run where they are called, so a client's [ServerRpc] runs on the client itself; its SyncVar writes
-// on an identity it owns go to the server, which applies them (if the sender owns the identity) and shares them
-// with every client. That is how a joining client's name and colour reach the host's roster.
+// What travels (NetworkManager.Remote.cs, NetworkManager.Rpcs.cs): the authenticator's payload and its answer,
+// players joining and leaving, the server's scene loads, spawns and despawns with their owner, SyncVar/SyncArray
+// values, RPC calls, poses, and the pings and pongs of the clock. A joining client's name and colour reach the
+// host's roster through its NetworkPlayer's SetIdentityServerRpc.
 using System;
 using System.Buffers.Binary;
 using System.Collections.Concurrent;

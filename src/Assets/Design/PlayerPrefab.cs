@@ -1,10 +1,12 @@
 // The player prefab (Assets/Design/Prefabs/Player.prefab) that PurrNet's PlayerSpawner spawns for each player:
 // the network player with its motor, character controller, presentation, interactions, health and spectator view,
-// the first-person camera (pivot, motion node, camera) with the HUD canvas under it, and the name plate.
+// the first-person camera (pivot, motion node, camera) with the HUD canvas under it, and the name plate. Its
+// NetworkTransform sends the owner's pose to the others.
 using System.Linq;
 using Interaction;
 using Physical;
 using Player;
+using PurrNet;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -43,6 +45,7 @@ namespace Design
                 .Set("actions", BuildList.Actions())
                 .Set("viewCamera", camera);
             var health = player.AddComponent<NetworkHealth>();
+            player.AddComponent<NetworkTransform>();
 
             var hud = BuildList.Node("Hud", camera.transform, typeof(RectTransform), typeof(Canvas));
             EmoteWheel(hud.transform);

@@ -18,6 +18,7 @@ namespace UnityEngine
         const BindingFlags MessageFlags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
         internal static readonly List<GameObject> objects = new List<GameObject>();
+        internal static readonly List<GameObject> assets = new List<GameObject>();
         static readonly List<Component> live = new List<Component>();
         static readonly List<Component> pendingAwake = new List<Component>();
         static readonly List<Object> pendingDestroy = new List<Object>();
@@ -156,7 +157,7 @@ namespace UnityEngine
 
         internal static void Register(GameObject go)
         {
-            if (assetDepth > 0) return;
+            if (assetDepth > 0) { assets.Add(go); return; }
             go.sceneHandle = buildingScene != 0 ? buildingScene : SceneManager.activeHandle;
             objects.Add(go);
         }

@@ -1,0 +1,134 @@
+using System;
+using System.Linq;
+using Player;
+using PurrNet;
+using Session;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace ProjectS.Tests
+{
+    /// <summary>Co-op as the README's LAN section plays it: Alice hosts, Bob joins, Alice starts; one of them plays in
+    /// this process, the other in a UnityPlayer process on loopback.</summary>
+    public class CoopTests
+    {
+        static NetworkPlayer Local => NetworkPlayer.LivePlayers.SingleOrDefault(p => p.IsLocalPlayer);
+        static NetworkPlayer Other => NetworkPlayer.LivePlayers.SingleOrDefault(p => !p.IsLocalPlayer);
+        static bool InGame => SceneManager.GetActiveScene().name == "SharedPrototypeShowcase" && Local?.IsPresentationReady == true && Other;
+
+        static void Until(Game game, Func<bool> done)
+        {
+            for (int i = 0; i < 200 && !done(); i++) game.Run(0.1);
+            Assert.True(done());
+        }
+
+        static (Game alice, PlayerProcess bob) AliceHereBobThere()
+        {
+            var alice = new Game(realTime: true);
+            alice.Do("run 0.5", "type Username Alice", "click Host");
+            var bob = new PlayerProcess();
+            bob.Send("run 0.5", "type Username Bob", "click Refresh", "run 2", "click Session", "click Join");
+            Until(alice, () => Other?.IdentityReady == true);
+            alice.Do("click Start");
+            Until(alice, () => InGame);
+            Until(alice, () => bob.Screen().Contains("--- screen: SharedPrototypeShowcase ---"));
+            return (alice, bob);
+        }
+
+        static (Game bob, PlayerProcess alice) BobHereAliceThere(string role = "Player", bool start = true)
+        {
+            var alice = new PlayerProcess();
+            Assert.Contains("Status: LAN lobby", alice.Screen("run 0.5", "type Username Alice", "click Host", "run 1"));
+            var bob = new Game(realTime: true);
+            bob.Do("run 0.5", "type Username Bob", "click " + role, "click Refresh", "run 2", "click Session", "click Join");
+            Until(bob, () => Local?.IdentityReady == true && Other?.IdentityReady == true);
+            if (!start) return (bob, alice);
+            alice.Send("click Start");
+            Until(bob, () => InGame);
+            return (bob, alice);
+        }
+
+        [Fact]
+        public void J12_J8_ASpectatorGetsTheRoleTheHostReserved_AndItsNameReachesTheHost()
+        {
+            var (bob, alice) = BobHereAliceThere("Spectator", start: false);
+            using (bob) using (alice)
+            {
+                Assert.Equal(SessionRole.Spectator, Local.Role);
+                string host = alice.Screen("run 0.5");
+                Assert.Contains("Name: Bob  [Spectator]", host);
+                Assert.Contains("Color: Observer", host);
+                alice.Send("click Start");
+                Until(bob, () => InGame);
+                Assert.Contains("SpectatorText: SPECTATOR", bob.Do("run 0.5", "screen"));
+            }
+        }
+
+        [Fact]
+        public void J13_EachSeesTheOtherPlayerMove()
+        {
+            var (alice, bob) = AliceHereBobThere();
+            using (alice) using (bob)
+            {
+                bob.Send("set Player/Move 0 1", "run 1", "set Player/Move 0 0");
+                Assert.DoesNotContain("Player at", alice.Do("view"));
+                Until(alice, () => Other.transform.position.z > 3f);
+                Assert.Contains("Player at (-1.00, ", alice.Do("view"));
+                Assert.DoesNotContain("Player at (-3.00", bob.Screen("view"));
+                alice.Do("set Player/Move 0 1", "run 2", "set Player/Move 0 0");
+                Assert.Contains("Player at (-3.00, ", bob.Screen("run 0.5", "view"));
+            }
+        }
+
+        [Fact]
+        public void J16_BobsEmoteIsSeenByAlice()
+        {
+            var (alice, bob) = AliceHereBobThere();
+            using (alice) using (bob)
+            {
+                bob.Send("hold Player/EmoteWheel", "set Player/Look 0 100", "run 0.3", "set Player/Look 0 0", "release Player/EmoteWheel");
+                Until(alice, () => Other.CurrentEmote != PlayerEmote.None);
+                Assert.Equal(PlayerEmotes.FromDirection(new Vector2(0f, 1f)), Other.CurrentEmote);
+            }
+        }
+
+        [Fact]
+        public void J17_EachSeesTheOthersMarker()
+        {
+            var (alice, bob) = AliceHereBobThere();
+            using (alice) using (bob)
+            {
+                bob.Send("press Player/Mark");
+                Until(alice, () => alice.Screen().Contains("Marker Label: Bob ("));
+                alice.Do("press Player/Mark", "run 0.2");
+                Assert.Contains("Marker Label: Alice (", bob.Screen("run 0.5"));
+            }
+        }
+
+        [Fact]
+        public void J10_WhenTheHostQuitsTheJoinerIsBackOnTheMenuWithTheReason()
+        {
+            var (bob, alice) = BobHereAliceThere();
+            using (bob)
+            {
+                alice.Dispose();
+                Until(bob, () => SceneManager.GetActiveScene().name == "Menu" && !NetworkManager.main.isClient);
+                string menu = bob.Do("run 0.5", "screen"); Assert.True(menu.Contains("Status: The host at 127.0.0.1:5000 rejected the connection."), menu);
+            }
+        }
+
+        [Fact]
+        public void J51_AJoinersClockFollowsTheHostsTickAndMeasuresItsRoundTrip()
+        {
+            var (bob, alice) = BobHereAliceThere(start: false);
+            using (bob) using (alice)
+            {
+                var ticks = NetworkManager.main.tickModule;
+                Until(bob, () => ticks.rtt > 0);
+                Assert.InRange(ticks.rtt, 0.0001, 0.5);
+                Assert.True(ticks.syncedPreciseTick - ticks.localTick > ticks.tickRate, "Alice hosted at least a second before Bob joined.");
+            }
+        }
+    }
+}
