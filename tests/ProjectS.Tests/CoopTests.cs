@@ -109,12 +109,14 @@ namespace ProjectS.Tests
         [Fact]
         public void J10_WhenTheHostQuitsTheJoinerIsBackOnTheMenuWithTheReason()
         {
-            var (bob, alice) = BobHereAliceThere();
+            var (alice, bob) = AliceHereBobThere();
             using (bob)
             {
                 alice.Dispose();
-                Until(bob, () => SceneManager.GetActiveScene().name == "Menu" && !NetworkManager.main.isClient);
-                string menu = bob.Do("run 0.5", "screen"); Assert.True(menu.Contains("Status: The host at 127.0.0.1:5000 rejected the connection."), menu);
+                string screen = "";
+                for (int i = 0; i < 20 && !screen.Contains("Status: The host"); i++) screen = bob.Screen("run 0.5");
+                Assert.Contains("--- screen: Menu ---", screen);
+                Assert.Contains("Status: The host at 127.0.0.1:5000 rejected the connection.", screen);
             }
         }
 
