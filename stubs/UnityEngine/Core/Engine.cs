@@ -95,7 +95,8 @@ namespace UnityEngine
             {
                 Group(typeof(Loop.TimeUpdate)),
                 Group(typeof(Loop.Initialization)),
-                Group(typeof(Loop.EarlyUpdate), (typeof(Loop.EarlyUpdate.UpdatePreloading), SceneManager.ProcessLoads)),
+                Group(typeof(Loop.EarlyUpdate), (typeof(Loop.EarlyUpdate.UpdatePreloading), SceneManager.ProcessLoads),
+                    (typeof(Loop.EarlyUpdate.ScriptRunDelayedStartupFrame), RunStarts)),
                 Group(typeof(Loop.FixedUpdate), (typeof(Loop.FixedUpdate.ScriptRunBehaviourFixedUpdate), () => RunMessage("FixedUpdate"))),
                 Group(typeof(Loop.PreUpdate)),
                 Group(typeof(Loop.Update), (typeof(Loop.Update.ScriptRunBehaviourUpdate), () => RunMessage("Update")),
@@ -111,11 +112,17 @@ namespace UnityEngine
             subSystemList = systems.Select(s => new PlayerLoopSystem { type = s.type, updateDelegate = new PlayerLoopSystem.UpdateFunction(s.run) }).ToArray(),
         };
 
+        // Start: in the frame's early update for what was loaded or made before it, else before a component's first message.
+        static void RunStarts()
+        {
+            foreach (Component c in live.ToArray())
+                if (!c.started && c.awoken && Active(c)) { c.started = true; SendMessage(c, "Start"); }
+        }
+
         static void RunMessage(string message)
         {
+            RunStarts();
             Component[] snapshot = live.ToArray();
-            foreach (Component c in snapshot)
-                if (!c.started && c.awoken && Active(c)) { c.started = true; SendMessage(c, "Start"); }
             foreach (Component c in snapshot)
                 if (c.started && Active(c)) SendMessage(c, message);
         }

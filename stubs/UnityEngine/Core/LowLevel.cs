@@ -31,7 +31,7 @@ namespace UnityEngine.PlayerLoop
 {
     public struct TimeUpdate { }
     public struct Initialization { }
-    public struct EarlyUpdate { public struct UpdatePreloading { } }
+    public struct EarlyUpdate { public struct UpdatePreloading { } public struct ScriptRunDelayedStartupFrame { } }
     public struct FixedUpdate { public struct ScriptRunBehaviourFixedUpdate { } }
     public struct PreUpdate { }
     public struct Update { public struct ScriptRunBehaviourUpdate { } public struct ScriptRunDelayedTasks { } }
