@@ -3,7 +3,8 @@
 // its footsteps, heard when it sprints, its ragdoll (bones under a physics root, dismemberment parts, a drag handle)
 // that stands up again after a few seconds, the first-person camera (pivot, motion node, camera) with the HUD canvas
 // under it (emote wheel, interaction prompt, slot bar), the name plate, and voice chat (MetaVc with the microphone
-// input, the activity filter and PurrNet's voice provider) on the root.
+// input, the activity filter and PurrNet's voice provider) on the root. Its NetworkTransform sends the owner's pose to
+// the others.
 using System.Linq;
 using Interaction;
 using MetaVoiceChat;
@@ -11,6 +12,7 @@ using MetaVoiceChat.Input.Mic;
 using Perception;
 using Physical;
 using Player;
+using PurrNet;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -60,6 +62,7 @@ namespace Design
             presentation.Set("ragdollPelvis", bones[0].transform);
             player.AddComponent<RagdollHandle>();
             player.AddComponent<NetworkDismemberment>();
+            player.AddComponent<NetworkTransform>();
 
             var hud = BuildList.Node("Hud", camera.transform, typeof(RectTransform), typeof(Canvas));
             EmoteWheel(hud.transform);

@@ -18,6 +18,7 @@ namespace UnityEngine
         const BindingFlags MessageFlags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
 
         internal static readonly List<GameObject> objects = new List<GameObject>();
+        internal static readonly List<GameObject> assets = new List<GameObject>();
         static readonly List<Component> live = new List<Component>();
         static readonly List<Component> pendingAwake = new List<Component>();
         static readonly List<Object> pendingDestroy = new List<Object>();
@@ -94,7 +95,8 @@ namespace UnityEngine
             {
                 Group(typeof(Loop.TimeUpdate)),
                 Group(typeof(Loop.Initialization)),
-                Group(typeof(Loop.EarlyUpdate), (typeof(Loop.EarlyUpdate.UpdatePreloading), SceneManager.ProcessLoads)),
+                Group(typeof(Loop.EarlyUpdate), (typeof(Loop.EarlyUpdate.UpdatePreloading), SceneManager.ProcessLoads),
+                    (typeof(Loop.EarlyUpdate.ScriptRunDelayedStartupFrame), RunStarts)),
                 Group(typeof(Loop.FixedUpdate), (typeof(Loop.FixedUpdate.ScriptRunBehaviourFixedUpdate), () => RunMessage("FixedUpdate"))),
                 Group(typeof(Loop.PreUpdate)),
                 Group(typeof(Loop.Update), (typeof(Loop.Update.ScriptRunBehaviourUpdate), () => RunMessage("Update")),
@@ -110,11 +112,17 @@ namespace UnityEngine
             subSystemList = systems.Select(s => new PlayerLoopSystem { type = s.type, updateDelegate = new PlayerLoopSystem.UpdateFunction(s.run) }).ToArray(),
         };
 
+        // Start: in the frame's early update for what was loaded or made before it, else before a component's first message.
+        static void RunStarts()
+        {
+            foreach (Component c in live.ToArray())
+                if (!c.started && c.awoken && Active(c)) { c.started = true; SendMessage(c, "Start"); }
+        }
+
         static void RunMessage(string message)
         {
+            RunStarts();
             Component[] snapshot = live.ToArray();
-            foreach (Component c in snapshot)
-                if (!c.started && c.awoken && Active(c)) { c.started = true; SendMessage(c, "Start"); }
             foreach (Component c in snapshot)
                 if (c.started && Active(c)) SendMessage(c, message);
         }
@@ -156,7 +164,7 @@ namespace UnityEngine
 
         internal static void Register(GameObject go)
         {
-            if (assetDepth > 0) return;
+            if (assetDepth > 0) { assets.Add(go); return; }
             go.sceneHandle = buildingScene != 0 ? buildingScene : SceneManager.activeHandle;
             objects.Add(go);
         }
