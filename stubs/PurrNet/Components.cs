@@ -1,7 +1,8 @@
 // Stand-in for PurrNet's UnityProxy and its transform / rigidbody / bones sync components (PurrNet networking
 // library): the components keep what is set on them and move their own body. The side with authority over a
-// NetworkTransform (its owner, or the server when it has none) sends its pose, with a rigidbody's velocity, to the
-// others once a tick when it has moved or is forced to (NetworkManager.Remote.cs); the others take it as it comes.
+// NetworkTransform (its owner, or the server when it has none) sends its pose, with a rigidbody's velocity and
+// isKinematic, to the others once a tick when it has moved or is forced to (NetworkManager.Remote.cs); the others take
+// it as it comes.
 using UnityEngine;
 
 namespace PurrNet
@@ -27,20 +28,23 @@ namespace PurrNet
 
         public void ForceSync() => syncRequested = true;
 
-        internal bool TakePoseToSend(out Vector3 position, out Quaternion rotation, out Vector3 velocity)
+        internal bool TakePoseToSend(out Vector3 position, out Quaternion rotation, out Vector3 velocity, out bool kinematic)
         {
             transform.GetPositionAndRotation(out position, out rotation);
             velocity = TryGetComponent(out Rigidbody rb) && this is NetworkRigidbody ? rb.linearVelocity : Vector3.zero;
+            kinematic = rb && rb.isKinematic;
             if (sent && !syncRequested && Time.time >= forceSyncUntil && position == sentPosition && rotation.Equals(sentRotation)) return false;
             (sent, syncRequested, sentPosition, sentRotation) = (true, false, position, rotation);
             return true;
         }
 
-        internal void ApplyPose(Vector3 position, Quaternion rotation, Vector3 velocity)
+        internal void ApplyPose(Vector3 position, Quaternion rotation, Vector3 velocity, bool kinematic)
         {
             (sent, sentPosition, sentRotation) = (true, position, rotation);
             transform.SetPositionAndRotation(position, rotation);
-            if (this is NetworkRigidbody && TryGetComponent(out Rigidbody rb) && !rb.isKinematic) rb.linearVelocity = velocity;
+            if (this is not NetworkRigidbody || !TryGetComponent(out Rigidbody rb)) return;
+            rb.isKinematic = kinematic;
+            if (!kinematic) rb.linearVelocity = velocity;
         }
     }
 
@@ -55,7 +59,7 @@ namespace PurrNet
         public bool isKinematic
         {
             get => body ? body.isKinematic : _isKinematic;
-            set { _isKinematic = value; if (body) body.isKinematic = value; }
+            set { _isKinematic = value; if (body) body.isKinematic = value; ForceSync(); }
         }
 
         public void ForceSyncFor(float seconds)

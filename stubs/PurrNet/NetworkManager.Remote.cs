@@ -376,8 +376,8 @@ namespace PurrNet
             foreach (NetworkIdentity identity in spawned.Values.ToArray())
             {
                 if (identity is not NetworkTransform pose || !pose || !pose.isActiveAndEnabled || !(pose.owner.HasValue ? pose.isOwner : isServer)
-                    || !pose.TakePoseToSend(out Vector3 position, out Quaternion rotation, out Vector3 velocity)) continue;
-                byte[] message = PoseMessage(isServer ? (byte)ToClient.Pose : (byte)ToServer.Pose, pose.objectId, position, rotation, velocity);
+                    || !pose.TakePoseToSend(out Vector3 position, out Quaternion rotation, out Vector3 velocity, out bool kinematic)) continue;
+                byte[] message = PoseMessage(isServer ? (byte)ToClient.Pose : (byte)ToServer.Pose, pose.objectId, position, rotation, velocity, kinematic);
                 if (isServer) Broadcast(message);
                 else if (serverConnection.HasValue && remoteAccepted) udp.Send(serverConnection.Value, message);
             }
@@ -389,21 +389,23 @@ namespace PurrNet
             Vector3 position = Read<Vector3>(p), velocity;
             Quaternion rotation = Read<Quaternion>(p);
             velocity = Read<Vector3>(p);
+            bool kinematic = Read<bool>(p);
             if (!spawned.TryGetValue(objectId, out NetworkIdentity identity) || identity is not NetworkTransform pose || !pose) return;
             if (from.HasValue)
             {
                 if (!remotePlayers.TryGetValue(from.Value, out PlayerID mover) || pose.owner != mover) return;
-                Broadcast(PoseMessage((byte)ToClient.Pose, objectId, position, rotation, velocity), from);
+                Broadcast(PoseMessage((byte)ToClient.Pose, objectId, position, rotation, velocity, kinematic), from);
             }
-            pose.ApplyPose(position, rotation, velocity);
+            pose.ApplyPose(position, rotation, velocity, kinematic);
         }
 
-        static byte[] PoseMessage(byte kind, ulong objectId, Vector3 position, Quaternion rotation, Vector3 velocity) => Message(kind, p =>
+        static byte[] PoseMessage(byte kind, ulong objectId, Vector3 position, Quaternion rotation, Vector3 velocity, bool kinematic) => Message(kind, p =>
         {
             Packer<ulong>.Write(p, objectId);
             Packer<Vector3>.Write(p, position);
             Packer<Quaternion>.Write(p, rotation);
             Packer<Vector3>.Write(p, velocity);
+            Packer<bool>.Write(p, kinematic);
         });
 
         // --- messages -----------------------------------------------------------------------------

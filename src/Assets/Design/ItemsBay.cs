@@ -1,12 +1,14 @@
 // The items bay of the gameplay scene (../shared/SCENE.md): on the floor a few steps beyond the entrance, side by side
 // across x, a wrench, a fuse and the fuse box that takes only fuses (a hold use), a pistol that wears out in a few shots,
 // a two-player beam whose left end lies behind a low wall, a drag-only cabinet and a note; with their item assets.
+// Every item has a NetworkRigidbody, which sends its pose from the server to the other players.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using Interaction;
 using Notes;
 using Physical;
+using PurrNet;
 using TMPro;
 using UnityEngine;
 
@@ -59,7 +61,7 @@ namespace Design
 
         internal static GameObject Item(string name, Vector3 position, Vector3 size, PhysicalItemDefinition definition, params Type[] components)
         {
-            var item = BuildList.Prop(name, null, position, size, new[] { typeof(PhysicalItem) }.Concat(components).ToArray());
+            var item = BuildList.Prop(name, null, position, size, new[] { typeof(PhysicalItem), typeof(NetworkRigidbody) }.Concat(components).ToArray());
             item.GetComponent<PhysicalItem>().Set("definition", definition);
             return item;
         }
