@@ -128,8 +128,8 @@ namespace ProjectS.Tests
             dummy.Died += () => died++;
             game.Do("press Player/MainInteract", "run 1");
             Assert.Equal(0, died);
-            Assert.Contains("Wallet at (", game.Do("view"));
-            Assert.Single(PhysicalItem.LiveItems, item => item.name == "Wallet(Clone)");
+            var wallet = Assert.Single(PhysicalItem.LiveItems, item => item.name == "Wallet(Clone)");
+            Assert.True(Vector3.Distance(wallet.transform.position, dummy.transform.position) < 2f);
             game.Run(19);
             Assert.False(dummy);
         }
