@@ -154,7 +154,7 @@ namespace PurrNet
                     Forget(gone);
                     if (!gone) break;
                     gone.DespawnInternal();
-                    if (gone.spawnedAtRuntime) Destroy(gone.spawnRoot ? gone.spawnRoot : gone.gameObject);
+                    Destroy(gone.spawnRoot ? gone.spawnRoot : gone.gameObject);
                     break;
                 case ToClient.Value:
                     if (spawned.TryGetValue(Read<ulong>(p), out NetworkIdentity changed) && changed) ReadModule(changed, Read<int>(p), p);

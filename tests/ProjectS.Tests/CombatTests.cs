@@ -24,7 +24,7 @@ namespace ProjectS.Tests
         static Transform Bone(string name) => Dummy.transform.Find(name);
 
         /// <summary>Stands the player at <paramref name="stand"/>, turned and (with the mouse) pitched to look at <paramref name="target"/>.</summary>
-        static void Face(Game game, Vector3 stand, Vector3 target)
+        internal static void Face(Game game, Vector3 stand, Vector3 target)
         {
             Vector3 flat = target - stand;
             flat.y = 0f;
@@ -33,7 +33,7 @@ namespace ProjectS.Tests
             game.Do($"set Player/Look 0 {-pitch / 1.2f}", "run 0.15", "set Player/Look 0 0", "run 0.1");
         }
 
-        static void PickUp(Game game, string item)
+        internal static void PickUp(Game game, string item)
         {
             Vector3 at = Prop<PhysicalItem>(item).transform.position;
             Face(game, new Vector3(at.x, 0.05f, -8.5f), at);
@@ -149,6 +149,19 @@ namespace ProjectS.Tests
             Assert.Contains("DetachedBodyPart at", view);
             Assert.DoesNotContain("Head at", view);
             Assert.Equal(DismembermentResult.AlreadySevered, dismemberment.ServerSeverRegion(DismembermentRegion.Head, Vector3.up));
+        }
+
+        [Fact]
+        public void APlayerWhoLosesTheHandsTheHeldItemNeedsDropsIt()
+        {
+            using var game = Game.InGame();
+            PickUp(game, "Handgun");
+            var body = Local.GetComponent<NetworkDismemberment>();
+            body.ServerSeverRegion(DismembermentRegion.LeftArm, Vector3.up);
+            Assert.Equal("Handgun", Interactions.HeldItem.name);
+            body.ServerSeverRegion(DismembermentRegion.RightArm, Vector3.up);
+            Assert.Null(Interactions.HeldItem);
+            Assert.Equal(PhysicalItemState.Free, Prop<PhysicalItem>("Handgun").State);
         }
 
         [Fact]

@@ -13,17 +13,17 @@ namespace ProjectS.Tests
     /// this process, the other in a UnityPlayer process on loopback.</summary>
     public class CoopTests
     {
-        static NetworkPlayer Local => NetworkPlayer.LivePlayers.SingleOrDefault(p => p.IsLocalPlayer);
-        static NetworkPlayer Other => NetworkPlayer.LivePlayers.SingleOrDefault(p => !p.IsLocalPlayer);
+        internal static NetworkPlayer Local => NetworkPlayer.LivePlayers.SingleOrDefault(p => p.IsLocalPlayer);
+        internal static NetworkPlayer Other => NetworkPlayer.LivePlayers.SingleOrDefault(p => !p.IsLocalPlayer);
         static bool InGame => SceneManager.GetActiveScene().name == "SharedPrototypeShowcase" && Local?.IsPresentationReady == true && Other;
 
-        static void Until(Game game, Func<bool> done)
+        internal static void Until(Game game, Func<bool> done)
         {
             for (int i = 0; i < 200 && !done(); i++) game.Run(0.1);
             Assert.True(done());
         }
 
-        static (Game alice, PlayerProcess bob) AliceHereBobThere()
+        internal static (Game alice, PlayerProcess bob) AliceHereBobThere()
         {
             var alice = new Game(realTime: true);
             alice.Do("run 0.5", "type Username Alice", "click Host");

@@ -1,6 +1,8 @@
 // The detached body part prefab (Assets/Design/Prefabs/DetachedBodyPart.prefab) that NetworkDismemberment spawns for a
-// severed limb: a networked body, its Rigidbody with a blank placeholder box, seeded from the limb it replaces.
+// severed limb: a networked body, its Rigidbody with a blank placeholder box, seeded from the limb it replaces, whose
+// NetworkTransform sends the server's pose to the clients.
 using Physical;
+using PurrNet;
 using UnityEngine;
 
 namespace Design
@@ -13,7 +15,7 @@ namespace Design
 
         private static DetachedBodyPart Build()
         {
-            var part = BuildList.Prop("DetachedBodyPart", null, Vector3.zero, new Vector3(0.15f, 0.6f, 0.15f), typeof(Rigidbody), typeof(DetachedBodyPart));
+            var part = BuildList.Prop("DetachedBodyPart", null, Vector3.zero, new Vector3(0.15f, 0.6f, 0.15f), typeof(Rigidbody), typeof(DetachedBodyPart), typeof(NetworkTransform));
             return part.GetComponent<DetachedBodyPart>()
                 .Set("bodies", new[] { part.GetComponent<Rigidbody>() })
                 .Set("colliders", new Collider[] { part.GetComponent<BoxCollider>() });

@@ -1126,6 +1126,8 @@ namespace Interaction
                         item.ServerDrop(this);
                 if (DraggedItem && DraggedItem.RequiredHands > hands)
                     DraggedItem.ServerDrop(this);
+                if (HeldItem && HeldItem.RequiredHands > hands)
+                    HeldItem.ServerDrop(this);
             }
             finally
             {

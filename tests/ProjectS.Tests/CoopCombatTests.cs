@@ -1,0 +1,120 @@
+using System;
+using System.Text.RegularExpressions;
+using Interaction;
+using Physical;
+using UnityEngine;
+using Xunit;
+using static ProjectS.Tests.CoopTests;
+
+namespace ProjectS.Tests
+{
+    /// <summary>Combat between two players: Alice hosts in this process and Bob joins from a UnityPlayer process; Alice's
+    /// F1 panel takes Bob to the combat bay's entrance at (0, 0, -8), facing -z.</summary>
+    public class CoopCombatTests
+    {
+        static (Game alice, PlayerProcess bob) BobAtTheCombatBay()
+        {
+            var (alice, bob) = AliceHereBobThere();
+            alice.Do("press F1", "run 0.2", "choose TeleportPoint Combat", "choose Player Bob", "click TeleportSelectedPlayer", "press F1");
+            Until(alice, () => Other.transform.position.z < -7.9f);
+            return (alice, bob);
+        }
+
+        /// <summary>Bob's screen once it shows (or, with <paramref name="shows"/> false, no longer shows) <paramref name="text"/>,
+        /// while Alice plays on, for at most 20 seconds.</summary>
+        static string Sees(Game alice, PlayerProcess bob, string text, bool shows = true)
+        {
+            string screen = bob.Screen();
+            for (int i = 0; i < 200 && screen.Contains(text) != shows; i++, screen = bob.Screen()) alice.Run(0.1);
+            Assert.Equal(shows, screen.Contains(text));
+            return screen;
+        }
+
+        /// <summary>Bob turns a little each frame until his prompt shows <paramref name="prompt"/>.</summary>
+        static void Turn(Game alice, PlayerProcess bob, string look, string prompt)
+        {
+            bob.Send("set Player/Look " + look);
+            Sees(alice, bob, prompt);
+            Assert.Contains(prompt, bob.Screen("set Player/Look 0 0"));
+        }
+
+        static int Seconds(string screen)
+        {
+            var timer = Regex.Match(screen, @"Timer: (\d\d):(\d\d)");
+            return int.Parse(timer.Groups[1].Value) * 60 + int.Parse(timer.Groups[2].Value);
+        }
+
+        [Fact]
+        public void J34_J19_AliceShootsBobDead_BobSpectatesFollowingAlice()
+        {
+            var (alice, bob) = BobAtTheCombatBay();
+            using (alice) using (bob)
+            {
+                CombatTests.PickUp(alice, "Handgun");
+                CombatTests.Face(alice, new Vector3(-3f, 0.05f, -8f), new Vector3(0f, 1.2f, -8f));
+                for (int i = 0; i < 3; i++) alice.Do("press Player/MainInteract", "run 0.4");
+                Assert.True(Other.IsDead);
+                Assert.True(Other.GetComponent<NetworkRagdoll>().IsRagdolled);
+                Assert.Contains("SpectatorText: SPECTATOR", bob.Screen("run 0.5"));
+                Vector3 behind = Local.transform.position + new Vector3(0f, 1.9f, -3.4f);
+                Assert.Contains(FormattableString.Invariant($"camera at ({behind.x:F2}, {behind.y:F2}, {behind.z:F2})"), bob.Screen("press Spectator/CycleTarget", "run 1", "view"));
+            }
+        }
+
+        [Fact]
+        public void J35_AliceSawsOffBobsArms_BobHasNoHandLeftAndHoldsNothing()
+        {
+            var (alice, bob) = BobAtTheCombatBay();
+            using (alice) using (bob)
+            {
+                CombatTests.PickUp(alice, "Bonesaw");
+                // A living body is ragdolled by the bay's trigger: Bob turns left to it from the entrance, then steps closer.
+                Turn(alice, bob, "-3 0", "Too far away.");
+                Assert.Contains("Prompt: Press [F] — Test ragdoll", bob.Screen("set Player/Move 0 1", "run 0.2", "set Player/Move 0 0", "run 0.2"));
+                bob.Send("press Player/SecondaryInteract");
+                var ragdoll = Other.GetComponent<NetworkRagdoll>();
+                Until(alice, () => ragdoll.IsRagdolled);
+                foreach (var (arm, side) in new[] { ("LeftArm", -2f), ("RightArm", 2f) })
+                {
+                    Vector3 at = Other.transform.Find("Ragdoll/" + arm).position;
+                    CombatTests.Face(alice, Other.transform.position + Other.transform.right * side + Vector3.up * 0.05f, at);
+                    alice.Do("hold Player/MainInteract", "run 1", "release Player/MainInteract");
+                }
+                Assert.Equal(0, Other.GetComponent<InteractionController>().AvailableHands);
+                Until(alice, () => !ragdoll.IsRagdolled);
+                // At the items bay's entrance Bob looks down at the pistol ahead of him.
+                alice.Do("press F1", "run 0.2", "choose TeleportPoint Items", "choose Player Bob", "click TeleportSelectedPlayer", "press F1");
+                Turn(alice, bob, "0 -3", "Prompt: A hand is required.");
+                Assert.Null(Other.GetComponent<InteractionController>().HeldItem);
+            }
+        }
+
+        [Fact]
+        public void J41_J43_J49_BobsHudShowsAlicesPhaseTimerAndPulse()
+        {
+            var (alice, bob) = AliceHereBobThere();
+            using (alice) using (bob)
+            {
+                string there = Sees(alice, bob, "Phase: DAY 1  •  SHIFT"), here = alice.Screen();
+                Assert.InRange(Seconds(here) - Seconds(there), -1, 1);
+                Sees(alice, bob, "WarningText: ! PULSE !");
+                Sees(alice, bob, "PULSE", shows: false);
+                alice.Do("press F1", "run 0.2", "click AdvancePhase", "press F1");
+                Sees(alice, bob, "Phase: DAY 1  •  EVALUATION");
+            }
+        }
+
+        [Fact]
+        public void J50_J51_BobsF1PanelIsReadOnly_AndHisMetricsShowHisRoundTrip()
+        {
+            var (alice, bob) = AliceHereBobThere();
+            using (alice) using (bob)
+            {
+                string screen = bob.Screen("press F1", "run 0.3");
+                Assert.Contains("ActionStatus: Unavailable: Remote players have read-only diagnostics.", screen);
+                Assert.Contains("<TeleportSelectedPlayer> TeleportSelectedPlayer (disabled)", screen);
+                Assert.Matches(@"RTT (?!0ms)[\d.]+ms   tick 30Hz   client", screen);
+            }
+        }
+    }
+}
