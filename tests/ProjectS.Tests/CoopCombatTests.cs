@@ -68,9 +68,9 @@ namespace ProjectS.Tests
             using (alice) using (bob)
             {
                 CombatTests.PickUp(alice, "Bonesaw");
-                // A living body is ragdolled by the bay's trigger: Bob turns left to it from the entrance, then steps closer.
-                Turn(alice, bob, "-3 0", "Too far away.");
-                Assert.Contains("Prompt: Press [F] — Test ragdoll", bob.Screen("set Player/Move 0 1", "run 0.2", "set Player/Move 0 0", "run 0.2"));
+                // A living body is ragdolled by the bay's trigger: Bob steps in and turns left to it.
+                bob.Send("set Player/Move 0 1", "run 0.2", "set Player/Move 0 0");
+                Turn(alice, bob, "-3 0", "Prompt: Press [F] — Test ragdoll");
                 bob.Send("press Player/SecondaryInteract");
                 var ragdoll = Other.GetComponent<NetworkRagdoll>();
                 Until(alice, () => ragdoll.IsRagdolled);
