@@ -108,9 +108,7 @@ namespace UnityPlayer
         void Type(string argument)
         {
             string[] parts = argument.Split(' ', 2);
-            TMP_InputField field = Active<TMP_InputField>().FirstOrDefault(f => Name(f) == parts[0]);
-            if (!field) { output.WriteLine($"No input field '{parts[0]}' on the screen."); return; }
-            if (!field.IsInteractable()) { output.WriteLine($"Input field '{parts[0]}' is disabled."); return; }
+            if (Control<TMP_InputField>(parts[0], "input field") is not TMP_InputField field) return;
             field.text = parts.Length > 1 ? parts[1] : "";
             field.onEndEdit.Invoke(field.text);
         }
@@ -181,7 +179,7 @@ namespace UnityPlayer
         }
 
         static string Disabled(Selectable control) => control.IsInteractable() ? "" : " (disabled)";
-    
+
         const float VerticalFieldOfView = 60f, Aspect = 16f / 9f;
 
         /// <summary>Stands in for the rendered picture: the active camera, then each active object with a renderer or collider
@@ -192,8 +190,12 @@ namespace UnityPlayer
             if (!camera) { output.WriteLine("No active camera."); return; }
             Transform eye = camera.transform;
             output.WriteLine($"--- view: camera at {Format(eye.position)} facing {Format(eye.forward)} ---");
+            // A large object (the ground, a wall) is in view where the line of sight meets it, wherever its centre is.
+            var hits = new RaycastHit[64];
+            int count = Physics.RaycastNonAlloc(eye.position, eye.forward, hits, 1000f, ~0, QueryTriggerInteraction.UseGlobal);
+            var inSight = hits.Take(count).Select(hit => hit.collider.gameObject).ToHashSet();
             var seen = Active<Renderer>().Where(r => r.enabled).Select(r => r.gameObject).Concat(Active<Collider>().Where(c => c.enabled).Select(c => c.gameObject)).Distinct()
-                .Where(go => !eye.IsChildOf(go.transform) && (InView(camera, Center(go)) || InSight(eye, go)))
+                .Where(go => !eye.IsChildOf(go.transform) && (InView(camera, Center(go)) || inSight.Contains(go)))
                 .OrderBy(go => Distance(camera, Center(go)));
             foreach (GameObject go in seen)
                 output.WriteLine($"  {go.name.Replace("(Clone)", "")} at {Format(go.transform.position)} facing {Format(go.transform.forward)}, {Distance(camera, Center(go)):0.0} m");
@@ -209,25 +211,6 @@ namespace UnityPlayer
             Vector3 local = camera.transform.InverseTransformPoint(point);
             float tan = MathF.Tan(VerticalFieldOfView * 0.5f * Mathf.Deg2Rad);
             return local.z > 0.05f && Mathf.Abs(local.y) <= local.z * tan && Mathf.Abs(local.x) <= local.z * tan * Aspect;
-        }
-
-        // A large object (the ground, a wall) is in view where the line of sight meets it, wherever its centre is.
-        static bool InSight(Transform eye, GameObject go)
-        {
-            if (!go.TryGetComponent(out Collider c) || !c.enabled) return false;
-            Bounds b = c.bounds;
-            Vector3 o = eye.position, d = eye.forward, lo = b.min, hi = b.max;
-            float[] origins = { o.x, o.y, o.z }, directions = { d.x, d.y, d.z }, lows = { lo.x, lo.y, lo.z }, highs = { hi.x, hi.y, hi.z };
-            float near = 0f, far = 1000f;
-            for (int axis = 0; axis < 3; axis++)
-            {
-                float origin = origins[axis], direction = directions[axis], low = lows[axis], high = highs[axis];
-                if (Mathf.Abs(direction) < 1e-6f) { if (origin < low || origin > high) return false; continue; }
-                float t1 = (low - origin) / direction, t2 = (high - origin) / direction;
-                near = Mathf.Max(near, Mathf.Min(t1, t2));
-                far = Mathf.Min(far, Mathf.Max(t1, t2));
-            }
-            return near <= far;
         }
 
         static string Format(Vector3 v) => string.Format(CultureInfo.InvariantCulture, "({0:0.00;-0.00;0.00}, {1:0.00;-0.00;0.00}, {2:0.00;-0.00;0.00})", v.x, v.y, v.z);
