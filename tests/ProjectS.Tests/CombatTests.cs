@@ -7,6 +7,7 @@ using Player;
 using UnityEngine;
 using UnityEngine.AI;
 using Xunit;
+using static ProjectS.Tests.Game;
 
 namespace ProjectS.Tests
 {
@@ -17,9 +18,7 @@ namespace ProjectS.Tests
         static readonly Vector3 BeforeTheDummy = new Vector3(0f, 0.05f, -9.8f);
         static readonly Vector3 Torso = new Vector3(0f, 1.15f, -11.4f), LeftArm = new Vector3(-0.32f, 1.15f, -11.45f), Head = new Vector3(0f, 1.65f, -11.4f);
 
-        static NetworkPlayer Local => NetworkPlayer.LivePlayers.Single(p => p.IsLocalPlayer);
         static InteractionController Interactions => Local.GetComponent<InteractionController>();
-        static T Prop<T>(string name) where T : Component => Object.FindObjectsByType<T>(FindObjectsSortMode.None).Single(c => c.name == name);
         static NetworkHealth Dummy => Prop<NetworkHealth>("Dummy");
         static Transform Bone(string name) => Dummy.transform.Find(name);
 

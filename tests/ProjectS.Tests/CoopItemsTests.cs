@@ -7,6 +7,7 @@ using Player;
 using UnityEngine;
 using Xunit;
 using static ProjectS.Tests.CoopTests;
+using static ProjectS.Tests.Game;
 
 namespace ProjectS.Tests
 {
@@ -15,8 +16,6 @@ namespace ProjectS.Tests
     public class CoopItemsTests
     {
         const string Walk = "set Player/Move", LookDown = "set Player/Look 0 -375";
-
-        static T Prop<T>(string name) where T : Component => Object.FindObjectsByType<T>(FindObjectsSortMode.None).Single(c => c.name == name);
 
         static void ToBay(Game alice, string player, string bay)
         {

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
+using Player;
 using Session;
 using UnityEngine;
 using UnityPlayer;
@@ -36,6 +38,12 @@ namespace ProjectS.Tests
             game.Do("click Solo", "run 1", "click Start", "run 2");
             return game;
         }
+
+        /// <summary>The player this process plays.</summary>
+        public static NetworkPlayer Local => NetworkPlayer.LivePlayers.Single(p => p.IsLocalPlayer);
+
+        /// <summary>The scene's component of that type on the object of that name.</summary>
+        public static T Prop<T>(string name) where T : Component => UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None).Single(c => c.name == name);
 
         public void Run(double seconds)
         {

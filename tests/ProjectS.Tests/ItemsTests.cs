@@ -5,6 +5,7 @@ using Physical;
 using Player;
 using UnityEngine;
 using Xunit;
+using static ProjectS.Tests.Game;
 
 namespace ProjectS.Tests
 {
@@ -34,8 +35,6 @@ namespace ProjectS.Tests
         }
 
         void PickUp() => game.Do("press Player/SecondaryInteract", "run 0.4");
-
-        static T Prop<T>(string name) where T : Component => UnityEngine.Object.FindObjectsByType<T>(FindObjectsSortMode.None).Single(c => c.name == name);
 
         [Fact]
         public void J20_AUsableItemShowsItsKeyAndPrompt_ThroughAWallItIsBlocked()

@@ -3,13 +3,12 @@ using Physical;
 using Player;
 using UnityEngine;
 using Xunit;
+using static ProjectS.Tests.Game;
 
 namespace ProjectS.Tests
 {
     public class PlayerTests
     {
-        static NetworkPlayer Local => NetworkPlayer.LivePlayers.Single(p => p.IsLocalPlayer);
-
         static void Place(Vector3 position, float yaw)
         {
             Local.transform.SetPositionAndRotation(position, Quaternion.Euler(0f, yaw, 0f));

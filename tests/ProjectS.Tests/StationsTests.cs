@@ -6,15 +6,13 @@ using Perception;
 using Player;
 using UnityEngine;
 using Xunit;
+using static ProjectS.Tests.Game;
 
 namespace ProjectS.Tests
 {
     public class StationsTests
     {
-        static NetworkPlayer Local => NetworkPlayer.LivePlayers.Single(p => p.IsLocalPlayer);
         static InteractionController Interactions => Local.GetComponent<InteractionController>();
-
-        static T Prop<T>(string name) where T : Component => Object.FindObjectsByType<T>(FindObjectsSortMode.None).Single(c => c.name == name);
 
         /// <summary>Stands the player at the entrance side of the stations bay, facing the prop at <paramref name="z"/> (-x).</summary>
         static void Face(Game game, float z)

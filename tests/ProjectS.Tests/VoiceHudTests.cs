@@ -5,13 +5,12 @@ using MetaVoiceChat.NetProviders;
 using Player;
 using Voice;
 using Xunit;
+using static ProjectS.Tests.Game;
 
 namespace ProjectS.Tests
 {
     public class VoiceHudTests
     {
-        static NetworkPlayer Local => NetworkPlayer.LivePlayers.Single(p => p.IsLocalPlayer);
-
         /// <summary>Counts the encoded frames MetaVc hands on, then hands them to the player's own provider.</summary>
         sealed class CountingProvider : INetProvider
         {
