@@ -9,6 +9,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.InputSystem;
+using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
@@ -194,12 +195,23 @@ namespace UnityPlayer
             var hits = new RaycastHit[64];
             int count = Physics.RaycastNonAlloc(eye.position, eye.forward, hits, 1000f, ~0, QueryTriggerInteraction.UseGlobal);
             var inSight = hits.Take(count).Select(hit => hit.collider.gameObject).ToHashSet();
-            var seen = Active<Renderer>().Where(r => r.enabled).Select(r => r.gameObject).Concat(Active<Collider>().Where(c => c.enabled).Select(c => c.gameObject)).Distinct()
+            var seen = Active<Renderer>().Where(r => r.enabled && r.shadowCastingMode != ShadowCastingMode.ShadowsOnly).Select(r => r.gameObject).Concat(Active<Collider>().Where(c => c.enabled).Select(c => c.gameObject)).Distinct()
                 .Where(go => !eye.IsChildOf(go.transform) && (InView(camera, Center(go)) || inSight.Contains(go)))
                 .OrderBy(go => Distance(camera, Center(go)));
             foreach (GameObject go in seen)
-                output.WriteLine($"  {go.name.Replace("(Clone)", "")} at {Format(go.transform.position)} facing {Format(go.transform.forward)}, {Distance(camera, Center(go)):0.0} m");
+                output.WriteLine($"  {go.name.Replace("(Clone)", "")} at {Format(go.transform.position)} facing {Format(go.transform.forward)}, {Distance(camera, Center(go)):0.0} m{Looks(go)}");
             output.WriteLine("--- end of view ---");
+        }
+
+        /// <summary>What the picture shows of an object beyond its place: the colour its renderer's property block holds,
+        /// and the state its Animator (on it or a parent) last played.</summary>
+        static string Looks(GameObject go)
+        {
+            var block = new MaterialPropertyBlock();
+            if (go.TryGetComponent(out Renderer renderer)) renderer.GetPropertyBlock(block);
+            string looks = block.colors.TryGetValue("_BaseColor", out Color color) ? ", " + Hex(color) : "";
+            Animator animator = go.GetComponentInParent<Animator>();
+            return animator && animator.states.TryGetValue(0, out string state) ? looks + ", playing " + state : looks;
         }
 
         static Vector3 Center(GameObject go) => go.TryGetComponent(out Collider c) && c.enabled ? c.bounds.center : go.transform.position;

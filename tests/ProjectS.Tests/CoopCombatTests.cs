@@ -62,7 +62,7 @@ namespace ProjectS.Tests
         }
 
         [Fact]
-        public void J35_AliceSawsOffBobsArms_BobHasNoHandLeftAndHoldsNothing()
+        public void J35_J36_AliceSawsOffBobsArms_SheSeesHisRagdollThenHimStandingArmless_BobHasNoHandLeftAndHoldsNothing()
         {
             var (alice, bob) = BobAtTheCombatBay();
             using (alice) using (bob)
@@ -80,8 +80,17 @@ namespace ProjectS.Tests
                     CombatTests.Face(alice, Other.transform.position + Other.transform.right * side + Vector3.up * 0.05f, at);
                     alice.Do("hold Player/MainInteract", "run 1", "release Player/MainInteract");
                 }
+                // Alice sees Bob's ragdoll body in his colour (amber), and not his animated one.
+                string lying = alice.Do("view");
+                Assert.Matches(@"  Torso at [^\n]*, #F0A33A\r?\n", lying);
+                Assert.DoesNotContain("Pelvis at", lying);
                 Assert.Equal(0, Other.GetComponent<InteractionController>().AvailableHands);
                 Until(alice, () => !ragdoll.IsRagdolled);
+                CombatTests.Face(alice, Other.transform.position + new Vector3(0f, 0.05f, 2f), Other.transform.position + Vector3.up);
+                string standing = alice.Do("run 0.2", "view");
+                Assert.Matches(@"  Pelvis at [^\n]*, #F0A33A\r?\n", standing);
+                Assert.DoesNotContain("EmoteLeftArm", standing);
+                Assert.DoesNotContain("RightLowerArm", standing);
                 // At the items bay's entrance Bob looks down at the pistol ahead of him.
                 alice.Do("press F1", "run 0.2", "choose TeleportPoint Items", "choose Player Bob", "click TeleportSelectedPlayer", "press F1");
                 Turn(alice, bob, "0 -3", "Prompt: A hand is required.");

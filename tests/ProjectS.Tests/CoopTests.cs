@@ -23,13 +23,19 @@ namespace ProjectS.Tests
             Assert.True(done());
         }
 
-        internal static (Game alice, PlayerProcess bob) AliceHereBobThere()
+        /// <summary>Alice hosts, Bob joins (and, in the lobby, clicks <paramref name="bobsColour"/>), Alice starts.</summary>
+        internal static (Game alice, PlayerProcess bob) AliceHereBobThere(PlayerColorId? bobsColour = null)
         {
             var alice = new Game(realTime: true);
             alice.Do("run 0.5", "type Username Alice", "click Host");
             var bob = new PlayerProcess();
             bob.Send("run 0.5", "type Username Bob", "click Refresh", "run 2", "click Session", "click Join");
             Until(alice, () => Other?.IdentityReady == true);
+            if (bobsColour is PlayerColorId colour)
+            {
+                bob.Send("click " + colour);
+                Until(alice, () => Other.ColorId == colour);
+            }
             alice.Do("click Start");
             Until(alice, () => InGame);
             Until(alice, () => bob.Screen().Contains("--- screen: SharedPrototypeShowcase ---"));
@@ -82,14 +88,24 @@ namespace ProjectS.Tests
         }
 
         [Fact]
-        public void J16_BobsEmoteIsSeenByAlice()
+        public void J2_J12_J16_BobsLobbyColourIsKeptInTheGame_AndAliceSeesHisBodyInItPointing()
         {
-            var (alice, bob) = AliceHereBobThere();
+            var (alice, bob) = AliceHereBobThere(PlayerColorId.Violet);
             using (alice) using (bob)
             {
-                bob.Send("hold Player/EmoteWheel", "set Player/Look 0 100", "run 0.3", "set Player/Look 0 0", "release Player/EmoteWheel");
-                Until(alice, () => Other.CurrentEmote != PlayerEmote.None);
-                Assert.Equal(PlayerEmotes.FromDirection(new Vector2(0f, 1f)), Other.CurrentEmote);
+                Until(alice, () => Other.ColorId == PlayerColorId.Violet);
+                CombatTests.Face(alice, new Vector3(-3f, 0.05f, -3f), Other.transform.position + Vector3.up);
+                Assert.Matches(@"  Torso at \(-1\.00, 1\.20, 0\.00\) [^\n]*, #957ACC\r?\n", alice.Do("view"));
+                Assert.Contains("Label: Bob (#947ACB", alice.Screen());
+                bob.Send("press Player/Mark");
+                Until(alice, () => alice.Screen().Contains("Marker Label: Bob (#957ACC"));
+                Assert.Contains("Marker Label: Bob (#957ACC", bob.Screen());
+                // Bob looks down, then points: the arm that Point turns is tilted on Alice's view.
+                bob.Send("set Player/Look 0 -200", "run 0.01", "set Player/Look 0 0", "run 0.3",
+                    "hold Player/EmoteWheel", "set Player/Look 100 0", "run 0.3", "set Player/Look 0 0", "release Player/EmoteWheel");
+                Until(alice, () => Other.CurrentEmote == PlayerEmote.Point);
+                alice.Run(0.2);
+                Assert.Matches(@"  EmoteLeftArm at [^\n]* facing \([-\d.]+, 0\.[1-9]\d, 0\.9\d\)[^\n]*, #957ACC, playing Point\r?\n", alice.Do("view"));
             }
         }
 

@@ -49,7 +49,7 @@ namespace ProjectS.Tests
         }
 
         [Fact]
-        public void J2_J8_AFreeColourChosenInTheLobbyChangesTheRoster()
+        public void J2_J8_AFreeColourChosenInTheLobbyChangesTheRoster_AndIsThePlayersColourInTheGame()
         {
             using var game = Solo();
             Assert.Contains("Color: Teal", game.Screen());
@@ -58,6 +58,7 @@ namespace ProjectS.Tests
             Assert.Contains("<Moss> Moss (selected)", screen);
             Assert.Equal(PlayerColorId.Moss, NetworkPlayer.LivePlayers.Single().ColorId);
             Assert.Equal(PlayerColorId.Moss, Object.FindFirstObjectByType<GameSession>().PreferredColor);
+            Assert.Contains("Marker Label: Dwarf (#7FA65A", game.Do("click Start", "run 2", "press Player/Mark", "run 0.2", "screen"));
         }
 
         [Fact]

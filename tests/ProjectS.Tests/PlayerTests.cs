@@ -98,11 +98,15 @@ namespace ProjectS.Tests
         }
 
         [Fact]
-        public void J18_TheLocalPlayerHasNoNamePlateOfItsOwn()
+        public void J18_TheLocalPlayerHasNoNamePlateOfItsOwn_AndLookingDownSeesItsLegsButNotItsHeadOrTorso()
         {
             using var game = Game.InGame("type Username Alice");
             Assert.False(Local.GetComponentInChildren<PlayerNameplateView>().transform.Find("Label").gameObject.activeSelf);
             Assert.DoesNotContain("Alice (#", game.Screen());
+            string view = game.Do("set Player/Look 0 -700", "run 0.01", "set Player/Look 0 0", "run 0.3", "view");
+            Assert.Contains("LeftLeg at (-3.12, 0.60, 0.00)", view);
+            Assert.DoesNotContain("Torso at", view);
+            Assert.DoesNotContain("Head at", view);
         }
 
         [Fact]

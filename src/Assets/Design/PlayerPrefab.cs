@@ -1,10 +1,11 @@
 // The player prefab (Assets/Design/Prefabs/Player.prefab) that PurrNet's PlayerSpawner spawns for each player:
 // the network player with its motor, character controller, presentation, interactions, health and spectator view,
-// its footsteps, heard when it sprints, its ragdoll (bones under a physics root, dismemberment parts, a drag handle)
-// that stands up again after a few seconds, the first-person camera (pivot, motion node, camera) with the HUD canvas
-// under it (emote wheel, interaction prompt, slot bar), the name plate, and voice chat (MetaVc with the microphone
-// input, the activity filter and PurrNet's voice provider) on the root. Its NetworkTransform sends the owner's pose to
-// the others.
+// its footsteps, heard when it sprints, the animated body that others see (bones, the emotes' Animator), its ragdoll
+// (bones under a physics root, dismemberment parts, a drag handle) that stands up again after a few seconds, the
+// first-person camera (pivot, motion node, camera) with the HUD canvas under it (emote wheel, interaction prompt, slot
+// bar), the name plate, and voice chat (MetaVc with the microphone input, the activity filter and PurrNet's voice
+// provider) on the root. Its NetworkTransform sends the owner's pose to the others.
+using System.Collections.Generic;
 using System.Linq;
 using Interaction;
 using MetaVoiceChat;
@@ -59,9 +60,10 @@ namespace Design
                 .Set("pelvis", bones[0].transform)
                 .Set("bodies", bones)
                 .Set("autoRecoverSeconds", 3f);
-            presentation.Set("ragdollPelvis", bones[0].transform);
+            presentation.Set("ragdollPelvis", bones[0].transform).Set("ragdollBody", ragdoll);
             player.AddComponent<RagdollHandle>();
             player.AddComponent<NetworkDismemberment>();
+            AnimatedBody(player, presentation);
             player.AddComponent<NetworkTransform>();
 
             var hud = BuildList.Node("Hud", camera.transform, typeof(RectTransform), typeof(Canvas));
@@ -90,6 +92,46 @@ namespace Design
             player.AddComponent<VoiceActivityInputFilter>().Set("metaVc", player.AddComponent<MetaVc>());
             player.AddComponent<PurrNetVoiceProvider>();
             return player;
+        }
+
+        /// <summary>The body others see while the player stands: the presentation's eleven bones as blank placeholder boxes (the
+        /// left arm the EmoteLeftArm that Point turns) and the Animator that plays emotes. A limb's own renderer is its intact
+        /// presentation, a copy under it the damaged one that shows while another part is severed and hides with its own part.</summary>
+        private static void AnimatedBody(GameObject player, PlayerPresentation presentation)
+        {
+            var body = BuildList.Node("AnimatedBody", player.transform, typeof(Transform), typeof(Animator));
+            presentation.Set("animatedBody", body);
+            var bones = new (string field, string name, Vector3 position, DismembermentRegion region)[]
+            {
+                ("pelvis", "Pelvis", new Vector3(0f, 0.9f, 0f), DismembermentRegion.None),
+                ("torso", "Torso", new Vector3(0f, 1.2f, 0f), DismembermentRegion.None),
+                ("head", "Head", new Vector3(0f, 1.65f, 0f), DismembermentRegion.None),
+                ("leftArm", "EmoteLeftArm", new Vector3(-0.32f, 1.32f, 0f), DismembermentRegion.LeftArm),
+                ("leftLowerArm", "LeftLowerArm", new Vector3(-0.32f, 0.98f, 0f), DismembermentRegion.LeftArm),
+                ("rightArm", "RightArm", new Vector3(0.32f, 1.32f, 0f), DismembermentRegion.RightArm),
+                ("rightLowerArm", "RightLowerArm", new Vector3(0.32f, 0.98f, 0f), DismembermentRegion.RightArm),
+                ("leftLeg", "LeftLeg", new Vector3(-0.12f, 0.6f, 0f), DismembermentRegion.LeftLeg),
+                ("leftLowerLeg", "LeftLowerLeg", new Vector3(-0.12f, 0.2f, 0f), DismembermentRegion.LeftLeg),
+                ("rightLeg", "RightLeg", new Vector3(0.12f, 0.6f, 0f), DismembermentRegion.RightLeg),
+                ("rightLowerLeg", "RightLowerLeg", new Vector3(0.12f, 0.2f, 0f), DismembermentRegion.RightLeg),
+            };
+            var damaged = new Dictionary<DismembermentRegion, List<Renderer>>();
+            var intact = new List<Renderer>();
+            foreach (var (field, name, position, region) in bones)
+            {
+                var bone = BuildList.Node(name, body.transform, typeof(Transform), typeof(MeshRenderer)).transform;
+                bone.localPosition = position;
+                presentation.Set(field, bone);
+                if (region == DismembermentRegion.None) continue;
+                intact.Add(bone.GetComponent<Renderer>());
+                damaged.TryAdd(region, new List<Renderer>());
+                damaged[region].Add(BuildList.Node(name, bone, typeof(Transform), typeof(MeshRenderer)).GetComponent<Renderer>());
+            }
+            foreach (var part in player.GetComponents<DismembermentPart>())
+                if (damaged.TryGetValue(part.Region, out var renderers)) part.Set("damagedPresentationRenderers", renderers.ToArray());
+            player.GetComponent<NetworkDismemberment>().Set("intactPresentationRenderers", intact.ToArray());
+            presentation.Set("headRenderer", body.transform.Find("Head").GetComponent<Renderer>())
+                .Set("localHiddenRenderers", new[] { body.transform.Find("Torso").GetComponent<Renderer>(), damaged[DismembermentRegion.LeftArm][0], damaged[DismembermentRegion.RightArm][0] });
         }
 
         private static void InteractionHud(Transform hud)

@@ -99,7 +99,7 @@ namespace UnityEngine
 
     public class Animator : Behaviour
     {
-        readonly Dictionary<int, string> states = new();
+        internal readonly Dictionary<int, string> states = new();
 
         public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity)
             => states[layer < 0 ? 0 : layer] = stateName;

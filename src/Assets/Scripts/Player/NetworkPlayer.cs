@@ -359,6 +359,7 @@ namespace Player
                 return;
             }
             colorId.value = requested;
+            session.ReserveColor(owner.Value, (PlayerColorId)requested);
             ColorAcceptedTargetRpc(owner.Value, requested);
         }
 

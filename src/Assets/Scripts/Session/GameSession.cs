@@ -516,6 +516,13 @@ namespace Session
 
         internal bool TryGetJoinRequest(PlayerID player, out SessionJoinRequest request) => assignments.TryGetValue(player, out request);
 
+        // A colour accepted in the lobby becomes the player's reservation, which seats it in the next scene.
+        internal void ReserveColor(PlayerID player, PlayerColorId color)
+        {
+            if (assignments.TryGetValue(player, out SessionJoinRequest request))
+                assignments[player] = new SessionJoinRequest(request.username, color, request.role);
+        }
+
         internal void HandleJoinDenied(SessionJoinDenial? denial)
         {
             ConnectionFailed?.Invoke(denial switch
