@@ -1,5 +1,8 @@
 using System;
+using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
+using Actors;
 using Player;
 using PurrNet;
 using Session;
@@ -34,6 +37,15 @@ namespace ProjectS.Tests
             Until(alice, () => InGame);
             Until(alice, () => bob.Screen().Contains("--- screen: SharedPrototypeShowcase ---"));
             return (alice, bob);
+        }
+
+        /// <summary>Where Bob's view shows the object of that name, once he has run a moment while Alice's game waits.</summary>
+        internal static Vector3 SeenBy(PlayerProcess bob, string name)
+        {
+            var at = Regex.Match(bob.Screen("run 0.1", "view"), $@"(?m)^  {name} at \((\S+), (\S+), (\S+)\)");
+            Assert.True(at.Success, name + " is not in Bob's view.");
+            float Axis(int i) => float.Parse(at.Groups[i].Value, CultureInfo.InvariantCulture);
+            return new Vector3(Axis(1), Axis(2), Axis(3));
         }
 
         internal static (Game bob, PlayerProcess alice) BobHereAliceThere(string role = "Player", bool start = true)
@@ -103,6 +115,28 @@ namespace ProjectS.Tests
                 Until(alice, () => alice.Screen().Contains("Marker Label: Bob ("));
                 alice.Do("press Player/Mark", "run 0.2");
                 Assert.Contains("Marker Label: Alice (", bob.Screen("run 0.5"));
+            }
+        }
+
+        [Fact]
+        public void J44_J45_BobSeesTheNpcsWhereAliceHasThemAsTheyWalkSitLeaveAndFlee()
+        {
+            var (alice, bob) = AliceHereBobThere();
+            using (alice) using (bob)
+            {
+                BasicActor wanderer = Game.Prop<BasicActor>("Wanderer"), courier = Game.Prop<BasicActor>("Courier");
+                var guard = Game.Prop<ActorBrain>("Guard");
+                void Alike(Component npc) => Assert.InRange(Vector3.Distance(SeenBy(bob, npc.name), npc.transform.position), 0f, 0.2f);
+                Until(alice, () => courier.Speed > 1f);
+                Alike(courier);
+                Until(alice, () => wanderer.IsSeated);
+                Alike(wanderer);
+                Until(alice, () => !courier);
+                Assert.DoesNotContain("Courier at", bob.Screen("run 0.1", "view"));
+                Local.transform.position = new Vector3(-3f, 0f, 18f);
+                alice.Do("hold Player/Sprint", "set Player/Move 0 1", "run 1.5", "set Player/Move 0 -1", "run 1.5", "set Player/Move 0 0", "release Player/Sprint");
+                Until(alice, () => guard.CurrentState is FleeState && guard.Actor.Speed > 1f);
+                Alike(guard);
             }
         }
 

@@ -7,6 +7,7 @@ using System.Linq;
 using Actors;
 using Perception;
 using Physical;
+using PurrNet;
 using UnityEngine;
 using UnityEngine.AI;
 
@@ -57,10 +58,11 @@ namespace Design
         private static PointOfInterest Point(string name, Vector3 position, Vector3 size, PointOfInterestType type)
             => BuildList.Prop(name, null, position, size, typeof(PointOfInterest)).GetComponent<PointOfInterest>().Set("type", type);
 
-        /// <summary>A standing placeholder body, feet at <paramref name="position"/>, moved by its NavMeshAgent and BasicActor.</summary>
+        /// <summary>A standing placeholder body, feet at <paramref name="position"/>, moved by its NavMeshAgent and BasicActor on the server,
+        /// whose NetworkTransform sends its pose to the clients.</summary>
         private static GameObject Npc(string name, Vector3 position, params Type[] components)
         {
-            var npc = BuildList.Prop(name, null, position, new Vector3(0.5f, 1.8f, 0.5f), new[] { typeof(NavMeshAgent), typeof(BasicActor) }.Concat(components).ToArray());
+            var npc = BuildList.Prop(name, null, position, new Vector3(0.5f, 1.8f, 0.5f), new[] { typeof(NavMeshAgent), typeof(BasicActor), typeof(NetworkTransform) }.Concat(components).ToArray());
             npc.GetComponent<BoxCollider>().center = new Vector3(0f, 0.9f, 0f);
             return npc;
         }
