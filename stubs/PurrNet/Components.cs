@@ -2,7 +2,8 @@
 // library): the components keep what is set on them and move their own body. The side with authority over a
 // NetworkTransform (its owner, or the server when it has none) sends its pose, with a rigidbody's velocity and
 // isKinematic, to the others once a tick when it has moved or is forced to (NetworkManager.Remote.cs); the others take
-// it as it comes.
+// it as it comes. NetworkBones does the same for the bones of a body, from the server, while it is enabled.
+using System.Linq;
 using UnityEngine;
 
 namespace PurrNet
@@ -18,7 +19,17 @@ namespace PurrNet
 
     public enum RigidbodyRotationCorrection { None, ReferenceFrame }
 
-    public class NetworkTransform : NetworkIdentity
+    // What sends poses once a tick from the side with authority to the others (NetworkManager.Remote.cs), each by its
+    // index: a NetworkTransform its own, NetworkBones one for each bone.
+    internal interface IPoses
+    {
+        bool hasAuthority { get; }
+        int count { get; }
+        bool TakePoseToSend(int index, out Vector3 position, out Quaternion rotation, out Vector3 velocity, out bool kinematic);
+        void ApplyPose(int index, Vector3 position, Quaternion rotation, Vector3 velocity, bool kinematic);
+    }
+
+    public class NetworkTransform : NetworkIdentity, IPoses
     {
         internal float forceSyncUntil = -1f;
         internal bool syncRequested;
@@ -28,7 +39,10 @@ namespace PurrNet
 
         public void ForceSync() => syncRequested = true;
 
-        internal bool TakePoseToSend(out Vector3 position, out Quaternion rotation, out Vector3 velocity, out bool kinematic)
+        bool IPoses.hasAuthority => owner.HasValue ? isOwner : isServer;
+        int IPoses.count => 1;
+
+        bool IPoses.TakePoseToSend(int index, out Vector3 position, out Quaternion rotation, out Vector3 velocity, out bool kinematic)
         {
             transform.GetPositionAndRotation(out position, out rotation);
             velocity = TryGetComponent(out Rigidbody rb) && this is NetworkRigidbody ? rb.linearVelocity : Vector3.zero;
@@ -38,7 +52,7 @@ namespace PurrNet
             return true;
         }
 
-        internal void ApplyPose(Vector3 position, Quaternion rotation, Vector3 velocity, bool kinematic)
+        void IPoses.ApplyPose(int index, Vector3 position, Quaternion rotation, Vector3 velocity, bool kinematic)
         {
             (sent, sentPosition, sentRotation) = (true, position, rotation);
             transform.SetPositionAndRotation(position, rotation);
@@ -77,5 +91,32 @@ namespace PurrNet
         }
     }
 
-    public sealed class NetworkBones : NetworkIdentity { }
+    // The bones of a body are the rigidbodies under it (not on its own object, which a NetworkTransform moves). While it
+    // is enabled, the server sends the pose of each bone that has moved (all of them again each time it is enabled), and
+    // the others put the bone there.
+    public sealed class NetworkBones : NetworkIdentity, IPoses
+    {
+        Transform[] bones;
+        (Vector3 position, Quaternion rotation)?[] sent;
+
+        Transform[] Bones => bones ??= GetComponentsInChildren<Rigidbody>(true).Select(b => b.transform).Where(b => b != transform).ToArray();
+
+        void OnEnable() => sent = null;
+
+        bool IPoses.hasAuthority => isServer;
+        int IPoses.count => Bones.Length;
+
+        bool IPoses.TakePoseToSend(int index, out Vector3 position, out Quaternion rotation, out Vector3 velocity, out bool kinematic)
+        {
+            Bones[index].GetPositionAndRotation(out position, out rotation);
+            (velocity, kinematic) = (Vector3.zero, false);
+            sent ??= new (Vector3, Quaternion)?[Bones.Length];
+            if (sent[index] is { } last && last.position == position && last.rotation.Equals(rotation)) return false;
+            sent[index] = (position, rotation);
+            return true;
+        }
+
+        void IPoses.ApplyPose(int index, Vector3 position, Quaternion rotation, Vector3 velocity, bool kinematic)
+            => Bones[index].SetPositionAndRotation(position, rotation);
+    }
 }

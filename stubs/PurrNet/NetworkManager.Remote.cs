@@ -370,38 +370,43 @@ namespace PurrNet
 
         // Once a tick, each enabled NetworkTransform this side has authority over (its owner's process, or the server
         // for one without an owner) sends its pose when it has moved or is asked to: to the clients, or to the server,
-        // which takes it from the owner only and passes it on.
+        // which takes it from the owner only and passes it on. An enabled NetworkBones sends its bones' from the server.
         void SendPoses()
         {
             foreach (NetworkIdentity identity in spawned.Values.ToArray())
             {
-                if (identity is not NetworkTransform pose || !pose || !pose.isActiveAndEnabled || !(pose.owner.HasValue ? pose.isOwner : isServer)
-                    || !pose.TakePoseToSend(out Vector3 position, out Quaternion rotation, out Vector3 velocity, out bool kinematic)) continue;
-                byte[] message = PoseMessage(isServer ? (byte)ToClient.Pose : (byte)ToServer.Pose, pose.objectId, position, rotation, velocity, kinematic);
-                if (isServer) Broadcast(message);
-                else if (serverConnection.HasValue && remoteAccepted) udp.Send(serverConnection.Value, message);
+                if (identity is not IPoses poses || !identity || !identity.isActiveAndEnabled || !poses.hasAuthority) continue;
+                for (int index = 0; index < poses.count; index++)
+                {
+                    if (!poses.TakePoseToSend(index, out Vector3 position, out Quaternion rotation, out Vector3 velocity, out bool kinematic)) continue;
+                    byte[] message = PoseMessage(isServer ? (byte)ToClient.Pose : (byte)ToServer.Pose, identity.objectId, index, position, rotation, velocity, kinematic);
+                    if (isServer) Broadcast(message);
+                    else if (serverConnection.HasValue && remoteAccepted) udp.Send(serverConnection.Value, message);
+                }
             }
         }
 
         void ReadPose(BitPacker p, Connection? from)
         {
             ulong objectId = Read<ulong>(p);
+            int index = Read<int>(p);
             Vector3 position = Read<Vector3>(p), velocity;
             Quaternion rotation = Read<Quaternion>(p);
             velocity = Read<Vector3>(p);
             bool kinematic = Read<bool>(p);
-            if (!spawned.TryGetValue(objectId, out NetworkIdentity identity) || identity is not NetworkTransform pose || !pose) return;
+            if (!spawned.TryGetValue(objectId, out NetworkIdentity identity) || identity is not IPoses pose || !identity) return;
             if (from.HasValue)
             {
-                if (!remotePlayers.TryGetValue(from.Value, out PlayerID mover) || pose.owner != mover) return;
-                Broadcast(PoseMessage((byte)ToClient.Pose, objectId, position, rotation, velocity, kinematic), from);
+                if (!remotePlayers.TryGetValue(from.Value, out PlayerID mover) || identity.owner != mover) return;
+                Broadcast(PoseMessage((byte)ToClient.Pose, objectId, index, position, rotation, velocity, kinematic), from);
             }
-            pose.ApplyPose(position, rotation, velocity, kinematic);
+            pose.ApplyPose(index, position, rotation, velocity, kinematic);
         }
 
-        static byte[] PoseMessage(byte kind, ulong objectId, Vector3 position, Quaternion rotation, Vector3 velocity, bool kinematic) => Message(kind, p =>
+        static byte[] PoseMessage(byte kind, ulong objectId, int index, Vector3 position, Quaternion rotation, Vector3 velocity, bool kinematic) => Message(kind, p =>
         {
             Packer<ulong>.Write(p, objectId);
+            Packer<int>.Write(p, index);
             Packer<Vector3>.Write(p, position);
             Packer<Quaternion>.Write(p, rotation);
             Packer<Vector3>.Write(p, velocity);
