@@ -38,6 +38,16 @@ namespace ProjectS.Tests
             Assert.Contains(prompt, bob.Screen("set Player/Look 0 0"));
         }
 
+        /// <summary>Bob turns in one frame to look at <paramref name="target"/> from where Alice has his eyes.</summary>
+        static void Aim(Game alice, PlayerProcess bob, Vector3 target)
+        {
+            Vector3 to = target - Other.transform.position - Vector3.up * 1.6f;
+            float yaw = Mathf.DeltaAngle(Other.transform.eulerAngles.y, Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg);
+            float pitch = Mathf.Atan2(-to.y, new Vector2(to.x, to.z).magnitude) * Mathf.Rad2Deg;
+            bob.Send(FormattableString.Invariant($"set Player/Look {yaw / 0.12f} {(Other.LookPitch - pitch) / 0.12f}"), "run 0.01", "set Player/Look 0 0");
+            Until(alice, () => Mathf.Abs(Other.LookPitch - pitch) < 0.5f);
+        }
+
         static int Seconds(string screen)
         {
             var timer = Regex.Match(screen, @"Timer: (\d\d):(\d\d)");
@@ -45,7 +55,7 @@ namespace ProjectS.Tests
         }
 
         [Fact]
-        public void J34_J19_AliceShootsBobDead_BobSpectatesFollowingAlice()
+        public void J34_J19_AliceShootsBobDead_BobSpectatesFollowingAlice_AndSeesHisBodyLieAsOnHerScreen()
         {
             var (alice, bob) = BobAtTheCombatBay();
             using (alice) using (bob)
@@ -56,8 +66,11 @@ namespace ProjectS.Tests
                 Assert.True(Other.IsDead);
                 Assert.True(Other.GetComponent<NetworkRagdoll>().IsRagdolled);
                 Assert.Contains("SpectatorText: SPECTATOR", bob.Screen("run 0.5"));
-                Vector3 behind = Local.transform.position + new Vector3(0f, 1.9f, -3.4f);
-                Assert.Contains(FormattableString.Invariant($"camera at ({behind.x:F2}, {behind.y:F2}, {behind.z:F2})"), bob.Screen("press Spectator/CycleTarget", "run 1", "view"));
+                alice.Run(1);
+                Vector3 behind = Local.transform.position + new Vector3(0f, 1.9f, -3.4f), arm = Other.transform.Find("Ragdoll/LeftArm").position;
+                string view = bob.Screen("press Spectator/CycleTarget", "run 1", "view");
+                Assert.Contains(FormattableString.Invariant($"camera at ({behind.x:F2}, {behind.y:F2}, {behind.z:F2})"), view);
+                Assert.Contains(FormattableString.Invariant($"LeftArm at ({arm.x:F2}, {arm.y:F2}, {arm.z:F2})"), view);
             }
         }
 
@@ -86,6 +99,50 @@ namespace ProjectS.Tests
                 alice.Do("press F1", "run 0.2", "choose TeleportPoint Items", "choose Player Bob", "click TeleportSelectedPlayer", "press F1");
                 Turn(alice, bob, "0 -3", "Prompt: A hand is required.");
                 Assert.Null(Other.GetComponent<InteractionController>().HeldItem);
+            }
+        }
+
+        [Fact]
+        public void J34_J36_TheDummyAliceShootsDeadLiesOnBobsScreenAsOnHers_AndMovesThereWhenSheDragsIt()
+        {
+            var (alice, bob) = BobAtTheCombatBay();
+            using (alice) using (bob)
+            {
+                var dummy = Game.Prop<NetworkHealth>("Dummy").transform;
+                bob.Send("set Player/Look 0 -100", "run 0.01", "set Player/Look 0 0");
+                CombatTests.PickUp(alice, "Handgun");
+                CombatTests.Face(alice, new Vector3(0f, 0.05f, -9.8f), new Vector3(0f, 1.15f, -11.4f));
+                for (int i = 0; i < 3; i++) alice.Do("press Player/MainInteract", "run 0.4");
+                alice.Do("press Player/ReleaseItem", "run 1");
+                var head = dummy.Find("Head");
+                Assert.True(head.position.y < 1f);
+                Assert.InRange(Vector3.Distance(SeenBy(bob, "Head"), head.position), 0f, 0.01f);
+                CombatTests.Face(alice, new Vector3(0f, 0.05f, -9.8f), head.position);
+                alice.Do("hold Player/MainInteract", "run 0.2", "set Player/Move 0 -1", "run 0.5", "set Player/Move 0 0");
+                Assert.True(head.position.z > -11f);
+                Assert.InRange(Vector3.Distance(SeenBy(bob, "Head"), head.position), 0f, 0.2f);
+            }
+        }
+
+        [Fact]
+        public void J33_J35_BobAimsAtTheDeadDummysArmWhereHisViewShowsIt_AndSawsItOff()
+        {
+            var (alice, bob) = BobAtTheCombatBay();
+            using (alice) using (bob)
+            {
+                var dummy = Game.Prop<NetworkHealth>("Dummy");
+                Aim(alice, bob, Game.Prop<PhysicalItem>("Bonesaw").transform.position);
+                bob.Send("press Player/SecondaryInteract", "set Player/Move 0 1", "run 0.35", "set Player/Move 0 0");
+                CombatTests.PickUp(alice, "Handgun");
+                CombatTests.Face(alice, new Vector3(0f, 0.05f, -9.8f), new Vector3(0f, 1.15f, -11.4f));
+                for (int i = 0; i < 3; i++) alice.Do("press Player/MainInteract", "run 0.4");
+                alice.Run(1);
+                Vector3 arm = SeenBy(bob, "LeftArm");
+                Assert.InRange(Vector3.Distance(arm, dummy.transform.Find("LeftArm").position), 0f, 0.01f);
+                Aim(alice, bob, arm);
+                Sees(alice, bob, "Prompt: Hold [LMB] — Cut");
+                bob.Send("hold Player/MainInteract");
+                Until(alice, () => dummy.GetComponent<NetworkDismemberment>().IsSevered(DismembermentRegion.LeftArm));
             }
         }
 

@@ -32,6 +32,7 @@ namespace Design
                 typeof(NetworkRagdoll), typeof(RagdollHandle), typeof(NetworkDismemberment), typeof(NavMeshAgent));
             dummy.transform.position = new Vector3(0f, 0f, -11.5f);
             dummy.GetComponent<NetworkRagdoll>().Set("bodies", Body(dummy, dummy.transform));
+            dummy.AddComponent<PurrNet.NetworkBones>();
             dummy.GetComponent<ActorInventory>().Set("contents", new List<ActorInventory.Entry> { new() { prefab = LootItemPrefab.Get(), count = 1 } });
 
             BuildList.Prop("RagdollTrigger", null, new Vector3(2.5f, 1.5f, -10f), new Vector3(0.4f, 0.4f, 0.4f), typeof(RagdollTrigger));

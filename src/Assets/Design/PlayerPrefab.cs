@@ -62,6 +62,7 @@ namespace Design
             presentation.Set("ragdollPelvis", bones[0].transform);
             player.AddComponent<RagdollHandle>();
             player.AddComponent<NetworkDismemberment>();
+            player.AddComponent<NetworkBones>();
             player.AddComponent<NetworkTransform>();
 
             var hud = BuildList.Node("Hud", camera.transform, typeof(RectTransform), typeof(Canvas));
