@@ -38,6 +38,27 @@ namespace ProjectS.Tests
             Assert.Contains(prompt, bob.Screen("set Player/Look 0 0"));
         }
 
+        /// <summary>Bob turns in one frame to look at <paramref name="target"/> from where Alice has his eyes.</summary>
+        static void Aim(Game alice, PlayerProcess bob, Vector3 target)
+        {
+            Vector3 to = target - Other.transform.position - Vector3.up * 1.6f;
+            float yaw = Mathf.DeltaAngle(Other.transform.eulerAngles.y, Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg);
+            float pitch = Mathf.Atan2(-to.y, new Vector2(to.x, to.z).magnitude) * Mathf.Rad2Deg;
+            bob.Send(FormattableString.Invariant($"set Player/Look {yaw / 0.12f} {(Other.LookPitch - pitch) / 0.12f}"), "run 0.01", "set Player/Look 0 0");
+            Until(alice, () => Mathf.Abs(Other.LookPitch - pitch) < 0.5f);
+        }
+
+        /// <summary>A living body is ragdolled by the bay's trigger: Bob steps in, turns left to it and presses [F].</summary>
+        static NetworkRagdoll BobRagdolled(Game alice, PlayerProcess bob)
+        {
+            bob.Send("set Player/Move 0 1", "run 0.2", "set Player/Move 0 0");
+            Turn(alice, bob, "-3 0", "Prompt: Press [F] — Test ragdoll");
+            bob.Send("press Player/SecondaryInteract");
+            var ragdoll = Other.GetComponent<NetworkRagdoll>();
+            Until(alice, () => ragdoll.IsRagdolled);
+            return ragdoll;
+        }
+
         static int Seconds(string screen)
         {
             var timer = Regex.Match(screen, @"Timer: (\d\d):(\d\d)");
@@ -68,12 +89,7 @@ namespace ProjectS.Tests
             using (alice) using (bob)
             {
                 CombatTests.PickUp(alice, "Bonesaw");
-                // A living body is ragdolled by the bay's trigger: Bob steps in and turns left to it.
-                bob.Send("set Player/Move 0 1", "run 0.2", "set Player/Move 0 0");
-                Turn(alice, bob, "-3 0", "Prompt: Press [F] — Test ragdoll");
-                bob.Send("press Player/SecondaryInteract");
-                var ragdoll = Other.GetComponent<NetworkRagdoll>();
-                Until(alice, () => ragdoll.IsRagdolled);
+                var ragdoll = BobRagdolled(alice, bob);
                 foreach (var (arm, side) in new[] { ("LeftArm", -2f), ("RightArm", 2f) })
                 {
                     Vector3 at = Other.transform.Find("Ragdoll/" + arm).position;
@@ -95,6 +111,69 @@ namespace ProjectS.Tests
                 alice.Do("press F1", "run 0.2", "choose TeleportPoint Items", "choose Player Bob", "click TeleportSelectedPlayer", "press F1");
                 Turn(alice, bob, "0 -3", "Prompt: A hand is required.");
                 Assert.Null(Other.GetComponent<InteractionController>().HeldItem);
+            }
+        }
+
+        [Fact]
+        public void J34_J36_TheDummyAliceShootsDeadLiesOnBobsScreenAsOnHers_AndMovesThereWhenSheDragsIt()
+        {
+            var (alice, bob) = BobAtTheCombatBay();
+            using (alice) using (bob)
+            {
+                var dummy = Game.Prop<NetworkHealth>("Dummy").transform;
+                bob.Send("set Player/Look 0 -100", "run 0.01", "set Player/Look 0 0");
+                CombatTests.PickUp(alice, "Handgun");
+                CombatTests.Face(alice, new Vector3(0f, 0.05f, -9.8f), new Vector3(0f, 1.15f, -11.4f));
+                for (int i = 0; i < 3; i++) alice.Do("press Player/MainInteract", "run 0.4");
+                alice.Do("press Player/ReleaseItem", "run 1");
+                var head = dummy.Find("Head");
+                Assert.True(head.position.y < 1f);
+                Assert.InRange(Vector3.Distance(SeenBy(bob, "Head"), head.position), 0f, 0.01f);
+                CombatTests.Face(alice, new Vector3(0f, 0.05f, -9.8f), head.position);
+                alice.Do("hold Player/MainInteract", "run 0.2", "set Player/Move 0 -1", "run 0.5", "set Player/Move 0 0");
+                Assert.True(head.position.z > -11f);
+                Assert.InRange(Vector3.Distance(SeenBy(bob, "Head"), head.position), 0f, 0.2f);
+            }
+        }
+
+        [Fact]
+        public void J33_J35_BobAimsAtTheDeadDummysArmWhereHisViewShowsIt_AndSawsItOff()
+        {
+            var (alice, bob) = BobAtTheCombatBay();
+            using (alice) using (bob)
+            {
+                var dummy = Game.Prop<NetworkHealth>("Dummy");
+                Aim(alice, bob, Game.Prop<PhysicalItem>("Bonesaw").transform.position);
+                bob.Send("press Player/SecondaryInteract", "set Player/Move 0 1", "run 0.35", "set Player/Move 0 0");
+                CombatTests.PickUp(alice, "Handgun");
+                CombatTests.Face(alice, new Vector3(0f, 0.05f, -9.8f), new Vector3(0f, 1.15f, -11.4f));
+                for (int i = 0; i < 3; i++) alice.Do("press Player/MainInteract", "run 0.4");
+                alice.Run(1);
+                Vector3 arm = SeenBy(bob, "LeftArm");
+                Assert.InRange(Vector3.Distance(arm, dummy.transform.Find("LeftArm").position), 0f, 0.01f);
+                Aim(alice, bob, arm);
+                Sees(alice, bob, "Prompt: Hold [LMB] — Cut");
+                bob.Send("hold Player/MainInteract");
+                Until(alice, () => dummy.GetComponent<NetworkDismemberment>().IsSevered(DismembermentRegion.LeftArm));
+            }
+        }
+
+        [Fact]
+        public void J36_AliceDragsBobsRagdolledBody_AndBobsCameraRidesItWhereSheHasIt()
+        {
+            var (alice, bob) = BobAtTheCombatBay();
+            using (alice) using (bob)
+            {
+                BobRagdolled(alice, bob);
+                Transform torso = Other.transform.Find("Ragdoll/Torso");
+                // Alice stands in front of him, where no arm is between her and his torso, and drags it back with her.
+                Vector3 start = torso.position;
+                CombatTests.Face(alice, Other.transform.position + Other.transform.forward * 1.5f + Vector3.up * 0.05f, torso.position);
+                alice.Do("hold Player/MainInteract", "run 0.2", "set Player/Move 0 -1", "run 1.5", "set Player/Move 0 0");
+                Assert.True(Vector3.Distance(torso.position, start) > 0.1f);
+                var camera = Regex.Match(bob.Screen("run 0.3", "view"), @"camera at \((\S+), (\S+), (\S+)\)");
+                float Axis(int i) => float.Parse(camera.Groups[i].Value, System.Globalization.CultureInfo.InvariantCulture);
+                Assert.InRange(Vector3.Distance(new Vector3(Axis(1), Axis(2), Axis(3)), torso.position + Vector3.up * 0.35f), 0f, 0.05f);
             }
         }
 

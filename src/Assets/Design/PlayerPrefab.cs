@@ -64,6 +64,7 @@ namespace Design
             player.AddComponent<RagdollHandle>();
             player.AddComponent<NetworkDismemberment>();
             AnimatedBody(player, presentation);
+            player.AddComponent<NetworkBones>();
             player.AddComponent<NetworkTransform>();
 
             var hud = BuildList.Node("Hud", camera.transform, typeof(RectTransform), typeof(Canvas));
