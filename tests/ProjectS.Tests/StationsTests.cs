@@ -98,6 +98,7 @@ namespace ProjectS.Tests
             Assert.Contains("Prompt: Press [F] — Hide", game.Screen());
             Assert.Contains("Prompt: Press [F] — Leave hiding place", game.Do("press Player/SecondaryInteract", "run 0.5", "screen"));
             Assert.True(PerceptionConcealment.IsConcealed(Local.gameObject));
+            Assert.Contains("camera at (-11.45, 1.60, 4.00)", game.Do("view"));
             game.Do("press Player/SecondaryInteract", "run 0.3");
             Assert.False(PerceptionConcealment.IsConcealed(Local.gameObject));
             Assert.Null(Interactions.CurrentStation);

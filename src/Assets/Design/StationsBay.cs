@@ -38,7 +38,8 @@ namespace Design
             locker.GetComponent<OccupancyInteraction>()
                 .Set("concealsOccupant", true)
                 .Set("enterPrompt", "Hide")
-                .Set("seatAnchor", Anchor("Inside", locker.transform, new Vector3(-11.45f, 0f, 4f)));
+                .Set("seatAnchor", Anchor("Inside", locker.transform, new Vector3(-11.45f, 0f, 4f)))
+                .Set("cameraAnchor", Anchor("View", locker.transform, new Vector3(-11.45f, 1.6f, 4f)));
 
             var safety = BuildList.Prop("SafetySwitch", null, new Vector3(-11f, 1.5f, 6f), new Vector3(0.2f, 0.3f, 0.3f), typeof(ObjectiveState), typeof(PrototypeStateToggleInteraction));
             safety.GetComponent<PrototypeStateToggleInteraction>().Set("state", safety.GetComponent<ObjectiveState>());
