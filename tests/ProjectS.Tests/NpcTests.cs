@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Actors;
 using Perception;
+using Physical;
 using Player;
 using UnityEngine;
 using Xunit;
@@ -118,6 +119,33 @@ namespace ProjectS.Tests
             guard.GetComponent<PerceptionSensor>().Observed += own.Add;
             PerceptionStimulus.Broadcast(new StimulusEmission(null, guard.gameObject, guard.transform.position, 1f, 20f));
             Assert.Empty(own);
+        }
+
+        [Fact]
+        public void J46_TheDummyHurtBehindTheGuardIsHeardAndInvestigated_TheSameInTheCombatBayIsNot()
+        {
+            using var game = InTheGame(out var guard);
+            var dummy = Game.Prop<NetworkHealth>("Dummy");
+            var heard = new List<PerceptionObservation>();
+            guard.GetComponent<PerceptionSensor>().Observed += heard.Add;
+            void Strike(Vector3 at, float arm)
+            {
+                dummy.transform.position = at;
+                CombatTests.Face(game, at + new Vector3(arm * 7f, 0.05f, 0f), at + new Vector3(arm, 1.15f, 0f));
+                game.Do("press Player/MainInteract", "run 0.5");
+            }
+            CombatTests.PickUp(game, "Machete");
+            // Behind the guard, out of its sight; the player, struck from the side, too far off for its jump there to be heard.
+            Strike(new Vector3(-4.5f, 0f, 29.5f), -0.32f);
+            Assert.Equal(45f, dummy.Health);
+            Assert.NotEmpty(heard);
+            Assert.All(heard, o => Assert.True(o.Sense == PerceptionSense.Hearing && o.Source == dummy.gameObject));
+            Assert.IsType<InvestigateState>(guard.CurrentState);
+
+            heard.Clear();
+            Strike(new Vector3(0f, 0f, -11.5f), 0.32f);
+            Assert.True(dummy.IsDead);
+            Assert.Empty(heard);
         }
 
         [Fact]

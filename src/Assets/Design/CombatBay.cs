@@ -33,6 +33,8 @@ namespace Design
             dummy.transform.position = new Vector3(0f, 0f, -11.5f);
             dummy.GetComponent<NetworkRagdoll>().Set("bodies", Body(dummy, dummy.transform));
             dummy.GetComponent<ActorInventory>().Set("contents", new List<ActorInventory.Entry> { new() { prefab = LootItemPrefab.Get(), count = 1 } });
+            dummy.AddComponent<PerceptionStimulus>().Set("type", ScriptableObject.CreateInstance<PerceptionEventType>());
+            dummy.AddComponent<PainStimulusEmitter>();
 
             BuildList.Prop("RagdollTrigger", null, new Vector3(2.5f, 1.5f, -10f), new Vector3(0.4f, 0.4f, 0.4f), typeof(RagdollTrigger));
         }

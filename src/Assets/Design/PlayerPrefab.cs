@@ -81,6 +81,7 @@ namespace Design
             footsteps.name = "Footsteps";
             player.AddComponent<PerceptionStimulus>().Set("type", footsteps).Set("repeatFalloff", 0f);
             player.AddComponent<MovementStimulusEmitter>().Set("minimumSpeed", 5f);
+            player.AddComponent<PainStimulusEmitter>().Set("stimulus", player.AddComponent<PerceptionStimulus>().Set("type", ScriptableObject.CreateInstance<PerceptionEventType>()));
 
             var nameplate = BuildList.Node("Nameplate", player.transform, typeof(Transform), typeof(PlayerNameplateView));
             nameplate.transform.localPosition = new Vector3(0f, 2.15f, 0f);
