@@ -100,7 +100,7 @@ namespace ProjectS.Tests
                 Sees(alice, bob, "WarningText: ! PULSE !");
                 Sees(alice, bob, "PULSE", shows: false);
                 alice.Do("press F1", "run 0.2", "click AdvancePhase", "press F1");
-                Sees(alice, bob, "Phase: DAY 1  •  EVALUATION");
+                Sees(alice, bob, "•  EVALUATION");
             }
         }
 

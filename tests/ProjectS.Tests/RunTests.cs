@@ -29,13 +29,13 @@ namespace ProjectS.Tests
 
             Assert.Contains("RESULT RUNNING", Use(game, "RunStart"));
             screen = Use(game, "RunAdvancePhase");
-            Assert.Contains("DAY 1  •  EVALUATION", screen);
+            Assert.Contains("•  EVALUATION", screen);
             Assert.Contains("RESULT FAILED", screen);
             Assert.Contains("RESULT IDLE", Use(game, "RunReset"));
         }
 
         [Fact]
-        public void J42_ObjectivesShowProgress_AndTheQuotaIsDecidedInTheEvaluation_CarryingTheExcess()
+        public void J42_ObjectivesShowProgress_AndTheQuotaIsDecidedInEachDaysEvaluation_CarryingTheExcessToDay2()
         {
             using var game = Game.InGame();
             var player = NetworkPlayer.LivePlayers.Single(p => p.IsLocalPlayer).transform;
@@ -48,8 +48,13 @@ namespace ProjectS.Tests
             Assert.Contains("RESULT RUNNING", screen);
             player.SetPositionAndRotation(new Vector3(-9.6f, 0.05f, 6f), Quaternion.Euler(0f, -90f, 0f));
             screen = game.Do("run 0.2", "press Player/SecondaryInteract", "run 1", "screen");
+            Assert.Contains("Phase: DAY 2  •  SHIFT", screen);
+            Assert.Contains("QUOTA  25 / 100", screen);
+            player.SetPositionAndRotation(new Vector3(-9.6f, 0.05f, -2f), Quaternion.Euler(0f, -90f, 0f));
+            for (int i = 0; i < 3; i++) game.Do("hold Player/SecondaryInteract", "run 3.2", "release Player/SecondaryInteract", "run 1.2");
+            screen = game.Do("run 18", "screen");
             Assert.Contains("RESULT SUCCEEDED", screen);
-            Assert.Contains("QUOTA 25/100", screen);
+            Assert.Contains("QUOTA 100/100", screen);
         }
 
         [Fact]

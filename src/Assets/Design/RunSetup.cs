@@ -1,5 +1,5 @@
-// The run of the gameplay scene (J41-J43): its RunDefinition asset (a timed shift with incidents, then a timed
-// evaluation of the quota), the ObjectiveController with the shift's objectives and the quota, the IncidentDirector
+// The run of the gameplay scene (J41-J43): its RunDefinition asset (two days, each a timed shift with incidents, then a
+// timed evaluation of the quota), the ObjectiveController with the shift's objectives and the quota, the IncidentDirector
 // with the pulse incident, and the RunController created after them (scene objects spawn in creation order); the run
 // control buttons in the stations bay, facing its entrance; the run status and requirement boards on a canvas. The
 // shift asks for the stations bay's safety switch to be enabled; each completed Workable adds to the quota counter.
@@ -77,12 +77,13 @@ namespace Design
                 .Set("group", group)
                 .Set("requirement", requirement);
 
-        /// <summary>The RunDefinition asset: met objectives move the shift on to the evaluation and the evaluation to
-        /// success (advancing the quota period); failed objectives or the timer running out fail the run.</summary>
+        /// <summary>The RunDefinition asset: met objectives move the shift on to the evaluation, day 1's evaluation on to day 2's
+        /// shift and day 2's to success (each advancing the quota period); failed objectives or the timer running out fail the
+        /// run. Day 2's shift has no objectives of its own (day 1's stay met), so it goes on to its evaluation when its time is up.</summary>
         private static RunDefinition Definition()
         {
-            RunTransition To(RunTransitionTrigger trigger, RunTransitionOutcome outcome, bool advanceQuotaPeriod = false) =>
-                new RunTransition { trigger = trigger, outcome = outcome, targetPhase = 1, advanceQuotaPeriod = advanceQuotaPeriod };
+            RunTransition To(RunTransitionTrigger trigger, RunTransitionOutcome outcome, bool advanceQuotaPeriod = false, int targetPhase = 1) =>
+                new RunTransition { trigger = trigger, outcome = outcome, targetPhase = targetPhase, advanceQuotaPeriod = advanceQuotaPeriod };
             var definition = ScriptableObject.CreateInstance<RunDefinition>().Set("phases", new List<RunPhaseDefinition>
             {
                 new RunPhaseDefinition
@@ -95,6 +96,17 @@ namespace Design
                         To(RunTransitionTrigger.TimerExpired, RunTransitionOutcome.Failure)
                     }
                 },
+                new RunPhaseDefinition
+                {
+                    id = "evaluation", displayName = "Evaluation", duration = 10f, allowsIncidents = false, objectiveGroup = "evaluation", advancesDayOnExit = true,
+                    transitions =
+                    {
+                        To(RunTransitionTrigger.ObjectivesMet, RunTransitionOutcome.Phase, true, 2),
+                        To(RunTransitionTrigger.ObjectivesFailed, RunTransitionOutcome.Failure),
+                        To(RunTransitionTrigger.TimerExpired, RunTransitionOutcome.Failure)
+                    }
+                },
+                new RunPhaseDefinition { id = "shift", displayName = "Shift", duration = 30f, allowsIncidents = true },
                 new RunPhaseDefinition
                 {
                     id = "evaluation", displayName = "Evaluation", duration = 10f, allowsIncidents = false, objectiveGroup = "evaluation",
