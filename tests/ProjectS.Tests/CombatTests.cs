@@ -36,7 +36,7 @@ namespace ProjectS.Tests
         {
             Vector3 at = Prop<PhysicalItem>(item).transform.position;
             Face(game, new Vector3(at.x, 0.05f, -8.5f), at);
-            game.Do("press Player/SecondaryInteract", "run 0.4");
+            game.Do("press Player/MainInteract", "run 0.4");
             Assert.Equal(item, Interactions.HeldItem.name);
         }
 

@@ -50,8 +50,8 @@ namespace ProjectS.Tests
                 var fuse = Prop<PhysicalItem>("Fuse");
                 ToBay(alice, "Bob", "Items");
                 bob.Send(Walk + " 0 1", "run 0.25", Walk + " -1 0", "run 0.5", Walk + " 0 0", LookDown, "run 0.01", "set Player/Look 0 0");
-                BobSees(alice, bob, "Prompt: Press [F] — Pick up");
-                bob.Send("press Player/SecondaryInteract");
+                BobSees(alice, bob, "Prompt: Press [LMB] — Pick up");
+                bob.Send("press Player/MainInteract");
                 Until(alice, () => fuse.State == PhysicalItemState.Carried
                     && Vector3.Distance(fuse.transform.position, Other.GetComponent<InteractionController>().CarryPosition) < 0.05f);
                 BothSee(alice, bob, @"Fuse at \(-[12]\.\d\d, 0\.79, 4\.\d\d\)");
@@ -73,8 +73,8 @@ namespace ProjectS.Tests
                 var hands = Other.GetComponent<InteractionController>();
                 ToBay(alice, "Bob", "Items");
                 bob.Send(Walk + " 0 1", "run 0.25", Walk + " -1 0", "run 0.75", Walk + " 0 0", LookDown, "run 0.01", "set Player/Look 0 0");
-                BobSees(alice, bob, "Prompt: Press [F] — Pick up");
-                bob.Send("press Player/SecondaryInteract");
+                BobSees(alice, bob, "Prompt: Press [LMB] — Pick up");
+                bob.Send("press Player/MainInteract");
                 Until(alice, () => hands.HeldItem == wrench);
                 bob.Send("press Player/Slot1");
                 Until(alice, () => hands.SlotItem(0) == wrench && !hands.HeldItem);
@@ -99,16 +99,16 @@ namespace ProjectS.Tests
                 var beam = Prop<PhysicalItem>("Beam");
                 ToBay(alice, "Bob", "Items");
                 bob.Send(Walk + " 0 1", "run 0.25", Walk + " 1 0", "run 0.6", Walk + " 0 0", LookDown, "run 0.01", "set Player/Look 0 0");
-                BobSees(alice, bob, "Prompt: Press [F] — Grip (needs two)");
+                BobSees(alice, bob, "Prompt: Press [LMB] — Grip (needs two)");
                 ToBay(alice, "Alice", "Items");
                 alice.Do(Walk + " 0 1", "run 0.25", Walk + " 1 0", "run 0.4", Walk + " 0 0", LookDown, "set Player/Look 0 0");
-                Assert.Contains("Prompt: Press [F] — Grip (needs two)", alice.Screen());
+                Assert.Contains("Prompt: Press [LMB] — Grip (needs two)", alice.Screen());
 
-                alice.Do("press Player/SecondaryInteract", "run 0.3", Walk + " 0 -1", "run 0.3", Walk + " 0 1", "run 0.3", Walk + " 0 0");
+                alice.Do("press Player/MainInteract", "run 0.3", Walk + " 0 -1", "run 0.3", Walk + " 0 1", "run 0.3", Walk + " 0 0");
                 Assert.Equal((PhysicalItemState.CoCarried, 1), (beam.State, beam.HolderCount));
                 Assert.Equal(new Vector3(1.5f, 0.1f, 5.6f), beam.transform.position);
 
-                bob.Send("press Player/SecondaryInteract");
+                bob.Send("press Player/MainInteract");
                 Until(alice, () => beam.HolderCount == 2);
                 bob.Send(Walk + " 0 -1", "run 0.5", Walk + " 0 0");
                 alice.Do(Walk + " 0 -1", "run 0.5", Walk + " 0 0", "run 0.5");

@@ -34,24 +34,24 @@ namespace ProjectS.Tests
             game.Run(0.1);
         }
 
-        void PickUp() => game.Do("press Player/SecondaryInteract", "run 0.4");
+        void PickUp() => game.Do("press Player/MainInteract", "run 0.4");
 
         [Fact]
         public void J20_AUsableItemShowsItsKeyAndPrompt_ThroughAWallItIsBlocked()
         {
             InTheBay(-3f);
-            Assert.Contains("Prompt: Press [F] — Pick up", game.Screen());
+            Assert.Contains("Prompt: Press [LMB] — Pick up", game.Screen());
             StandAt(1f);
             Assert.Contains("Prompt: Blocked.", game.Screen());
             StandAt(2f);
-            Assert.Contains("Prompt: Press [F] — Grip (needs two)", game.Screen());
+            Assert.Contains("Prompt: Press [LMB] — Grip (needs two)", game.Screen());
         }
 
         [Fact]
         public void J21_AnInstantUseCompletesAtOnce_AHoldUseShowsProgress_ReleasingEarlyCancels()
         {
             InTheBay(-2f);
-            Assert.Contains("Prompt: Complete — Pick up", game.Do("press Player/SecondaryInteract", "screen"));
+            Assert.Contains("Prompt: Complete — Pick up", game.Do("press Player/MainInteract", "screen"));
             Assert.Equal(Prop<PhysicalItem>("Fuse"), player.HeldItem);
             StandAt(-1f);
             Assert.Contains("Prompt: Holding [F] — Place item 5", game.Do("hold Player/SecondaryInteract", "run 0.5", "screen"));
@@ -62,9 +62,11 @@ namespace ProjectS.Tests
         }
 
         [Fact]
-        public void J22_APickedUpItemIsHeldBeforeTheCamera_AndAnotherIsRefused()
+        public void J22_MainPicksUpAnItem_HeldBeforeTheCamera_FDoesNot_AndAnotherIsRefused()
         {
             InTheBay(-3f);
+            game.Do("press Player/SecondaryInteract", "run 0.4");
+            Assert.Null(player.HeldItem);
             PickUp();
             var wrench = Prop<PhysicalItem>("Wrench");
             Assert.Equal(wrench, player.HeldItem);
@@ -72,7 +74,7 @@ namespace ProjectS.Tests
             Assert.True(Vector3.Distance(camera.position + camera.forward * 1.15f, wrench.transform.position) < 0.05f);
             Assert.Matches(@"Wrench at \(-3\.00, 0\.7\d, 4\.8\d\) .*, 1\.2 m", game.Do("view"));
             StandAt(-2f);
-            Assert.Contains("Prompt: Hands are full.", game.Do("press Player/SecondaryInteract", "screen"));
+            Assert.Contains("Prompt: Hands are full.", game.Do("press Player/MainInteract", "screen"));
             Assert.Equal(wrench, player.HeldItem);
             Assert.Equal(PhysicalItemState.Free, Prop<PhysicalItem>("Fuse").State);
         }

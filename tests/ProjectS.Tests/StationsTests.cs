@@ -41,7 +41,7 @@ namespace ProjectS.Tests
             Assert.True(locked.IsLocked);
 
             Local.transform.position = new Vector3(-8.45f, 0f, -4.8f);
-            game.Do("set Player/Look 0 -375", "set Player/Look 0 0", "press Player/SecondaryInteract", "run 0.4", "set Player/Look 0 375", "set Player/Look 0 0");
+            game.Do("set Player/Look 0 -375", "set Player/Look 0 0", "press Player/MainInteract", "run 0.4", "set Player/Look 0 375", "set Player/Look 0 0");
             Assert.Equal("Key", Interactions.HeldItem.name);
             Face(game, -4f);
             Assert.Contains("Prompt: Hold [F] — Unlock", game.Screen());

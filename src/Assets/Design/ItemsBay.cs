@@ -53,7 +53,7 @@ namespace Design
 
         internal static PhysicalItemDefinition Definition(string name, CarryMode mode, ItemTag tag = null, bool stow = true)
         {
-            var definition = ScriptableObject.CreateInstance<PhysicalItemDefinition>().Set("carryMode", mode).Set("canStow", stow);
+            var definition = ScriptableObject.CreateInstance<PhysicalItemDefinition>().Set("carryMode", mode).Set("canStow", stow).Set("pickupChannel", InteractionChannel.Main);
             if (tag) definition.Set("tags", new List<ItemTag> { tag });
             definition.name = name;
             return definition;
