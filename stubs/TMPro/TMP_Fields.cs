@@ -55,7 +55,7 @@ namespace TMPro
         public List<OptionData> options { get => m_Options; set => m_Options = value; }
         public int value { get => m_Value; set => m_Value = Mathf.Clamp(value, 0, Math.Max(0, m_Options.Count - 1)); }
 
-        public void ClearOptions() => m_Options.Clear();
+        public void ClearOptions() { m_Options.Clear(); m_Value = 0; }
         public void AddOptions(List<string> options) => m_Options.AddRange(options.ConvertAll(text => new OptionData(text)));
     }
 }

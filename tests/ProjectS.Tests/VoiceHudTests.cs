@@ -103,8 +103,10 @@ namespace ProjectS.Tests
 
             game.Do("choose TeleportPoint Stations", "click TeleportSelectedPlayer", "run 0.3");
             Assert.Contains("--- view: camera at (-8.00, 1.60, 0.00) facing (-1.00, 0.00, 0.00) ---", game.Do("view"));
-            Assert.Contains("Applied: Spawned Wrench", game.Do("click SpawnSelected", "screen"));
-            Assert.Equal(2, UnityEngine.Object.FindObjectsByType<Physical.PhysicalItem>(UnityEngine.FindObjectsSortMode.None).Count(item => item.name.StartsWith("Wrench")));
+            string spawned = game.Do("choose SpawnPrefab Wallet", "click SpawnSelected", "screen");
+            Assert.Contains("Applied: Spawned Wallet", spawned);
+            Assert.Contains("SpawnPrefab: Wrench [Wrench | Wallet]", spawned);
+            Assert.Single(Physical.PhysicalItem.LiveItems, item => item.name == "Wallet(Clone)");
         }
 
         [Fact]
