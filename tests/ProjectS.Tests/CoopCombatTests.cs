@@ -144,7 +144,7 @@ namespace ProjectS.Tests
             {
                 var dummy = Game.Prop<NetworkHealth>("Dummy");
                 Aim(alice, bob, Game.Prop<PhysicalItem>("Bonesaw").transform.position);
-                bob.Send("press Player/SecondaryInteract", "set Player/Move 0 1", "run 0.35", "set Player/Move 0 0");
+                bob.Send("press Player/MainInteract", "set Player/Move 0 1", "run 0.35", "set Player/Move 0 0");
                 CombatTests.PickUp(alice, "Handgun");
                 CombatTests.Face(alice, new Vector3(0f, 0.05f, -9.8f), new Vector3(0f, 1.15f, -11.4f));
                 for (int i = 0; i < 3; i++) alice.Do("press Player/MainInteract", "run 0.4");
