@@ -1,7 +1,8 @@
 // The combat bay of the gameplay scene (../shared/SCENE.md): on the floor a few steps beyond the entrance, side by side
 // across x, a handgun whose shots are heard, a machete and a bonesaw (both blades, which the bodies' parts accept),
-// built as the items bay builds its items; a dummy body in front of the entrance, whose dead stay down until they
-// despawn; and the ragdoll trigger beside it. Also the ragdoll body that the dummy and the player share.
+// built as the items bay builds its items; a dummy body in front of the entrance, which cries out when hurt and whose
+// dead stay down until they despawn; and the ragdoll trigger beside it. Also the ragdoll body that the dummy and the
+// player share.
 using System.Collections.Generic;
 using System.Linq;
 using Actors;

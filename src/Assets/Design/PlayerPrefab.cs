@@ -1,10 +1,10 @@
 // The player prefab (Assets/Design/Prefabs/Player.prefab) that PurrNet's PlayerSpawner spawns for each player:
 // the network player with its motor, character controller, presentation, interactions, health and spectator view,
-// its footsteps, heard when it sprints, the animated body that others see (bones, the emotes' Animator), its ragdoll
-// (bones under a physics root, dismemberment parts, a drag handle) that stands up again after a few seconds, the
-// first-person camera (pivot, motion node, camera) with the HUD canvas under it (emote wheel, interaction prompt, slot
-// bar), the name plate, and voice chat (MetaVc with the microphone input, the activity filter and PurrNet's voice
-// provider) on the root. Its NetworkTransform sends the owner's pose to the others.
+// its footsteps, heard when it sprints, and its cries when hurt, the animated body that others see (bones, the emotes'
+// Animator), its ragdoll (bones under a physics root, dismemberment parts, a drag handle, its NetworkBones) that stands
+// up again after a few seconds, the first-person camera (pivot, motion node, camera) with the HUD canvas under it (emote
+// wheel, interaction prompt, slot bar), the name plate, and voice chat (MetaVc with the microphone input, the activity
+// filter and PurrNet's voice provider) on the root. Its NetworkTransform sends the owner's pose to the others.
 using System.Collections.Generic;
 using System.Linq;
 using Interaction;
