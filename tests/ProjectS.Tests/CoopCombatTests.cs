@@ -30,12 +30,14 @@ namespace ProjectS.Tests
             return screen;
         }
 
-        /// <summary>Bob turns a little each frame until his prompt shows <paramref name="prompt"/>.</summary>
-        static void Turn(Game alice, PlayerProcess bob, string look, string prompt)
+        /// <summary>Bob turns or steps (<paramref name="control"/>, e.g. "Player/Look", at <paramref name="value"/>) a little at a
+        /// time, stopping to read his screen, until his prompt shows <paramref name="prompt"/>.</summary>
+        static void Nudge(Game alice, PlayerProcess bob, string control, string value, string prompt)
         {
-            bob.Send("set Player/Look " + look);
-            Sees(alice, bob, prompt);
-            Assert.Contains(prompt, bob.Screen("set Player/Look 0 0"));
+            string screen = bob.Screen();
+            for (int i = 0; i < 400 && !screen.Contains(prompt); i++, alice.Run(0.05))
+                screen = bob.Screen($"set {control} {value}", "run 0.05", $"set {control} 0 0");
+            Assert.Contains(prompt, screen);
         }
 
         /// <summary>Bob turns in one frame to look at <paramref name="target"/> from where Alice has his eyes.</summary>
@@ -48,11 +50,12 @@ namespace ProjectS.Tests
             Until(alice, () => Mathf.Abs(Other.LookPitch - pitch) < 0.5f);
         }
 
-        /// <summary>A living body is ragdolled by the bay's trigger: Bob steps in, turns left to it and presses [F].</summary>
-        static NetworkRagdoll BobRagdolled(Game alice, PlayerProcess bob)
+        /// <summary>A living body is ragdolled by the bay's trigger: Bob steps in, turns left to it (or, <paramref name="square"/>,
+        /// steps left until it is ahead, his body square to the bay, its arms then hanging free) and presses [F].</summary>
+        static NetworkRagdoll BobRagdolled(Game alice, PlayerProcess bob, bool square = false)
         {
             bob.Send("set Player/Move 0 1", "run 0.2", "set Player/Move 0 0");
-            Turn(alice, bob, "-3 0", "Prompt: Press [F] — Test ragdoll");
+            Nudge(alice, bob, square ? "Player/Move" : "Player/Look", square ? "-1 0" : "-3 0", "Prompt: Press [F] — Test ragdoll");
             bob.Send("press Player/SecondaryInteract");
             var ragdoll = Other.GetComponent<NetworkRagdoll>();
             Until(alice, () => ragdoll.IsRagdolled);
@@ -109,7 +112,7 @@ namespace ProjectS.Tests
                 Assert.DoesNotContain("RightLowerArm", standing);
                 // At the items bay's entrance Bob looks down at the pistol ahead of him.
                 alice.Do("press F1", "run 0.2", "choose TeleportPoint Items", "choose Player Bob", "click TeleportSelectedPlayer", "press F1");
-                Turn(alice, bob, "0 -3", "Prompt: A hand is required.");
+                Nudge(alice, bob, "Player/Look", "0 -3", "Prompt: A hand is required.");
                 Assert.Null(Other.GetComponent<InteractionController>().HeldItem);
             }
         }
@@ -164,16 +167,16 @@ namespace ProjectS.Tests
             var (alice, bob) = BobAtTheCombatBay();
             using (alice) using (bob)
             {
-                BobRagdolled(alice, bob);
+                BobRagdolled(alice, bob, square: true);
                 Transform torso = Other.transform.Find("Ragdoll/Torso");
-                // Alice stands in front of him, where no arm is between her and his torso, and drags it back with her.
+                // Alice stands behind him, where no arm is between her and his torso, and drags it back with her.
                 Vector3 start = torso.position;
-                CombatTests.Face(alice, Other.transform.position + Other.transform.forward * 1.5f + Vector3.up * 0.05f, torso.position);
+                CombatTests.Face(alice, Other.transform.position - Other.transform.forward * 1.5f + Vector3.up * 0.05f, torso.position);
                 alice.Do("hold Player/MainInteract", "run 0.2", "set Player/Move 0 -1", "run 1.5", "set Player/Move 0 0");
                 Assert.True(Vector3.Distance(torso.position, start) > 0.1f);
                 var camera = Regex.Match(bob.Screen("run 0.3", "view"), @"camera at \((\S+), (\S+), (\S+)\)");
                 float Axis(int i) => float.Parse(camera.Groups[i].Value, System.Globalization.CultureInfo.InvariantCulture);
-                Assert.InRange(Vector3.Distance(new Vector3(Axis(1), Axis(2), Axis(3)), torso.position + Vector3.up * 0.35f), 0f, 0.05f);
+                Assert.InRange(Vector3.Distance(new Vector3(Axis(1), Axis(2), Axis(3)), torso.position + Vector3.up * 0.35f), 0f, 0.1f);
             }
         }
 

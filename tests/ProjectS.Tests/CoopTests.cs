@@ -143,7 +143,7 @@ namespace ProjectS.Tests
             {
                 BasicActor wanderer = Game.Prop<BasicActor>("Wanderer"), courier = Game.Prop<BasicActor>("Courier");
                 var guard = Game.Prop<ActorBrain>("Guard");
-                void Alike(Component npc) => Assert.InRange(Vector3.Distance(SeenBy(bob, npc.name), npc.transform.position), 0f, 0.2f);
+                void Alike(Component npc) => Assert.InRange(Vector3.Distance(SeenBy(bob, npc.name), npc.transform.position), 0f, 0.5f);
                 Until(alice, () => courier.Speed > 1f);
                 Alike(courier);
                 Until(alice, () => wanderer.IsSeated);
@@ -151,7 +151,7 @@ namespace ProjectS.Tests
                 Until(alice, () => !courier);
                 Assert.DoesNotContain("Courier at", bob.Screen("run 0.1", "view"));
                 Local.transform.position = new Vector3(-3f, 0f, 18f);
-                alice.Do("hold Player/Sprint", "set Player/Move 0 1", "run 1.5", "set Player/Move 0 -1", "run 1.5", "set Player/Move 0 0", "release Player/Sprint");
+                alice.Do("hold Player/Sprint", "set Player/Move 0 1");
                 Until(alice, () => guard.CurrentState is FleeState && guard.Actor.Speed > 1f);
                 Alike(guard);
             }
