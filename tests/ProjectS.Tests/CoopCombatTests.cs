@@ -174,9 +174,8 @@ namespace ProjectS.Tests
                 CombatTests.Face(alice, Other.transform.position - Other.transform.forward * 1.5f + Vector3.up * 0.05f, torso.position);
                 alice.Do("hold Player/MainInteract", "run 0.2", "set Player/Move 0 -1", "run 1.5", "set Player/Move 0 0");
                 Assert.True(Vector3.Distance(torso.position, start) > 0.1f);
-                var camera = Regex.Match(bob.Screen("run 0.3", "view"), @"camera at \((\S+), (\S+), (\S+)\)");
-                float Axis(int i) => float.Parse(camera.Groups[i].Value, System.Globalization.CultureInfo.InvariantCulture);
-                Assert.InRange(Vector3.Distance(new Vector3(Axis(1), Axis(2), Axis(3)), torso.position + Vector3.up * 0.35f), 0f, 0.1f);
+                Vector3 camera = Point(bob.Screen("run 0.3", "view"), @"camera at \((\S+), (\S+), (\S+)\)", "Bob's view has no camera.");
+                Assert.InRange(Vector3.Distance(camera, torso.position + Vector3.up * 0.35f), 0f, 0.1f);
             }
         }
 

@@ -48,9 +48,13 @@ namespace ProjectS.Tests
         /// <summary>Where Bob's view shows the object of that name, once he has run a moment while Alice's game waits; one with
         /// no colour of its own (a player's body parts, named as the dummy's, show the player's colour).</summary>
         internal static Vector3 SeenBy(PlayerProcess bob, string name)
+            => Point(bob.Screen("run 0.1", "view"), $@"(?m)^  {name} at \((\S+), (\S+), (\S+)\)[^#\n]* m\r?$", name + " is not in Bob's view.");
+
+        /// <summary>The point whose three coordinates the first match of <paramref name="pattern"/> in <paramref name="text"/> holds.</summary>
+        internal static Vector3 Point(string text, string pattern, string missing)
         {
-            var at = Regex.Match(bob.Screen("run 0.1", "view"), $@"(?m)^  {name} at \((\S+), (\S+), (\S+)\)[^#\n]* m\r?$");
-            Assert.True(at.Success, name + " is not in Bob's view.");
+            var at = Regex.Match(text, pattern);
+            Assert.True(at.Success, missing);
             float Axis(int i) => float.Parse(at.Groups[i].Value, CultureInfo.InvariantCulture);
             return new Vector3(Axis(1), Axis(2), Axis(3));
         }
