@@ -145,7 +145,7 @@ namespace ProjectS.Tests
             Assert.True(dismemberment.HasFatalDismemberment);
             Assert.True(Dummy.IsDead);
             string view = game.Do("view");
-            Assert.Contains("DetachedBodyPart at", view);
+            Assert.Matches(@"DetachedBodyPart at [^\n]*, #39B7AD\r?\n", view);
             Assert.DoesNotContain("Head at", view);
             Assert.Equal(DismembermentResult.AlreadySevered, dismemberment.ServerSeverRegion(DismembermentRegion.Head, Vector3.up));
         }

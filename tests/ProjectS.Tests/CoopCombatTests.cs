@@ -99,9 +99,10 @@ namespace ProjectS.Tests
                     CombatTests.Face(alice, Other.transform.position + Other.transform.right * side + Vector3.up * 0.05f, at);
                     alice.Do("hold Player/MainInteract", "run 1", "release Player/MainInteract");
                 }
-                // Alice sees Bob's ragdoll body in his colour (amber), and not his animated one.
+                // Alice sees Bob's ragdoll body and the arm cut off it in his colour (amber), and not his animated body.
                 string lying = alice.Do("view");
                 Assert.Matches(@"  Torso at [^\n]*, #F0A33A\r?\n", lying);
+                Assert.Matches(@"  DetachedBodyPart at [^\n]*, #F0A33A\r?\n", lying);
                 Assert.DoesNotContain("Pelvis at", lying);
                 Assert.Equal(0, Other.GetComponent<InteractionController>().AvailableHands);
                 Until(alice, () => !ragdoll.IsRagdolled);
