@@ -170,7 +170,7 @@ namespace Player
             // Clamp against what the body is already doing, never against
             // zero: shoving something fast should still shove it fast.
             float before = Planar(body.linearVelocity).magnitude;
-            body.AddForceAtPosition(direction * pushForce, point, ForceMode.Force);
+            body.linearVelocity += direction * (pushForce * Time.fixedDeltaTime / body.mass);
             ClampPushedSpeed(body, Mathf.Max(maximumPushSpeed, before));
         }
 
@@ -227,7 +227,7 @@ namespace Player
         }
         private void ApplyPlatformDelta(bool grounded)
         {
-            if (!grounded || !platform || Time.frameCount - platformContactFrame > platformContactGrace) { platform = null; return; }
+            if (!platform || Time.frameCount - platformContactFrame > platformContactGrace) { platform = null; return; }
             platform.GetPositionAndRotation(out Vector3 current, out Quaternion rotation);
             Quaternion delta = rotation * Quaternion.Inverse(platformRotation);
             Vector3 moved = current + delta * (transform.position - platformPosition);

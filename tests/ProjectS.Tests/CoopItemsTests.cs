@@ -118,6 +118,29 @@ namespace ProjectS.Tests
         }
 
         [Fact]
+        public void J26_BobJoinsAlicesDragOfTheCabinet_AndLettingGoLeavesHerDragging()
+        {
+            var (alice, bob) = AliceHereBobThere();
+            using (alice) using (bob)
+            {
+                var cabinet = Prop<PhysicalItem>("Cabinet");
+                ToBay(alice, "Alice", "Items");
+                alice.Do(Walk + " 1 0", "run 0.75", Walk + " 0 1", "run 0.25", Walk + " 0 0", LookDown, "set Player/Look 0 0", "hold Player/MainInteract", "run 0.3");
+                Assert.Equal((PhysicalItemState.Dragged, 1), (cabinet.State, cabinet.HolderCount));
+                ToBay(alice, "Bob", "Items");
+                bob.Send(Walk + " 1 0", "run 1", Walk + " 0 1", "run 0.69", Walk + " 0 0", "set Player/Look -750 -280", "run 0.01", "set Player/Look 0 0");
+                BobSees(alice, bob, "Prompt: Hold [LMB] — Drag");
+
+                bob.Send("hold Player/MainInteract", "run 1");
+                Until(alice, () => cabinet.HolderCount == 2);
+                BobSees(alice, bob, "Prompt: Dragging — release [LMB] to stop");
+                bob.Send("release Player/MainInteract");
+                Until(alice, () => cabinet.HolderCount == 1);
+                Assert.Equal(PhysicalItemState.Dragged, cabinet.State);
+            }
+        }
+
+        [Fact]
         public void J38_AliceAndBobWorkTheWorkableTwiceAsFastAsOne()
         {
             var (alice, bob) = AliceHereBobThere();

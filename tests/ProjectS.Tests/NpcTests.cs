@@ -163,5 +163,16 @@ namespace ProjectS.Tests
             Assert.InRange(seen.First().Severity, 0.3f, 0.6f);
             Assert.IsType<InvestigateState>(guard.CurrentState);
         }
+
+        [Fact]
+        public void AStimulusWithNoCooldownIsNotDimmedByRepeating()
+        {
+            float next = 0f, scale = 1f;
+            for (int i = 0; i < 20; i++)
+            {
+                Assert.True(PerceptionStimulus.TryConsumeCooldown(i * 0.1f, ref next, ref scale, 0f, 0.35f, out float applied));
+                Assert.Equal(1f, applied);
+            }
+        }
     }
 }

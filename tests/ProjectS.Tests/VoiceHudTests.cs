@@ -105,7 +105,7 @@ namespace ProjectS.Tests
             Assert.Contains("--- view: camera at (-8.00, 1.60, 0.00) facing (-1.00, 0.00, 0.00) ---", game.Do("view"));
             string spawned = game.Do("choose SpawnPrefab Wallet", "click SpawnSelected", "screen");
             Assert.Contains("Applied: Spawned Wallet", spawned);
-            Assert.Contains("SpawnPrefab: Wrench [Wrench | Wallet]", spawned);
+            Assert.Contains("SpawnPrefab: Wallet [Wrench | Wallet]", spawned);
             Assert.Single(Physical.PhysicalItem.LiveItems, item => item.name == "Wallet(Clone)");
         }
 

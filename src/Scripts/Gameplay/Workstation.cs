@@ -43,7 +43,7 @@ namespace Gameplay
         void Update()
         {
             if (!isServer || !occupant.value.HasValue) return;
-            if (!FindOccupant()) occupant.value = null;
+            if (!FindOccupant()) { occupant.value = null; exitedOnServer?.Invoke(); }
         }
 
         InteractionController FindOccupant()

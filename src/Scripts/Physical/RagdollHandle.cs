@@ -302,6 +302,12 @@ namespace Physical
                 ClearStrain();
                 SetDraggedDamping(false);
             }
+            else if (index == 0)
+            {
+                // The strained seam follows the first grip, which is now another one.
+                ClearStrain();
+                BindStrainedPart();
+            }
         }
 
         private void FixedUpdate()
@@ -318,6 +324,7 @@ namespace Physical
                 if (!grip.Player || !grip.Body)
                 {
                     grips.RemoveAt(i);
+                    ServerEndDragPenalty(grip.Player);
                     if (grips.Count == 0)
                     {
                         SetDraggedDamping(false);
@@ -377,7 +384,11 @@ namespace Physical
                 maximumForce);
             active.AddForceAtPosition(force, grabPoint, ForceMode.Force);
 
-            ApplySnagStrain(active, toAnchor, relativeVelocity, force);
+            if (grip.Player == grips[0].Player)
+            {
+                // Only the first grip strains the seam it is bound to.
+                ApplySnagStrain(active, toAnchor, relativeVelocity, force);
+            }
         }
 
         /// <summary>
@@ -472,7 +483,7 @@ namespace Physical
 
             if (strainedPart.IsOverloaded(jointForce))
             {
-                dismemberment.ServerSeverFromImpact(activeBody, impulse);
+                dismemberment.ServerSeverFromImpact(ResolveSeverBody(activeBody), impulse);
                 return;
             }
 
@@ -482,7 +493,7 @@ namespace Physical
                 return;
             }
 
-            dismemberment.ServerApplyDragStrain(activeBody, jointForce, Time.fixedDeltaTime, impulse);
+            dismemberment.ServerApplyDragStrain(ResolveSeverBody(activeBody), jointForce, Time.fixedDeltaTime, impulse);
         }
 
         private void ClearStrain()

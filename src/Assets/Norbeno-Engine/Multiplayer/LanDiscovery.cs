@@ -124,7 +124,8 @@ namespace Session
                     if (LanDiscoveryProtocol.TryParseResponse(result.Buffer, result.RemoteEndPoint.Address.ToString(), out var session))
                         received.Enqueue(session);
                 }
-                catch (System.Exception exception) when (token.IsCancellationRequested || exception is System.ObjectDisposedException or SocketException) { break; }
+                catch (System.Exception exception) when (token.IsCancellationRequested || exception is System.ObjectDisposedException) { break; }
+                catch (SocketException) { }
             }
         }
 

@@ -230,7 +230,7 @@ namespace Interaction
                 cell.Item.color = itemLabel;
             }
 
-            targetAlpha = occupied || highlightRemaining > 0f ? 1f : idleAlpha;
+            targetAlpha = occupied ? 1f : idleAlpha;
         }
 
         private void Animate()

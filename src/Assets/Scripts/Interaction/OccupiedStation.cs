@@ -16,7 +16,7 @@ namespace Interaction
         public bool IsOccupied => occupant.value.HasValue;
 
         public Transform SeatAnchor => seatAnchor ? seatAnchor : transform;
-        public virtual Transform CameraAnchor => cameraAnchor ? cameraAnchor : seatAnchor;
+        public virtual Transform CameraAnchor => cameraAnchor ? cameraAnchor : SeatAnchor;
 
         /// <summary>
         /// Noun used in the release prompt.

@@ -184,7 +184,7 @@ namespace Physical
                                                        NetworkHealth.ResolveRegion(target, health)));
 
             var motor = target.transform.GetComponentInParent<RagdollHandle>();
-            if (motor && target.rigidbody && damage >= limbSeverDamage && motor.CanSeverFromImpact(target.rigidbody))
+            if (motor && target.rigidbody && damage * ConditionEffectiveness >= limbSeverDamage && motor.CanSeverFromImpact(target.rigidbody))
                 motor.ServerSeverFromImpact(target.rigidbody, direction * severImpulse);
 
             // Forward along the shot rather than the spread normal: a round that hits at an angle

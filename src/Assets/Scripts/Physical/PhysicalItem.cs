@@ -324,7 +324,7 @@ namespace Physical
             }
 
             if (primaryHolder.value.HasValue && primaryHolder.value != player.OwnerId &&
-                definition.CarryMode != CarryMode.TwoPlayer)
+                definition.CarryMode != CarryMode.TwoPlayer && definition.CarryMode != CarryMode.DragOnly)
             {
                 reason = "Already held.";
                 return false;
@@ -363,13 +363,15 @@ namespace Physical
             }
 
             if (!player || !player.CanStartInteraction || state.value != PhysicalItemState.Dragged ||
-                primaryHolder.value != player.OwnerId || !body)
+                !IsHeldBy(player) || !body)
             {
                 reason = "Drag is no longer valid.";
                 return false;
             }
 
-            var hand = body.transform.TransformPoint(dragLocalPoint.value);
+            var hand = body.transform.TransformPoint(primaryHolder.value == player.OwnerId
+                ? dragLocalPoint.value
+                : dragLocalPointSecondary);
             if (Vector3.Distance(player.transform.position, hand) > emergencyDragDistance)
             {
                 reason = "Drag tether exceeded.";
@@ -402,7 +404,7 @@ namespace Physical
         protected override void OnInteractionCancelled(InteractionController player)
         {
             // Releasing the drag input drops a dragged item; carried items stay held.
-            if (state.value == PhysicalItemState.Dragged && primaryHolder.value == player.OwnerId)
+            if (state.value == PhysicalItemState.Dragged && IsHeldBy(player))
             {
                 ServerDrop(player);
             }

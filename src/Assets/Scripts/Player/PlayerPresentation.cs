@@ -345,7 +345,7 @@ namespace Player
             OffsetRotation(pelvis, Quaternion.Euler(0f, 0f, -smoothedLean.z * 0.35f));
             if (oneLegMissing)
             {
-                OffsetRotation(pelvis, Quaternion.Euler(0f, 0f, (IsMissing(DismembermentRegion.LeftLeg) ? -5f : 5f) * motionIntensity));
+                OffsetRotation(pelvis, Quaternion.Euler(0f, 0f, -smoothedLean.z * 0.35f + (IsMissing(DismembermentRegion.LeftLeg) ? -5f : 5f) * motionIntensity));
             }
             OffsetRotation(torso, Quaternion.Euler(smoothedLean.x + lookPitch * 0.08f, turnLag * motionIntensity, smoothedLean.z));
             OffsetRotation(leftLeg, Quaternion.Euler(cycle, 0f, 0f));

@@ -62,7 +62,7 @@ namespace Perception
             // A long quiet gap forgives earlier repetition. Without this a source that was noisy a
             // few minutes ago would stay dimmed forever.
             float elapsed = now - nextAllowedAt;
-            if (cooldown > 0f && elapsed > cooldown * 4f)
+            if (cooldown <= 0f || elapsed > cooldown * 4f)
                 scale = 1f;
 
             appliedScale = Mathf.Clamp01(scale);

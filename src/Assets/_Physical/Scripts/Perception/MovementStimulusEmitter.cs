@@ -42,7 +42,7 @@ namespace Perception
 			if (Time.time < nextSampleAt)
 				return;
 
-			var interval = Mathf.Max(0.0001f, sampleInterval);
+			var interval = Mathf.Max(0.0001f, Time.time - (nextSampleAt - sampleInterval));
 			var speed = Vector3.Distance(transform.position, previousPosition) / interval;
 			previousPosition = transform.position;
 			nextSampleAt = Time.time + sampleInterval;

@@ -168,9 +168,9 @@ namespace Debugging
         public void SpawnSelected()
         {
             if (!CheckAuthority()) return;
-            if (!spawnCatalog || !spawnDropdown || spawnDropdown.value >= spawnCatalog.Prefabs.Count)
+            if (!spawnCatalog || !spawnDropdown || spawnDropdown.value >= spawnCatalog.Prefabs.Count(value => value))
             { Report("Select a registered prefab.", false); return; }
-            GameObject prefab = spawnCatalog.Prefabs[spawnDropdown.value];
+            GameObject prefab = spawnCatalog.Prefabs.Where(value => value).ElementAt(spawnDropdown.value);
             Spawn(prefab);
             RefreshChoices();
             Report("Spawned " + prefab.name, true);
@@ -199,10 +199,11 @@ namespace Debugging
             if (!playerDropdown || !teleportDropdown || teleportPoints == null || teleportDropdown.value >= teleportPoints.Length)
             { Report("Select a player and teleport point.", false); return; }
             NetworkPlayer[] choices = NetworkPlayer.LivePlayers
-                .Where(value => value && value.Role == SessionRole.Player).ToArray();
-            if (playerDropdown.value >= choices.Length || !teleportPoints[teleportDropdown.value])
+                .Where(value => value && value.Role == SessionRole.Player && playerDropdown.value < playerDropdown.options.Count
+                    && value.Username == playerDropdown.options[playerDropdown.value].text).ToArray();
+            if (choices.Length == 0 || !teleportPoints[teleportDropdown.value])
             { Report("Selected player or teleport point is unavailable.", false); return; }
-            NetworkPlayer player = choices[playerDropdown.value];
+            NetworkPlayer player = choices[0];
             if (!ServerTeleport(player, teleportPoints[teleportDropdown.value]))
             { Report(player.Username + " cannot be teleported.", false); return; }
             Report("Teleported " + player.Username, true);
@@ -281,9 +282,9 @@ namespace Debugging
         private void MutateSelectedObjective(bool met)
         {
             if (!CheckRunning()) return;
-            if (!objectives || !objectiveDropdown || objectiveDropdown.value >= objectives.Objectives.Count)
+            if (!objectives || !objectiveDropdown || objectiveDropdown.value >= objectives.Objectives.Count(value => value))
             { Report("Select an objective.", false); return; }
-            Objective objective = objectives.Objectives[objectiveDropdown.value];
+            Objective objective = objectives.Objectives.Where(value => value).ElementAt(objectiveDropdown.value);
             if (met) objective?.ServerForceMet(); else objective?.ServerForceFailed();
             run.ServerEvaluateNow();
             Report(objective.DisplayName + " forced " + (met ? "met" : "failed"), true);
@@ -293,9 +294,9 @@ namespace Debugging
         {
             definition = null;
             if (!CheckRunning()) return false;
-            if (!incidents || !incidentDropdown || incidentDropdown.value >= incidents.Definitions.Count)
+            if (!incidents || !incidentDropdown || incidentDropdown.value >= incidents.Definitions.Count(value => value))
             { Report("Select an incident.", false); return false; }
-            definition = incidents.Definitions[incidentDropdown.value];
+            definition = incidents.Definitions.Where(value => value).ElementAt(incidentDropdown.value);
             return definition;
         }
 
@@ -342,8 +343,10 @@ namespace Debugging
         private static void SetOptions(TMPro.TMP_Dropdown dropdown, string[] values)
         {
             if (!dropdown) return;
+            int selected = dropdown.value;
             dropdown.ClearOptions();
             dropdown.AddOptions((values ?? Array.Empty<string>()).ToList());
+            dropdown.value = selected;
         }
     }
 }
