@@ -198,12 +198,11 @@ namespace Debugging
             if (!CheckAuthority()) return;
             if (!playerDropdown || !teleportDropdown || teleportPoints == null || teleportDropdown.value >= teleportPoints.Length)
             { Report("Select a player and teleport point.", false); return; }
-            NetworkPlayer[] choices = NetworkPlayer.LivePlayers
-                .Where(value => value && value.Role == SessionRole.Player && playerDropdown.value < playerDropdown.options.Count
-                    && value.Username == playerDropdown.options[playerDropdown.value].text).ToArray();
-            if (choices.Length == 0 || !teleportPoints[teleportDropdown.value])
+            string chosen = playerDropdown.value < playerDropdown.options.Count ? playerDropdown.options[playerDropdown.value].text : null;
+            NetworkPlayer player = NetworkPlayer.LivePlayers
+                .FirstOrDefault(value => value && value.Role == SessionRole.Player && value.Username == chosen);
+            if (!player || !teleportPoints[teleportDropdown.value])
             { Report("Selected player or teleport point is unavailable.", false); return; }
-            NetworkPlayer player = choices[0];
             if (!ServerTeleport(player, teleportPoints[teleportDropdown.value]))
             { Report(player.Username + " cannot be teleported.", false); return; }
             Report("Teleported " + player.Username, true);
