@@ -90,8 +90,8 @@ namespace Creator
                 .Unbind();
         }
         public UniTask LoadMenuAsync() => LoadAsync(menuScene, false);
-        public UniTask LoadGameplayAsync() => LoadAsync("SharedPrototypeShowcase", true);
-        public UniTask FollowNetworkGameplayAsync() => LoadAsync("SharedPrototypeShowcase", true, false);
+        public UniTask LoadGameplayAsync() => LoadAsync(PrototypeScenes.DefaultGameplay, true);
+        public UniTask FollowNetworkGameplayAsync() => LoadAsync(PrototypeScenes.DefaultGameplay, true, false);
 
         public UniTask ReturnToMenuAsync()
         {

@@ -74,7 +74,7 @@ namespace Session
         }
 
         public static bool CanAdmit(SessionRole role, int activePlayers, int spectators) =>
-            role switch { SessionRole.Player => activePlayers < 4, SessionRole.Spectator => spectators < 4, _ => false };
+            role switch { SessionRole.Player => activePlayers < GameSession.MaxPlayers, SessionRole.Spectator => spectators < GameSession.MaxSpectators, _ => false };
 
         public static bool TryParseEndpoint(string value, out string address, out ushort port)
         {

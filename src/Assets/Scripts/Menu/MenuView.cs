@@ -364,7 +364,7 @@ public sealed class MenuView : MonoBehaviour
                 && session.LocalPlayer?.Role == SessionRole.Player);
         if (session.State == SessionState.Offline && session.PreferredJoinRole == SessionRole.Spectator)
             editable = false;
-        for (var i = 0; i < colorButtons.Length && i < 6; i++)
+        for (var i = 0; i < colorButtons.Length && i < PlayerColorPalette.Count; i++)
         {
             var button = colorButtons[i];
             if (!button) continue;

@@ -292,7 +292,7 @@ namespace Session
             var operation = BeginOperation();
             Mode = SessionMode.LanHost;
             udpTransport.address = "127.0.0.1";
-            udpTransport.serverPort = 5000;
+            udpTransport.serverPort = SessionRules.DefaultGamePort;
             udpTransport.maxConnections = MaxConnections;
             discovery.Stop();
             await StartAsync(udpTransport, true, operation.generation, operation.token);
@@ -312,7 +312,7 @@ namespace Session
             return JoinLanAsync(session.Address, session.Port);
         }
 
-        public async Cysharp.Threading.Tasks.UniTask JoinLanAsync(string address, ushort port = 5000)
+        public async Cysharp.Threading.Tasks.UniTask JoinLanAsync(string address, ushort port = SessionRules.DefaultGamePort)
         {
             if (!CanConnect()) return;
             if (string.IsNullOrWhiteSpace(address) || port == 0)
@@ -681,7 +681,7 @@ namespace Session
             // Advertise the active-player count, which is what a joiner's
             // player role is judged against.
             return new LanSessionInfo(
-                string.Empty, 5000, Username,
+                string.Empty, SessionRules.DefaultGamePort, Username,
                 ActivePlayers.Count, MaxPlayers,
                 Spectators.Count, MaxSpectators,
                 State == SessionState.Lobby &&

@@ -56,8 +56,8 @@ namespace Session
             var maxSpectators = reader.ReadByte();
             var joinable = reader.ReadBoolean();
             var usernameLength = reader.ReadByte();
-            if (port == 0 || maxPlayers < 1 || maxPlayers > 4 || players > maxPlayers
-                || maxSpectators < 1 || maxSpectators > 4 || spectators > maxSpectators
+            if (port == 0 || maxPlayers < 1 || maxPlayers > GameSession.MaxPlayers || players > maxPlayers
+                || maxSpectators < 1 || maxSpectators > GameSession.MaxSpectators || spectators > maxSpectators
                 || usernameLength > 80 || reader.BaseStream.Length - reader.BaseStream.Position != usernameLength) return false;
             var username = Encoding.UTF8.GetString(reader.ReadBytes(usernameLength));
             if (!SessionRules.TryNormalizeUsername(username, out username, out _)) return false;
