@@ -255,12 +255,11 @@ namespace Creator
                 }
             }
 
-            bool reload = ShouldReloadMenu(
+            return !ShouldReloadMenu(
                 count,
                 SceneManager.GetActiveScene().name == menuScene,
                 populated,
                 foreignFirstParty);
-            return !reload;
         }
 
         private static bool ShouldReloadMenu(

@@ -441,17 +441,16 @@ public sealed class MenuView : MonoBehaviour
         foreach (var button in sessionButtons) Destroy(button.gameObject);
         sessionButtons.Clear();
         selectedSession = null;
-        foreach (var value in session.LanSessions)
+        foreach (var lanSession in session.LanSessions)
         {
-            var copy = value;
             var button = Instantiate(sessionButtonPrefab, sessionsContent);
             button.gameObject.SetActive(true);
             var label = button.GetComponentInChildren<TMP_Text>();
             if (label)
-                label.text = $"{copy.HostUsername}  P {copy.PlayerCount}/{copy.MaxPlayers}  " +
-                    $"S {copy.SpectatorCount}/{copy.MaxSpectators}  {copy.Endpoint}";
-            button.interactable = copy.IsJoinable && (session.PreferredJoinRole == SessionRole.Player ? copy.PlayerCount < copy.MaxPlayers : copy.SpectatorCount < copy.MaxSpectators);
-            button.onClick.AddListener(() => SelectSession(copy));
+                label.text = $"{lanSession.HostUsername}  P {lanSession.PlayerCount}/{lanSession.MaxPlayers}  " +
+                    $"S {lanSession.SpectatorCount}/{lanSession.MaxSpectators}  {lanSession.Endpoint}";
+            button.interactable = lanSession.IsJoinable && (session.PreferredJoinRole == SessionRole.Player ? lanSession.PlayerCount < lanSession.MaxPlayers : lanSession.SpectatorCount < lanSession.MaxSpectators);
+            button.onClick.AddListener(() => SelectSession(lanSession));
             sessionButtons.Add(button);
         }
     }
