@@ -16,7 +16,7 @@ namespace Voice
         private static PurrNetVoiceProvider _local;
         private bool started;
         private bool initialized;
-        private bool localPlayer;
+        private bool isLocalPlayer;
         private bool remoteSpeaking;
         private float remoteSpeakingUntil;
         private Player.NetworkPlayer participant;
@@ -33,11 +33,11 @@ namespace Voice
 
         public MetaVc MetaVc { get; private set; }
 
-        public bool IsSpeaking => localPlayer
+        public bool IsSpeaking => isLocalPlayer
             ? activityFilter && activityFilter.IsActuallySpeaking
             : IsRemoteSpeechActive(remoteSpeaking, remoteSpeakingUntil, Time.unscaledTime);
 
-        public float InputLevelDb => localPlayer && activityFilter
+        public float InputLevelDb => isLocalPlayer && activityFilter
             ? activityFilter.InputLevelDb
             : VoiceActivityInputFilter.SilentLevelDb;
 
@@ -62,15 +62,15 @@ namespace Voice
             if (!initialized || started || player == null || !isSpawned || participant && !participant.IdentityReady)
                 return;
             started = true;
-            localPlayer = player == base.localPlayer;
+            isLocalPlayer = player == base.localPlayer;
             var maxPayload = 1000;
-            if (localPlayer && networkManager.currentTransport is not LocalTransport)
+            if (isLocalPlayer && networkManager.currentTransport is not LocalTransport)
             {
                 try { maxPayload = Mathf.Max(256, networkManager.GetMTU(PlayerID.Server, Channel.ReliableOrdered, false) - 128); }
                 catch (System.Exception) { }
             }
-            MetaVc.StartClient(this, localPlayer, maxPayload);
-            if (!localPlayer) return;
+            MetaVc.StartClient(this, isLocalPlayer, maxPayload);
+            if (!isLocalPlayer) return;
             _local = this;
             voiceService?.RegisterLocal(this);
         }
@@ -87,7 +87,7 @@ namespace Voice
                 MetaVc?.StopClient();
 
             activityFilter?.ResetActivity();
-            localPlayer = false;
+            isLocalPlayer = false;
             remoteSpeaking = false;
             remoteSpeakingUntil = 0f;
             started = false;
@@ -98,9 +98,9 @@ namespace Voice
         {
             if (!started)
                 TryStart(owner);
-            if (!localPlayer && remoteSpeaking && Time.unscaledTime > remoteSpeakingUntil)
+            if (!isLocalPlayer && remoteSpeaking && Time.unscaledTime > remoteSpeakingUntil)
                 remoteSpeaking = false;
-            if (localPlayer || playbackSources == null)
+            if (isLocalPlayer || playbackSources == null)
                 return;
 
             var spectatorHearsFlat = Player.NetworkSpectator.Local &&
