@@ -145,11 +145,11 @@ namespace Player
         {
             if (!InputActive || !viewCamera) return;
 
-            var look2 = look.ReadValue<Vector2>();
+            var lookInput = look.ReadValue<Vector2>();
             // Mouse LookDelta is already per-frame pixels; stick look still needs deltaTime.
             float lookScale = look.activeControl?.device is Mouse ? 0.08f : Time.unscaledDeltaTime;
-            pitch = Mathf.Clamp(pitch - look2.y * lookSensitivity * lookScale, -89f, 89f);
-            yaw += look2.x * lookSensitivity * lookScale;
+            pitch = Mathf.Clamp(pitch - lookInput.y * lookSensitivity * lookScale, -89f, 89f);
+            yaw += lookInput.x * lookSensitivity * lookScale;
             if (cycle != null && cycle.WasPressedThisFrame()) CycleFollowTarget(1);
 
             if (followTarget)
