@@ -404,8 +404,8 @@ namespace Player
                 target = cameraRest + CalculateBob(step, gait, headBobAmplitude, landing, motionIntensity) + emote.position + Vector3.down * (completion * 0.006f);
                 var impact = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(impulse));
                 target += Vector3.down * (impact * cameraImpulseDip);
-                var heightSway = Mathf.Cos(step * Mathf.PI * 0.5f) * gait * 0.65f + turnLag;
-                targetRotation = Quaternion.Euler(emote.rotation.eulerAngles + new Vector3(completion * 0.35f + impact * cameraImpulsePitch, turnLag * 0.35f * motionIntensity, heightSway * motionIntensity));
+                var roll = Mathf.Cos(step * Mathf.PI * 0.5f) * gait * 0.65f + turnLag;
+                targetRotation = Quaternion.Euler(emote.rotation.eulerAngles + new Vector3(completion * 0.35f + impact * cameraImpulsePitch, turnLag * 0.35f * motionIntensity, roll * motionIntensity));
             }
             cameraMotion.localPosition = Vector3.Lerp(cameraMotion.localPosition, target, 1f - Mathf.Exp(-18f * dt));
             cameraMotion.localRotation = Quaternion.Slerp(cameraMotion.localRotation, targetRotation, 1f - Mathf.Exp(-18f * dt));
