@@ -329,7 +329,7 @@ namespace Player
                 var requested = (PlayerColorId)colorValue;
                 // Spectators share a neutral presentation color and must not reserve a
                 // seat color away from actual players.
-                if ((byte)Role == (byte)SessionRole.Player)
+                if (Role == SessionRole.Player)
                     colorId.value = (byte)SessionRules.ResolveAvailableColor(
                         requested, currentPlayers.Where(x => x.Role == SessionRole.Player));
                 identityReady.value = true;
@@ -348,7 +348,7 @@ namespace Player
         void SetColorServerRpc(byte requested, RPCInfo info = default)
         {
             if (info.sender != owner || !identityReady.value ||
-                (byte)Role != (byte)SessionRole.Player || !Enum.IsDefined(typeof(PlayerColorId), (PlayerColorId)requested) ||
+                Role != SessionRole.Player || !Enum.IsDefined(typeof(PlayerColorId), (PlayerColorId)requested) ||
                 !session || session.State != SessionState.Lobby || owner == null)
                 return;
             var taken = LivePlayers.Where(x => x != this && x.identityReady.value && x.Role == SessionRole.Player)

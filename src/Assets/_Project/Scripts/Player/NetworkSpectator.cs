@@ -48,7 +48,7 @@ namespace Player
         private void Awake()
         {
             currentSpeed = moveSpeed;
-            VoiceMode = (SpectatorVoiceMode)(byte)Mathf.Clamp(
+            VoiceMode = (SpectatorVoiceMode)Mathf.Clamp(
                 PlayerPrefs.GetInt(VoiceModeKey, (int)SpectatorVoiceMode.Global),
                 (int)SpectatorVoiceMode.Global,
                 (int)SpectatorVoiceMode.Spatial);
