@@ -244,7 +244,7 @@ namespace Interaction
                 barGroup.interactable = false;
             }
 
-            float k = 1f - Mathf.Exp(-selectSharpness * Time.unscaledDeltaTime);
+            float blend = 1f - Mathf.Exp(-selectSharpness * Time.unscaledDeltaTime);
             for (int i = 0; i < cells.Count; i++)
             {
                 var cell = cells[i];
@@ -254,7 +254,7 @@ namespace Interaction
                 }
 
                 float target = i == controller.HeldOriginSlot ? 1.12f : 1f;
-                cell.Scale = Mathf.Lerp(cell.Scale, target, k);
+                cell.Scale = Mathf.Lerp(cell.Scale, target, blend);
                 cell.Root.localScale = Vector3.one * cell.Scale;
             }
         }
