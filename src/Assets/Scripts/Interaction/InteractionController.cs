@@ -978,8 +978,7 @@ namespace Interaction
         {
             pushColliders.Clear();
             identity.GetComponentsInChildren(false, pushColliders);
-            const float MaximumContactError = MaximumPushContactError;
-            float maximumDistanceSquared = MaximumContactError * MaximumContactError;
+            float maximumDistanceSquared = MaximumPushContactError * MaximumPushContactError;
             for (int i = 0; i < pushColliders.Count; i++)
             {
                 Collider collider = pushColliders[i];
