@@ -11,7 +11,7 @@ namespace Gameplay
     {
         [SerializeField] private string displayName = "Counter";
         [SerializeField]
-        private SyncVar<float> value = new SyncVar<float>(default(float), default(float), default(bool));
+        private SyncVar<float> value = new SyncVar<float>(0f);
 
         public event Action<float> Changed;
         public string DisplayName => displayName;

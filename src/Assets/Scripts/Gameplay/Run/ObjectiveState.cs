@@ -10,7 +10,7 @@ namespace Gameplay
     public sealed class ObjectiveState : NetworkBehaviour
     {
         [SerializeField]
-        private SyncVar<bool> value = new SyncVar<bool>(default(bool), default(float), default(bool));
+        private SyncVar<bool> value = new SyncVar<bool>(false);
 
         public event Action<bool> Changed;
         public bool Value => value.value;

@@ -28,9 +28,9 @@ namespace Gameplay
         [SerializeField] private QuotaRolloverMode rollover;
         [SerializeField] private string evaluationPhaseId = "evaluation";
         [SerializeField]
-        private SyncVar<int> currentPeriod = new SyncVar<int>(default(int), default(float), default(bool));
+        private SyncVar<int> currentPeriod = new SyncVar<int>(0);
         [SerializeField]
-        private SyncVar<int> periodStartDay = new SyncVar<int>(1, default(float), default(bool));
+        private SyncVar<int> periodStartDay = new SyncVar<int>(1);
 
         public ObjectiveCounter Counter => counter;
         public int CurrentPeriodIndex => currentPeriod.value;

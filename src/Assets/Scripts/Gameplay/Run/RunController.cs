@@ -28,17 +28,17 @@ namespace Gameplay
         private float readinessTimeout = 20f;
 
         [SerializeField]
-        private SyncVar<byte> state = new SyncVar<byte>(0, default(float), default(bool));
+        private SyncVar<byte> state = new SyncVar<byte>(0);
         [SerializeField]
-        private SyncVar<int> phaseIndex = new SyncVar<int>(-1, default(float), default(bool));
+        private SyncVar<int> phaseIndex = new SyncVar<int>(-1);
         [SerializeField]
-        private SyncVar<int> dayIndex = new SyncVar<int>(1, default(float), default(bool));
+        private SyncVar<int> dayIndex = new SyncVar<int>(1);
         [SerializeField]
-        private SyncVar<int> runSeed = new SyncVar<int>(0, default(float), default(bool));
+        private SyncVar<int> runSeed = new SyncVar<int>(0);
         [SerializeField]
-        private SyncVar<uint> phaseEndTick = new SyncVar<uint>(0u, default(float), default(bool));
+        private SyncVar<uint> phaseEndTick = new SyncVar<uint>(0u);
         [SerializeField]
-        private SyncVar<float> incidentFrequency = new SyncVar<float>(1f, default(float), default(bool));
+        private SyncVar<float> incidentFrequency = new SyncVar<float>(1f);
 
         private float nextEvaluation;
         private float availableTimeMultiplier = 1f;
