@@ -97,7 +97,7 @@ namespace Debugging
             if (session)
             {
                 builder.Append("\nplayers ").Append(session.ActivePlayers.Count).Append('/')
-                       .Append(4)
+                       .Append(GameSession.MaxPlayers)
                        .Append("   spectators ").Append(session.Spectators.Count)
                        .Append("   ").Append(session.State);
             }
