@@ -175,7 +175,7 @@ namespace Debugging
 			microphoneVolumeSlider.SetValueWithoutNotify(hasVoice ? voice.InputGain : 1f);
 			sensitivitySlider.SetValueWithoutNotify(hasVoice ? voice.SensitivityDb : -45f);
 			RefreshSliderLabels();
-			displayedInputLevel = NormalizeInputLevel(hasVoice ? voice.InputLevelDb : -80f);
+			displayedInputLevel = NormalizeInputLevel(hasVoice ? voice.InputLevelDb : VoiceActivityInputFilter.SilentLevelDb);
 			ApplyInputMeterWidth();
 			ConfigureNavigation();
 		}
@@ -205,7 +205,7 @@ namespace Debugging
 		{
 			if (!sensitivityMeterFill)
 				return;
-			float target = NormalizeInputLevel(voice ? voice.InputLevelDb : -80f);
+			float target = NormalizeInputLevel(voice ? voice.InputLevelDb : VoiceActivityInputFilter.SilentLevelDb);
 			displayedInputLevel = MoveMeterLevel(displayedInputLevel, target, Time.unscaledDeltaTime);
 			ApplyInputMeterWidth();
 			sensitivityMeterFill.color = voice && voice.IsLocalSpeaking ? PlayerColorPalette.SpeakingBlue : new Color32(57, 183, 173, 180);
@@ -219,7 +219,7 @@ namespace Debugging
 			rect.anchorMax = new Vector2(displayedInputLevel, rect.anchorMax.y);
 		}
 
-		public static float NormalizeInputLevel(float decibels) => Mathf.InverseLerp(-60f, 0f, decibels);
+		public static float NormalizeInputLevel(float decibels) => Mathf.InverseLerp(VoiceActivityInputFilter.MinimumLevelDb, VoiceActivityInputFilter.MaximumLevelDb, decibels);
 
 		public static float MoveMeterLevel(float current, float target, float deltaTime)
 		{
