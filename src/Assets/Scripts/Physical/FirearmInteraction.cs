@@ -183,9 +183,9 @@ namespace Physical
                 health.ServerApplyDamage(new DamageHit(damage * ConditionEffectiveness, target.point, direction,
                                                        NetworkHealth.ResolveRegion(target, health)));
 
-            var motor = target.transform.GetComponentInParent<RagdollHandle>();
-            if (motor && target.rigidbody && damage * ConditionEffectiveness >= limbSeverDamage && motor.CanSeverFromImpact(target.rigidbody))
-                motor.ServerSeverFromImpact(target.rigidbody, direction * severImpulse);
+            var handle = target.transform.GetComponentInParent<RagdollHandle>();
+            if (handle && target.rigidbody && damage * ConditionEffectiveness >= limbSeverDamage && handle.CanSeverFromImpact(target.rigidbody))
+                handle.ServerSeverFromImpact(target.rigidbody, direction * severImpulse);
 
             // Forward along the shot rather than the spread normal: a round that hits at an angle
             // should carry the body away from it, not deflect outward across the surface.

@@ -129,9 +129,9 @@ namespace Physical
                     NetworkHealth.ResolveRegion(connected, health)));
             }
 
-            var dismemberment = connected.transform.GetComponentInParent<RagdollHandle>();
-            if (dismemberment && connected.rigidbody && dismemberment.CanSeverWithTool(connected.rigidbody, item))
-                dismemberment.ServerTrySeverWithTool(connected.rigidbody, item, direction * separationImpulse);
+            var handle = connected.transform.GetComponentInParent<RagdollHandle>();
+            if (handle && connected.rigidbody && handle.CanSeverWithTool(connected.rigidbody, item))
+                handle.ServerTrySeverWithTool(connected.rigidbody, item, direction * separationImpulse);
         }
     }
 }

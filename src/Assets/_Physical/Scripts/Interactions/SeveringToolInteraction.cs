@@ -33,7 +33,7 @@ namespace Physical
 
 		public override bool IsValidFocusedTarget(InteractionController player, InteractionOption option)
 		{
-			return option.Target is RagdollHandle body && body.CanSeverWithTool(body.GetDraggableBody(option.SubTargetId), item);
+			return option.Target is RagdollHandle target && target.CanSeverWithTool(target.GetDraggableBody(option.SubTargetId), item);
 		}
 
 		internal override bool ServerCaptureFocusedTarget(
