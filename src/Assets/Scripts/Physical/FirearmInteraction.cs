@@ -221,9 +221,9 @@ namespace Physical
                 return true;
             }
 
-            int seconds = Mathf.Max(1, Mathf.RoundToInt(reloadSeconds / networkManager.tickModule.tickDelta));
+            int ticks = Mathf.Max(1, Mathf.RoundToInt(reloadSeconds / networkManager.tickModule.tickDelta));
             reloadStartTick.value = networkManager.tickModule.localTick;
-            reloadEndTick.value = reloadStartTick.value + (uint)seconds;
+            reloadEndTick.value = reloadStartTick.value + (uint)ticks;
             // Cooldown also blocks shooting during the reload window, which prevents firing while being reloaded.
             readyAt = Time.time + reloadSeconds;
             return true;
