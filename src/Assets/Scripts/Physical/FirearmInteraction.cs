@@ -19,7 +19,7 @@ namespace Physical
         // so an empty weapon can be told apart from one never loaded.
         [SerializeField] private SyncVar<int> rounds = new(-1);
         [SerializeField] private SyncVar<int> reserve = new(-1);
-        // Reloading as a time-bound state, using tick-synchronized timing per the design:
+        // Reloading as a time-bound state, using tick-synchronized timing:
         // the client only predicts, the server owns the end.
         [SerializeField] private SyncVar<uint> reloadStartTick = new(0);
         [SerializeField] private SyncVar<uint> reloadEndTick = new(0);
