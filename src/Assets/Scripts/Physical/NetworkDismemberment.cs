@@ -154,12 +154,12 @@ namespace Physical
                 return DismembermentResult.InvalidPart;
 
             var rigidbody = part.SourceBodies[0];
-            DismembermentRegion severingRegions = SeveredRegions;
+            DismembermentRegion alreadySevered = SeveredRegions;
             severedMask.value |= (byte)part.Region;
             var detached = Instantiate(part.DetachedPrefab, rigidbody.position, rigidbody.rotation);
             NetworkManager.main.Spawn(detached.gameObject);
             detached.ServerInitialize(part.SourceBodies, separationImpulse,
-                networkPlayer ? networkPlayer.ColorId : PlayerColorId.Teal, severingRegions);
+                networkPlayer ? networkPlayer.ColorId : PlayerColorId.Teal, alreadySevered);
             dragHandle?.ServerRebindSeveredPart(part, detached);
             part.ResetStrain();
             if (part.IsFatal) fatal.value = true;
@@ -211,14 +211,14 @@ namespace Physical
 
         private void ApplyState(int value)
         {
-            bool rootSevered = value != 0;
+            bool anySevered = value != 0;
             if (intactPresentationRenderers != null)
                 for (int i = 0; i < intactPresentationRenderers.Length; i++)
-                    if (intactPresentationRenderers[i]) intactPresentationRenderers[i].enabled = !rootSevered;
+                    if (intactPresentationRenderers[i]) intactPresentationRenderers[i].enabled = !anySevered;
 
             if (parts != null)
                 foreach (var part in parts)
-                    if (part) part.ApplyState(rootSevered, (value & (byte)part.Region) != 0);
+                    if (part) part.ApplyState(anySevered, (value & (byte)part.Region) != 0);
 
             presentation?.SetDismembermentState((DismembermentRegion)value);
             if (isServer) interactions?.ServerRefreshConstraints();
