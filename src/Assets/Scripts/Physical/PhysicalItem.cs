@@ -305,7 +305,7 @@ namespace Physical
                 return false;
             }
 
-            if (player.HeldItem == (NetworkInteraction)this)
+            if (player.HeldItem == this)
             {
                 reason = "Already held.";
                 return false;
