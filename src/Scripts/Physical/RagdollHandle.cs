@@ -359,7 +359,7 @@ namespace Physical
             Vector3 toAnchor = anchorPosition - grabPoint;
             Vector3 relativeVelocity = active.GetPointVelocity(grabPoint) -
                                        AnchorVelocity(
-                                           dragger: player.PlanarVelocity,
+                                           draggerVelocity: player.PlanarVelocity,
                                            yawDegreesPerSecond: player.YawDegreesPerSecond,
                                            anchorOffset: anchorPosition - player.transform.position);
 
@@ -408,10 +408,10 @@ namespace Physical
         /// velocity plus the rotation of the anchor offset about the vertical axis at the
         /// player's yaw rate.
         /// </summary>
-        public static Vector3 AnchorVelocity(Vector3 dragger, float yawDegreesPerSecond, Vector3 anchorOffset)
+        public static Vector3 AnchorVelocity(Vector3 draggerVelocity, float yawDegreesPerSecond, Vector3 anchorOffset)
         {
             Vector3 yawVelocity = Vector3.up * (yawDegreesPerSecond * Mathf.Deg2Rad);
-            return dragger + Vector3.Cross(yawVelocity, anchorOffset);
+            return draggerVelocity + Vector3.Cross(yawVelocity, anchorOffset);
         }
 
         /// <summary>
