@@ -19,7 +19,7 @@ namespace Physical
         // so an empty weapon can be told apart from one never loaded.
         [SerializeField] private SyncVar<int> rounds = new(-1);
         [SerializeField] private SyncVar<int> reserve = new(-1);
-        // Reloading as a time-bound state, using tick-synchronized timing per the design:
+        // Reloading as a time-bound state, using tick-synchronized timing:
         // the client only predicts, the server owns the end.
         [SerializeField] private SyncVar<uint> reloadStartTick = new(0);
         [SerializeField] private SyncVar<uint> reloadEndTick = new(0);
@@ -183,9 +183,9 @@ namespace Physical
                 health.ServerApplyDamage(new DamageHit(damage * ConditionEffectiveness, target.point, direction,
                                                        NetworkHealth.ResolveRegion(target, health)));
 
-            var motor = target.transform.GetComponentInParent<RagdollHandle>();
-            if (motor && target.rigidbody && damage * ConditionEffectiveness >= limbSeverDamage && motor.CanSeverFromImpact(target.rigidbody))
-                motor.ServerSeverFromImpact(target.rigidbody, direction * severImpulse);
+            var handle = target.transform.GetComponentInParent<RagdollHandle>();
+            if (handle && target.rigidbody && damage * ConditionEffectiveness >= limbSeverDamage && handle.CanSeverFromImpact(target.rigidbody))
+                handle.ServerSeverFromImpact(target.rigidbody, direction * severImpulse);
 
             // Forward along the shot rather than the spread normal: a round that hits at an angle
             // should carry the body away from it, not deflect outward across the surface.
@@ -221,9 +221,9 @@ namespace Physical
                 return true;
             }
 
-            int seconds = Mathf.Max(1, Mathf.RoundToInt(reloadSeconds / networkManager.tickModule.tickDelta));
+            int ticks = Mathf.Max(1, Mathf.RoundToInt(reloadSeconds / networkManager.tickModule.tickDelta));
             reloadStartTick.value = networkManager.tickModule.localTick;
-            reloadEndTick.value = reloadStartTick.value + (uint)seconds;
+            reloadEndTick.value = reloadStartTick.value + (uint)ticks;
             // Cooldown also blocks shooting during the reload window, which prevents firing while being reloaded.
             readyAt = Time.time + reloadSeconds;
             return true;
